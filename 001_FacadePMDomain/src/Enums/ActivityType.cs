@@ -1,0 +1,15 @@
+namespace FacadePM.Domain.Enums;
+
+/// <summary>
+/// Order follows the delivery sequence from design through inspection.
+/// </summary>
+public enum ActivityType
+{
+    Design,
+    Procurement,
+    Fabrication,
+    Delivery,
+    Installation,
+    Inspection,
+    Other
+}
