@@ -14,7 +14,7 @@ public class ProjectScheduleBaselineAssignment
     public int ProjectId { get; set; }
 
     public ScheduleBaselineAssignmentType AssignmentType { get; set; } =
-        ScheduleBaselineAssignmentType.Approved;
+        ScheduleBaselineAssignmentType.Project;
 
     [Range(1, int.MaxValue)]
     public int ScheduleBaselineId { get; set; }

@@ -43,6 +43,10 @@ public class ProjectWbsNode
 
     public int SortOrder { get; set; }
 
+    public bool ManualCode { get; set; }
+
+    public int? ResponsibleEmployeeId { get; set; }
+
     /// <summary>
     /// Archiving is a flag rather than a deletion, so children, activities and log entries remain
     /// linked.
@@ -54,6 +58,7 @@ public class ProjectWbsNode
 
     public Project? Project { get; set; }
     public ProjectWbsNode? Parent { get; set; }
+    public Employee? ResponsibleEmployee { get; set; }
     public ICollection<ProjectWbsNode> Children { get; set; } = new List<ProjectWbsNode>();
     public ICollection<FacadeActivity> Activities { get; set; } = new List<FacadeActivity>();
 

@@ -9,5 +9,7 @@ public enum ActivityLogEntryType
     Feedback,
     Status,
     Discussion,
-    Imported
+    Imported,
+    Information,
+    ActivityUpdate
 }

@@ -11,5 +11,8 @@ public enum ActivityType
     Delivery,
     Installation,
     Inspection,
-    Other
+    Other,
+    Task,
+    Milestone,
+    Production
 }

@@ -61,7 +61,8 @@ public enum ProjectDocumentStatus
     Rejected,
     ReviseAndResubmit,
     Closed,
-    Superseded
+    Superseded,
+    Received
 }
 
 public enum ProjectDocumentType

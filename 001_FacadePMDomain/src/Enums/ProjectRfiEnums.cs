@@ -10,5 +10,5 @@ public enum ProjectRfiPriority
 /// </summary>
 public enum ProjectRfiStatus
 {
-    Draft, Submitted, UnderReview, Answered, Closed, Rejected, Superseded, Cancelled
+    Draft, Submitted, UnderReview, Answered, Closed, Rejected, Superseded, Cancelled, Open
 }
