@@ -26,7 +26,33 @@ public static class InfrastructureServiceCollectionExtensions
             ServiceLifetime.Scoped);
         services.AddScoped(provider => provider.GetRequiredService<IDbContextFactory<FacadePmDbContext>>().CreateDbContext());
 
+        // Start, sign-in, admin, licence (steps 2 and 3)
+
+        // Updates (steps 2 and 3)
+
+        // Projects, site structure, notes, portfolio (step 4)
+
+        // Activities and dependencies (step 5)
+
+        // WBS, calendars, programme exchange (step 6)
         services.AddScoped<ProjectWbsService>();
+
+        // Scheduling engine and schedule analysis (step 7)
+
+        // Baselines and change control (step 8)
+
+        // Resources (steps 9 and 10)
+
+        // Commercial and earned value (steps 12 and 13)
+
+        // Quality (step 14)
+
+        // Risks and safety (step 15)
+
+        // Document control (step 16)
+
+        // Report packs (step 17)
+
         return services;
     }
 
