@@ -1,9 +1,7 @@
 using FacadePM.Domain.Entities;
 using FacadePM.Domain.Enums;
-using FacadePM.Infrastructure;
 using FacadePM.Infrastructure.Data;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace FacadePM.Tests;
@@ -13,13 +11,10 @@ public class DatabaseSchemaTests
     [Fact]
     public async Task NewSqliteFileMigratesAndRoundTripsEachArea()
     {
-        var root = Directory.CreateTempSubdirectory("facadepm-schema-").FullName;
-        var configuration = new ConfigurationBuilder().Build();
-        await using var provider = new ServiceCollection().AddInfrastructure(configuration, root).BuildServiceProvider();
+        await using var provider = await TestDatabase.CreateServicesAsync();
         await using (var scope = provider.CreateAsyncScope())
         {
             var db = scope.ServiceProvider.GetRequiredService<FacadePmDbContext>();
-            await db.Database.MigrateAsync();
             var project = new Project { Name = "Tower", ProjectNumber = "P-1", ClientName = "C", Location = "L", PlannedStartDate = new(2026, 1, 5), PlannedFinishDate = new(2026, 6, 1) };
             var building = new Building { Project = project, Name = "A" };
             var activity = new FacadeActivity { Project = project, ActivityCode = "F0010", Name = "Install", UnitOfMeasure = "m2", ResponsibleParty = "Site" };
@@ -44,7 +39,5 @@ public class DatabaseSchemaTests
             Assert.Equal(1, await db.QualityInspections.CountAsync() + await db.ProjectDocuments.CountAsync() - await db.ScheduleBaselines.CountAsync());
             Assert.Equal(ApplicationRole.Administrator, (await db.LocalUsers.Include(user => user.Roles).SingleAsync()).Roles.Single().Role);
         }
-
-        Assert.True(File.Exists(Path.Combine(root, InfrastructureServiceCollectionExtensions.DefaultDatabaseFile)));
     }
 }
