@@ -60,15 +60,15 @@ builder.Services.AddAuthorization(options =>
     options.AddPolicy("AdminOnly", policy => policy.RequireRole(ApplicationRole.Administrator.ToString()));
     options.AddPolicy("ProjectControls", policy => policy.RequireRole(
         ApplicationRole.Administrator.ToString(),
-        ApplicationRole.ProjectController.ToString()));
+        ApplicationRole.ProjectManager.ToString()));
     options.AddPolicy("Commercial", policy => policy.RequireRole(
         ApplicationRole.Administrator.ToString(),
         ApplicationRole.CommercialManager.ToString()));
     options.AddPolicy("Reporting", policy => policy.RequireRole(
         ApplicationRole.Administrator.ToString(),
-        ApplicationRole.ProjectController.ToString(),
+        ApplicationRole.ProjectManager.ToString(),
         ApplicationRole.CommercialManager.ToString(),
-        ApplicationRole.Reviewer.ToString()));
+        ApplicationRole.Viewer.ToString()));
 });
 
 var app = builder.Build();
