@@ -1,4 +1,5 @@
 using FacadePM.Application.Activities;
+using FacadePM.Application.Dashboard;
 using FacadePM.Infrastructure.Data;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
@@ -44,6 +45,7 @@ public static class InfrastructureServiceCollectionExtensions
         // Resources (steps 9 and 10)
 
         // Commercial and earned value (steps 12 and 13)
+        services.AddScoped<DashboardMetricsService>();
 
         // Quality (step 14)
 
