@@ -1,4 +1,5 @@
 using FacadePM.Application.Activities;
+using FacadePM.Application.Admin;
 using FacadePM.Infrastructure.Data;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
@@ -27,6 +28,8 @@ public static class InfrastructureServiceCollectionExtensions
         services.AddScoped(provider => provider.GetRequiredService<IDbContextFactory<FacadePmDbContext>>().CreateDbContext());
 
         // Start, sign-in, admin, licence (steps 2 and 3)
+        services.AddScoped<ApplicationAuditService>();
+        services.AddScoped<ApplicationSettingsService>();
 
         // Updates (steps 2 and 3)
 
