@@ -1,6 +1,8 @@
 using FacadePM.Application.Activities;
 using FacadePM.Application.Admin;
+using FacadePM.Application.Auth;
 using FacadePM.Infrastructure.Data;
+using FacadePM.Stubs.LicenceAuthority;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 
@@ -30,6 +32,10 @@ public static class InfrastructureServiceCollectionExtensions
         // Start, sign-in, admin, licence (steps 2 and 3)
         services.AddScoped<ApplicationAuditService>();
         services.AddScoped<ApplicationSettingsService>();
+        services.AddScoped<LocalUserService>();
+        services.AddSingleton<ILicenceAuthority, RefusingLicenceAuthority>();
+        services.AddScoped<ApplicationLicenceService>();
+        services.AddScoped<CommercialFeatureGate>();
 
         // Updates (steps 2 and 3)
 
