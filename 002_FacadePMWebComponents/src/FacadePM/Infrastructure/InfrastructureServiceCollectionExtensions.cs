@@ -1,6 +1,9 @@
 using FacadePM.Application.Activities;
 using FacadePM.Application.Dashboard;
+using FacadePM.Application.Admin;
+using FacadePM.Application.Auth;
 using FacadePM.Infrastructure.Data;
+using FacadePM.Stubs.LicenceAuthority;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 
@@ -28,6 +31,12 @@ public static class InfrastructureServiceCollectionExtensions
         services.AddScoped(provider => provider.GetRequiredService<IDbContextFactory<FacadePmDbContext>>().CreateDbContext());
 
         // Start, sign-in, admin, licence (steps 2 and 3)
+        services.AddScoped<ApplicationAuditService>();
+        services.AddScoped<ApplicationSettingsService>();
+        services.AddScoped<LocalUserService>();
+        services.AddSingleton<ILicenceAuthority, RefusingLicenceAuthority>();
+        services.AddScoped<ApplicationLicenceService>();
+        services.AddScoped<CommercialFeatureGate>();
 
         // Updates (steps 2 and 3)
 
