@@ -18,6 +18,7 @@ public class CreateCostCode : ComponentBase
     /// such as IsActive, are what an untouched form saves.
     /// </summary>
     private readonly FacadePM.Domain.Entities.CostCode item = new();
+    private string? errorMessage;
 
     [Inject]
     private NavigationManager Navigation { get; set; } = null!;
@@ -55,6 +56,13 @@ public class CreateCostCode : ComponentBase
         form.OpenComponent<ValidationSummary>(12);
         form.AddComponentParameter(13, "class", "validation-summary");
         form.CloseComponent();
+        if (errorMessage is not null)
+        {
+            form.OpenElement(46, "p");
+            form.AddAttribute(47, "class", "validation-summary");
+            form.AddContent(48, errorMessage);
+            form.CloseElement();
+        }
         form.AddMarkupContent(14, "\n    ");
 
         form.OpenElement(15, "label");
@@ -111,7 +119,16 @@ public class CreateCostCode : ComponentBase
     {
         await using var db = await DbFactory.CreateDbContextAsync();
         db.CostCodes.Add(item);
-        await db.SaveChangesAsync();
+        try
+        {
+            await db.SaveChangesAsync();
+        }
+        catch (DbUpdateException)
+        {
+            // The unique index on Code is the only check; the user stays on the form.
+            errorMessage = "Cost code must be unique.";
+            return;
+        }
         // The relative path returns to the cost codes list, and only after the save succeeds.
         Navigation.NavigateTo("cost-codes");
     }

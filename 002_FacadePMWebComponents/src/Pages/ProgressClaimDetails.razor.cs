@@ -6,6 +6,7 @@ using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.EntityFrameworkCore;
+using ProgressClaimStatus = FacadePM.Domain.Enums.ClaimStatus;
 
 namespace FacadePM.Web.Components.Pages;
 
@@ -406,6 +407,7 @@ public class ProgressClaimDetails : ComponentBase
 
         if (claim is not null)
         {
+            line.ProgressClaimId = Id;
             budgetItems = await db.BudgetItems.Where(b => b.ProjectId == claim.ProjectId).OrderBy(b => b.Code).ToListAsync();
             activities = await db.FacadeActivities.Where(a => a.ProjectId == claim.ProjectId).OrderBy(a => a.ActivityCode).ToListAsync();
             // Asking for suggestions only on drafts keeps read-only claims from calling the

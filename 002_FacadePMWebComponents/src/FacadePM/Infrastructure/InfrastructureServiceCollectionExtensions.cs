@@ -1,5 +1,7 @@
 using FacadePM.Application.Activities;
+using FacadePM.Application.Commercial;
 using FacadePM.Application.Dashboard;
+using FacadePM.Application.Reporting;
 using FacadePM.Infrastructure.Data;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
@@ -46,6 +48,9 @@ public static class InfrastructureServiceCollectionExtensions
 
         // Commercial and earned value (steps 12 and 13)
         services.AddScoped<DashboardMetricsService>();
+        services.AddScoped<ProgressClaimSuggestionService>();
+        services.AddScoped<ProgressClaimReportService>();
+        services.AddScoped<CashFlowForecastGenerationService>();
 
         // Quality (step 14)
 
