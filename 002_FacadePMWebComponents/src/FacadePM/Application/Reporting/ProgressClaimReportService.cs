@@ -149,7 +149,7 @@ public sealed class ProgressClaimReportService(IDbContextFactory<FacadePmDbConte
             .AppendLine("| # | Cost code | Budget item | Activity | Description | Current qty | Rate | Current | Total | Warnings |")
             .AppendLine("|---:|---|---|---|---|---:|---:|---:|---:|---|");
         foreach (var l in lines)
-            md.AppendLine($"| {l.RowNumber} | {Cell(l.CostCode)} | {Cell(l.BudgetItemCode)} | {Cell(l.ActivityCode)} | {Cell(l.Description)} | {l.CurrentClaimedQuantity.ToString(CultureInfo.InvariantCulture)} {Cell(l.UnitOfMeasure)} | {Money(l.Rate)} | {Money(l.CurrentClaimAmount)} | {Money(l.TotalClaimedAmount)} | {Cell(l.Warnings)} |");
+            md.AppendLine($"| {l.RowNumber} | {Cell(l.CostCode)} | {Cell(l.BudgetItemCode)} | {Cell(l.ActivityCode)} | {Cell(l.Description)} | {Number(l.CurrentClaimedQuantity)} {Cell(l.UnitOfMeasure)} | {Money(l.Rate)} | {Money(l.CurrentClaimAmount)} | {Money(l.TotalClaimedAmount)} | {Cell(l.Warnings)} |");
         return md.ToString();
     }
 
@@ -159,7 +159,7 @@ public sealed class ProgressClaimReportService(IDbContextFactory<FacadePmDbConte
         var csv = new StringBuilder();
         csv.Append(string.Join(",", header.Select(Quote))).Append("\r\n");
         foreach (var row in rows)
-            csv.Append(string.Join(",", row.Select(v => Quote(Convert.ToString(v, CultureInfo.InvariantCulture) ?? string.Empty)))).Append("\r\n");
+            csv.Append(string.Join(",", row.Select(v => Quote(v is decimal d ? Number(d) : Convert.ToString(v, CultureInfo.InvariantCulture) ?? string.Empty)))).Append("\r\n");
         return csv.ToString();
     }
 
@@ -167,6 +167,8 @@ public sealed class ProgressClaimReportService(IDbContextFactory<FacadePmDbConte
         value.IndexOfAny([',', '"', '\r', '\n']) >= 0 ? $"\"{value.Replace("\"", "\"\"")}\"" : value;
 
     private static string Cell(string? value) => string.IsNullOrWhiteSpace(value) ? "-" : value.Replace("|", "\\|").Replace("\n", " ");
+
+    private static string Number(decimal value) => value.ToString("0.############", CultureInfo.InvariantCulture);
 
     private static string Money(decimal value) => value.ToString("N2", CultureInfo.InvariantCulture);
 }
