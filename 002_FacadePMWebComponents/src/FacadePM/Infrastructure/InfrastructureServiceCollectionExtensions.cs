@@ -1,7 +1,9 @@
 using FacadePM.Application.Activities;
+using FacadePM.Application.Commercial;
 using FacadePM.Application.Dashboard;
 using FacadePM.Application.Admin;
 using FacadePM.Application.Auth;
+using FacadePM.Application.Reporting;
 using FacadePM.Infrastructure.Data;
 using FacadePM.Stubs.LicenceAuthority;
 using Microsoft.Data.Sqlite;
@@ -55,6 +57,9 @@ public static class InfrastructureServiceCollectionExtensions
 
         // Commercial and earned value (steps 12 and 13)
         services.AddScoped<DashboardMetricsService>();
+        services.AddScoped<ProgressClaimSuggestionService>();
+        services.AddScoped<ProgressClaimReportService>();
+        services.AddScoped<CashFlowForecastGenerationService>();
 
         // Quality (step 14)
 
