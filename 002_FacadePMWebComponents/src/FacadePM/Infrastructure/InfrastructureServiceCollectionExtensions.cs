@@ -1,4 +1,6 @@
 using FacadePM.Application.Activities;
+using FacadePM.Application.Dashboard;
+using FacadePM.Application.Scheduling;
 using FacadePM.Infrastructure.Data;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
@@ -31,6 +33,8 @@ public static class InfrastructureServiceCollectionExtensions
         // Updates (steps 2 and 3)
 
         // Projects, site structure, notes, portfolio (step 4)
+        services.AddScoped<ActivityLogService>();
+        services.AddScoped<PortfolioDashboardService>();
 
         // Activities and dependencies (step 5)
 
