@@ -138,7 +138,7 @@ public class EditElevation : ComponentBase
         await using var db = await DbFactory.CreateDbContextAsync();
         // Buildings load first, so the select already has its options by the time the elevation
         // exists and the form renders.
-        buildings = await db.Buildings.Include(b => b.Project).OrderBy(b => b.Project.ProjectNumber).ThenBy(b => b.Name).ToListAsync();
+        buildings = await db.Buildings.AsNoTracking().Include(b => b.Project).OrderBy(b => b.Project.ProjectNumber).ThenBy(b => b.Name).ToListAsync();
         // FindAsync returns null for an unknown Id, and the render then shows only the not-found
         // message instead of the form.
         elevation = await db.Elevations.FindAsync(Id);

@@ -30,7 +30,7 @@ public class EditZone : ComponentBase
         // A short-lived context per operation keeps a long-lived interactive circuit from holding
         // one DbContext across concurrent events.
         await using var db = await DbFactory.CreateDbContextAsync();
-        elevations = await db.Elevations
+        elevations = await db.Elevations.AsNoTracking()
             .Include(elevation => elevation.Building)
             .OrderBy(elevation => elevation.Building.Name)
             .ThenBy(elevation => elevation.Name)
