@@ -4,6 +4,8 @@ using FacadePM.Application.Dashboard;
 using FacadePM.Application.Admin;
 using FacadePM.Application.Auth;
 using FacadePM.Application.Reporting;
+using FacadePM.Application.Dashboard;
+using FacadePM.Application.Scheduling;
 using FacadePM.Infrastructure.Data;
 using FacadePM.Stubs.LicenceAuthority;
 using Microsoft.Data.Sqlite;
@@ -43,6 +45,8 @@ public static class InfrastructureServiceCollectionExtensions
         // Updates (steps 2 and 3)
 
         // Projects, site structure, notes, portfolio (step 4)
+        services.AddScoped<ActivityLogService>();
+        services.AddScoped<PortfolioDashboardService>();
 
         // Activities and dependencies (step 5)
 
