@@ -105,11 +105,11 @@ public partial class ActivityDependencies : ComponentBase
             form = NewDependency();
             form.ProjectId = selectedProjectId;
             isEditing = false;
+            var savedMessage = successMessage;
             await LoadAsync();
-            // Only a fallback for when neither branch set a message, because LoadAsync clears
-            // successMessage first. As written, this reload wipes the "created"/"updated" text and
-            // "Saved." is what gets shown.
-            successMessage ??= "Saved.";
+            // LoadAsync clears successMessage first, so the "created"/"updated" text is set again
+            // after the reload; "Saved." is only a fallback.
+            successMessage = savedMessage ?? "Saved.";
         }
         catch (InvalidOperationException ex)
         {
@@ -153,8 +153,8 @@ public partial class ActivityDependencies : ComponentBase
         try
         {
             await DependencyService.ArchiveAsync(id);
-            successMessage = "Activity dependency archived.";
             await LoadAsync();
+            successMessage = "Activity dependency archived.";
         }
         catch (InvalidOperationException ex)
         {
@@ -187,11 +187,12 @@ public partial class ActivityDependencies : ComponentBase
         await LoadAsync();
     }
 
-    private async Task ProjectChanged(ChangeEventArgs args)
+    private async Task ProjectChanged()
     {
         // While editing, changing the filter project must not move the record being edited to
         // another project or clear its activity picks.
-        if (int.TryParse(args.Value?.ToString(), out var selectedProjectId) && !isEditing)
+        var selectedProjectId = projectId;
+        if (!isEditing)
         {
             form.ProjectId = selectedProjectId;
             form.PredecessorActivityId = 0;
@@ -200,9 +201,8 @@ public partial class ActivityDependencies : ComponentBase
         }
     }
 
-    private async Task FormProjectChanged(ChangeEventArgs args)
+    private async Task FormProjectChanged()
     {
-        if (int.TryParse(args.Value?.ToString(), out var selectedProjectId))
         {
             // Clearing both picks stops an activity from the previous project staying selected
             // when it is missing from the newly loaded list.

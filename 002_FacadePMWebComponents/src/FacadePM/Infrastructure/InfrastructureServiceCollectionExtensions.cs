@@ -1,4 +1,5 @@
 using FacadePM.Application.Activities;
+using FacadePM.Application.Scheduling;
 using FacadePM.Infrastructure.Data;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
@@ -33,6 +34,9 @@ public static class InfrastructureServiceCollectionExtensions
         // Projects, site structure, notes, portfolio (step 4)
 
         // Activities and dependencies (step 5)
+        services.AddScoped<FacadeActivityService>();
+        services.AddScoped<FacadeActivityRelationshipService>();
+        services.AddScoped<ActivityDependencyService>();
 
         // WBS, calendars, programme exchange (step 6)
         services.AddScoped<ProjectWbsService>();
