@@ -1,0 +1,145 @@
+using Bunit;
+using FacadePM.Application.Activities;
+using FacadePM.Infrastructure.Data;
+using FacadePM.Web.Components.Pages;
+using Microsoft.AspNetCore.Components;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using static FacadePM.Tests.ActivitiesTests;
+
+namespace FacadePM.Tests;
+
+/// <summary>Clicks and form posts inside the activity pages, on the services of a test database.</summary>
+public class ActivityPagesTests
+{
+    private static async Task<(ServiceProvider Provider, BunitContext Context, IServiceProvider Services)> StartAsync()
+    {
+        var provider = await TestDatabase.CreateServicesAsync();
+        var services = provider.CreateScope().ServiceProvider;
+        var context = new BunitContext();
+        context.Services.AddFallbackServiceProvider(services);
+        return (provider, context, services);
+    }
+
+    private static FacadePmDbContext Db(IServiceProvider services) => services.GetRequiredService<IDbContextFactory<FacadePmDbContext>>().CreateDbContext();
+
+    [Fact]
+    public async Task RegisterFiltersByQueryAndArchives()
+    {
+        var (provider, context, services) = await StartAsync();
+        await using var _ = provider;
+        using var __ = context;
+        var (a, b, _, _, _) = await SeedAsync(services);
+        var activities = services.GetRequiredService<FacadeActivityService>();
+        var kept = await activities.CreateAsync(Request(a.Id, "Brackets"));
+        await activities.CreateAsync(Request(b.Id, "Elsewhere"));
+
+        context.Services.GetRequiredService<NavigationManager>().NavigateTo($"activities?projectId={a.Id}&status=NotStarted");
+        var page = context.Render<Activities>();
+        Assert.Contains("Brackets", page.Markup);
+        Assert.DoesNotContain("Elsewhere", page.Markup);
+        page.Find("td.row-actions button").Click();
+        page.WaitForAssertion(() => Assert.DoesNotContain("Brackets", page.Markup));
+        Assert.True((await Db(services).FacadeActivities.FindAsync(kept.Id))!.IsArchived);
+    }
+
+    [Fact]
+    public async Task CreatePreviewsTheAutomaticIdAndSaves()
+    {
+        var (provider, context, services) = await StartAsync();
+        await using var _ = provider;
+        using var __ = context;
+        var (a, _, _, _, _) = await SeedAsync(services);
+        var navigation = context.Services.GetRequiredService<NavigationManager>();
+        navigation.NavigateTo($"activities/create?projectId={a.Id}");
+        var page = context.Render<CreateActivity>();
+
+        Assert.Equal("F0010", page.Find("input[readonly]").GetAttribute("value"));
+        page.FindAll("label").Single(label => label.TextContent.StartsWith("Name")).QuerySelector("input")!.Change("Brackets");
+        page.Find("form").Submit();
+        Assert.Contains("The ResponsibleParty field is required.", page.Markup);
+        page.FindAll("label").Single(label => label.TextContent.StartsWith("Responsible party")).QuerySelector("input")!.Change("Site");
+        page.Find("form").Submit();
+
+        page.WaitForAssertion(() => Assert.EndsWith("/activities", navigation.Uri));
+        Assert.Equal("F0010", (await Db(services).FacadeActivities.SingleAsync()).ActivityCode);
+    }
+
+    [Fact]
+    public async Task EditAddsAndDeletesLinksAndSavesWithRecalculatedPercent()
+    {
+        var (provider, context, services) = await StartAsync();
+        await using var _ = provider;
+        using var __ = context;
+        var (a, _, _, _, _) = await SeedAsync(services);
+        var activities = services.GetRequiredService<FacadeActivityService>();
+        var first = await activities.CreateAsync(Request(a.Id, "Brackets"));
+        var second = await activities.CreateAsync(Request(a.Id, "Panels"));
+        var page = context.Render<EditActivity>(parameters => parameters.Add(edit => edit.Id, second.Id));
+
+        page.Find("button:contains('Add predecessor')").Click();
+        page.WaitForAssertion(() => Assert.Contains("Select a predecessor activity.", page.Markup));
+        page.Find(".relationship-form select").Change(first.Id.ToString());
+        page.Find("button:contains('Add predecessor')").Click();
+        page.WaitForAssertion(() => Assert.Contains("F0010 - Brackets (FS)", page.Markup));
+        page.Find("td.row-actions button").Click();
+        page.WaitForAssertion(() => Assert.Contains("No predecessor relationships.", page.Markup));
+
+        page.FindAll("input[type=number]")[1].Change("20");
+        page.Find("form").Submit();
+        page.WaitForAssertion(() => Assert.EndsWith("/activities", context.Services.GetRequiredService<NavigationManager>().Uri));
+        Assert.Equal(50m, (await Db(services).FacadeActivities.FindAsync(second.Id))!.PercentComplete);
+    }
+
+    [Fact]
+    public async Task QuickAddSavesTheGridWithThePreviewedCodes()
+    {
+        var (provider, context, services) = await StartAsync();
+        await using var _ = provider;
+        using var __ = context;
+        var (a, _, _, _, _) = await SeedAsync(services);
+        await services.GetRequiredService<FacadeActivityService>().CreateAsync(Request(a.Id, "Existing", "F0100"));
+        var page = context.Render<QuickAddActivities>();
+
+        page.Find("select").Change(a.Id.ToString());
+        page.WaitForAssertion(() => Assert.Equal(["F0110", "F0120", "F0130"], page.FindAll("td.sticky-id input").Select(input => input.GetAttribute("value"))));
+        page.Find("button:contains('Save all activities')").Click();
+        Assert.Contains("Fix row validation errors before saving.", page.Markup);
+        for (var row = 0; row < 3; row++)
+        {
+            var inputs = page.FindAll("tbody tr:not(.validation-row)")[row].QuerySelectorAll("input");
+            inputs[1].Change("Row " + row);
+            page.FindAll("tbody tr:not(.validation-row)")[row].QuerySelectorAll("input")[9].Change("Site");
+        }
+        page.Find("button:contains('Save all activities')").Click();
+
+        page.WaitForAssertion(() => Assert.Contains("Saved 3 activities.", page.Markup));
+        var saved = await Db(services).FacadeActivities.Where(activity => activity.Name.StartsWith("Row")).OrderBy(activity => activity.Name).Select(activity => activity.ActivityCode).ToListAsync();
+        Assert.Equal(["F0110", "F0120", "F0130"], saved);
+    }
+
+    [Fact]
+    public async Task DependencyPageReloadsActivitiesOnProjectChangeAndKeepsItsMessages()
+    {
+        var (provider, context, services) = await StartAsync();
+        await using var _ = provider;
+        using var __ = context;
+        var (a, _, _, _, _) = await SeedAsync(services);
+        var activities = services.GetRequiredService<FacadeActivityService>();
+        var first = await activities.CreateAsync(Request(a.Id, "Brackets"));
+        var second = await activities.CreateAsync(Request(a.Id, "Panels"));
+        var page = context.Render<ActivityDependencies>();
+
+        page.FindAll("select")[0].Change(a.Id.ToString());
+        page.WaitForAssertion(() => Assert.Contains("F0010 - Brackets", page.FindAll("select")[3].InnerHtml));
+        page.FindAll("select")[3].Change(first.Id.ToString());
+        page.FindAll("select")[4].Change(second.Id.ToString());
+        page.Find("form").Submit();
+        page.WaitForAssertion(() => Assert.Contains("Activity dependency created.", page.Markup));
+        Assert.Single(page.FindAll("table.data-table tbody tr"));
+
+        page.Find("button:contains('Archive')").Click();
+        page.WaitForAssertion(() => Assert.Contains("Activity dependency archived.", page.Markup));
+        Assert.True((await Db(services).ActivityDependencies.SingleAsync()).IsArchived);
+    }
+}
