@@ -71,10 +71,10 @@ public class ActivityPagesTests
         var (provider, context, services) = await StartAsync();
         await using var _ = provider;
         using var __ = context;
-        var (a, _, _, _, _) = await SeedAsync(services);
+        var (a, _, zoneA, _, wbs) = await SeedAsync(services);
         var activities = services.GetRequiredService<FacadeActivityService>();
         var first = await activities.CreateAsync(Request(a.Id, "Brackets"));
-        var second = await activities.CreateAsync(Request(a.Id, "Panels"));
+        var second = await activities.CreateAsync(Request(a.Id, "Panels") with { WbsNodeId = wbs.Id });
         var page = context.Render<EditActivity>(parameters => parameters.Add(edit => edit.Id, second.Id));
 
         page.Find("button:contains('Add predecessor')").Click();
@@ -86,9 +86,12 @@ public class ActivityPagesTests
         page.WaitForAssertion(() => Assert.Contains("No predecessor relationships.", page.Markup));
 
         page.FindAll("input[type=number]")[1].Change("20");
+        page.FindAll("form select")[1].Change(zoneA.Id.ToString());
+        page.FindAll("form select")[2].Change("");
         page.Find("form").Submit();
         page.WaitForAssertion(() => Assert.EndsWith("/activities", context.Services.GetRequiredService<NavigationManager>().Uri));
-        Assert.Equal(50m, (await Db(services).FacadeActivities.FindAsync(second.Id))!.PercentComplete);
+        var saved = (await Db(services).FacadeActivities.FindAsync(second.Id))!;
+        Assert.Equal((50m, zoneA.Id, (int?)null), (saved.PercentComplete, saved.ZoneId, saved.WbsNodeId));
     }
 
     [Fact]

@@ -64,9 +64,10 @@ public partial class EditActivity
         projects = await db.Projects.OrderBy(p => p.ProjectNumber).ToListAsync();
         zones = await db.Zones.Include(z => z.Elevation).ThenInclude(e => e.Building).OrderBy(z => z.Name).ToListAsync();
         wbsNodes = await db.ProjectWbsNodes.Where(node => !node.IsArchived).OrderBy(node => node.Code).ToListAsync();
-        // FindAsync returns null for an unknown Id, which leaves the page showing "Activity not
-        // found" and skips loading relationship data.
-        activity = await db.FacadeActivities.FindAsync(Id);
+        // An unknown Id gives null, which leaves the page showing "Activity not found" and skips
+        // loading relationship data. Untracked, so the zone/WBS/project loaded above are not
+        // fixed up as navigations that Update would write back over the edited foreign keys.
+        activity = await db.FacadeActivities.AsNoTracking().FirstOrDefaultAsync(item => item.Id == Id);
         if (activity is not null)
         {
             await LoadRelationshipDataAsync();
