@@ -61,6 +61,14 @@ public class ActivitiesTests
         await Assert.ThrowsAsync<InvalidOperationException>(() => service.UpdateAsync(Request(a.Id, "Clash", "F0047") with { Id = first.Id }));
         var db = scope.ServiceProvider.GetRequiredService<FacadePmDbContext>();
         Assert.Equal(2, await db.FacadeActivities.CountAsync());
+
+        var other = await service.CreateAsync(Request(b.Id, "Elsewhere"));
+        var manual = await db.FacadeActivities.AsNoTracking().SingleAsync(item => item.ActivityCode == "F0047");
+        await Assert.ThrowsAsync<InvalidOperationException>(() => service.MoveActivitiesToWbsAsync(b.Id, [other.Id], wbs.Id));
+        var moved = await service.MoveActivitiesToWbsAsync(a.Id, [manual.Id, first.Id, other.Id], wbs.Id);
+        Assert.Equal([manual.Id], moved.Select(item => item.Id));
+        Assert.Empty(await service.MoveActivitiesToWbsAsync(a.Id, [first.Id], null));
+        Assert.Equal(wbs.Id, (await db.FacadeActivities.AsNoTracking().SingleAsync(item => item.Id == manual.Id)).WbsNodeId);
     }
 
     [Fact]
