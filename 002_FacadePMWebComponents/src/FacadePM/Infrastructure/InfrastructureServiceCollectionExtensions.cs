@@ -49,6 +49,9 @@ public static class InfrastructureServiceCollectionExtensions
         services.AddScoped<PortfolioDashboardService>();
 
         // Activities and dependencies (step 5)
+        services.AddScoped<FacadeActivityService>();
+        services.AddScoped<FacadeActivityRelationshipService>();
+        services.AddScoped<ActivityDependencyService>();
 
         // WBS, calendars, programme exchange (step 6)
         services.AddScoped<ProjectWbsService>();
