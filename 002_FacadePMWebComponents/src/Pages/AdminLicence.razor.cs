@@ -29,7 +29,7 @@ public class AdminLicence : ComponentBase
     private int? maxActiveProjects;
     private DateTime? supportExpiresDate;
     private string customerName = string.Empty;
-    private LicenceEdition edition = LicenceEdition.Enterprise;
+    private LicenceEdition edition = LicenceEdition.EnterpriseServer;
     private string supportPlan = string.Empty;
     private string activationCode = string.Empty;
     private string notes = string.Empty;
@@ -360,7 +360,7 @@ public class AdminLicence : ComponentBase
         customerName = snapshot.CustomerName;
         // A stored edition of None is replaced with Enterprise in the form. Saving without
         // touching the select sends Enterprise, not None.
-        edition = snapshot.Edition == LicenceEdition.None ? LicenceEdition.Enterprise : snapshot.Edition;
+        edition = snapshot.Edition == LicenceEdition.Trial ? LicenceEdition.EnterpriseServer : snapshot.Edition;
         expiresDate = snapshot.ExpiresAtUtc;
         renewalDueDate = snapshot.RenewalDueAtUtc;
         maxUsers = snapshot.MaxUsers;

@@ -36,6 +36,10 @@ public static class InfrastructureServiceCollectionExtensions
         services.AddSingleton<ILicenceAuthority, RefusingLicenceAuthority>();
         services.AddScoped<ApplicationLicenceService>();
         services.AddScoped<CommercialFeatureGate>();
+        services.AddSingleton(new DatabaseProfile(configuration["Database:Provider"]));
+        services.AddScoped<DatabaseMaintenanceService>();
+        services.AddScoped<DatabaseBackupService>();
+        services.AddScoped<SupportDiagnosticsService>();
 
         // Updates (steps 2 and 3)
 
