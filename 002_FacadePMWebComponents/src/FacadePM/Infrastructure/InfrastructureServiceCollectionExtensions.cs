@@ -1,6 +1,9 @@
 using FacadePM.Application.Activities;
 using FacadePM.Application.Admin;
+using FacadePM.Application.Updates;
 using FacadePM.Infrastructure.Data;
+using FacadePM.Stubs.FacadeOpsDesktop;
+using FacadePM.Stubs.ReleaseServer;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 
@@ -32,6 +35,15 @@ public static class InfrastructureServiceCollectionExtensions
         services.AddScoped<ApplicationSettingsService>();
 
         // Updates (steps 2 and 3)
+        services.AddHttpClient();
+        services.AddSingleton(configuration.GetSection(FacadeOpsDesktopClientOptions.SectionName).Get<FacadeOpsDesktopClientOptions>() ?? new FacadeOpsDesktopClientOptions());
+        services.AddSingleton<IFacadeOpsDesktopSession, StandInFacadeOpsDesktopSession>();
+        services.AddSingleton<IInstallerSignatureVerifier, StandInInstallerSignatureVerifier>();
+        services.AddSingleton<IUpdateVersionProvider, AssemblyUpdateVersionProvider>();
+        services.AddScoped<UpdateDiscoveryService>();
+        services.AddSingleton<IUpdateCheckCoordinator, UpdateCheckCoordinator>();
+        services.AddSingleton<IUpdateInstallationCoordinator, UpdateInstallationCoordinator>();
+        services.AddSingleton<UpdateCheckScheduleLoop>();
 
         // Projects, site structure, notes, portfolio (step 4)
 

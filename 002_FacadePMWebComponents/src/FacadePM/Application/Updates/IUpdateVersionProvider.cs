@@ -1,0 +1,6 @@
+namespace FacadePM.Application.Updates;
+
+public interface IUpdateVersionProvider
+{
+    Task<string> GetCurrentVersionAsync();
+}
