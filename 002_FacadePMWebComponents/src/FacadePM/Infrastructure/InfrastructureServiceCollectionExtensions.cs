@@ -8,6 +8,10 @@ using FacadePM.Application.Dashboard;
 using FacadePM.Application.Scheduling;
 using FacadePM.Infrastructure.Data;
 using FacadePM.Stubs.LicenceAuthority;
+using FacadePM.Application.Updates;
+using FacadePM.Infrastructure.Data;
+using FacadePM.Stubs.FacadeOpsDesktop;
+using FacadePM.Stubs.ReleaseServer;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 
@@ -47,6 +51,15 @@ public static class InfrastructureServiceCollectionExtensions
         services.AddScoped<SupportDiagnosticsService>();
 
         // Updates (steps 2 and 3)
+        services.AddHttpClient();
+        services.AddSingleton(configuration.GetSection(FacadeOpsDesktopClientOptions.SectionName).Get<FacadeOpsDesktopClientOptions>() ?? new FacadeOpsDesktopClientOptions());
+        services.AddSingleton<IFacadeOpsDesktopSession, StandInFacadeOpsDesktopSession>();
+        services.AddSingleton<IInstallerSignatureVerifier, StandInInstallerSignatureVerifier>();
+        services.AddSingleton<IUpdateVersionProvider, AssemblyUpdateVersionProvider>();
+        services.AddScoped<UpdateDiscoveryService>();
+        services.AddSingleton<IUpdateCheckCoordinator, UpdateCheckCoordinator>();
+        services.AddSingleton<IUpdateInstallationCoordinator, UpdateInstallationCoordinator>();
+        services.AddSingleton<UpdateCheckScheduleLoop>();
 
         // Projects, site structure, notes, portfolio (step 4)
         services.AddScoped<ActivityLogService>();
