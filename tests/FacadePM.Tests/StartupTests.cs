@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Http.Json;
+using Bunit;
 using FacadePM.Application.Auth;
 using FacadePM.Domain.Entities;
 using FacadePM.Domain.Enums;
@@ -16,22 +17,25 @@ namespace FacadePM.Tests;
 
 public class StartupTests(FacadePmFactory factory) : IClassFixture<FacadePmFactory>
 {
-    private async Task<T> QueryAsync<T>(Func<FacadePmDbContext, Task<T>> query)
+    private Task<T> QueryAsync<T>(Func<FacadePmDbContext, Task<T>> query) => QueryAsync(factory, query);
+
+    private static async Task<T> QueryAsync<T>(FacadePmFactory host, Func<FacadePmDbContext, Task<T>> query)
     {
-        await using var scope = factory.Services.CreateAsyncScope();
+        await using var scope = host.Services.CreateAsyncScope();
         return await query(scope.ServiceProvider.GetRequiredService<FacadePmDbContext>());
     }
 
     [Fact]
     public async Task NewDatabaseGetsSettingsAdminTrialAndDemoData()
     {
-        factory.CreateClient();
-        Assert.True(await QueryAsync(db => db.ApplicationSettings.AnyAsync()));
-        Assert.Equal(LocalAuthDefaults.DevelopmentAdminUserName, (await QueryAsync(db => db.LocalUsers.SingleAsync())).UserName);
-        var licence = await QueryAsync(db => db.ApplicationLicences.SingleAsync());
+        using var host = new FacadePmFactory();
+        host.CreateClient();
+        Assert.True(await QueryAsync(host, db => db.ApplicationSettings.AnyAsync()));
+        Assert.Equal(LocalAuthDefaults.DevelopmentAdminUserName, (await QueryAsync(host, db => db.LocalUsers.SingleAsync())).UserName);
+        var licence = await QueryAsync(host, db => db.ApplicationLicences.SingleAsync());
         Assert.Equal((LicenceStatus.Trial, LicenceSource.SeededTrial), (licence.Status, licence.Source));
 
-        await using var scope = factory.Services.CreateAsyncScope();
+        await using var scope = host.Services.CreateAsyncScope();
         var db = scope.ServiceProvider.GetRequiredService<FacadePmDbContext>();
         await DevelopmentSeeder.SeedDemoDataAsync(db);
         await DevelopmentSeeder.SeedDemoDataAsync(db);
@@ -97,7 +101,7 @@ public class StartupTests(FacadePmFactory factory) : IClassFixture<FacadePmFacto
         Submit(FacadePmFactory.AdminPassword, "Another-Pass-99");
         cut.WaitForAssertion(() => Assert.Contains("Password changed.", cut.Markup));
 
-        var user = await QueryAsync(db => db.LocalUsers.SingleAsync());
+        var user = await QueryAsync(db => db.LocalUsers.SingleAsync(item => item.UserName == FacadePmFactory.AdminUserName));
         Assert.True(LocalPasswordHasher.Verify("Another-Pass-99", user.PasswordHash));
         await using var scope = factory.Services.CreateAsyncScope();
         await scope.ServiceProvider.GetRequiredService<LocalUserService>().ChangePasswordAsync(user.Id, "Another-Pass-99", FacadePmFactory.AdminPassword, user.Id, user.UserName);

@@ -45,6 +45,7 @@ public static class InfrastructureServiceCollectionExtensions
         services.AddSingleton<ILicenceAuthority, RefusingLicenceAuthority>();
         services.AddScoped<ApplicationLicenceService>();
         services.AddScoped<CommercialFeatureGate>();
+        services.AddScoped<SchedulePrintRevisionService>();
         services.AddSingleton(new DatabaseProfile(configuration["Database:Provider"]));
         services.AddScoped<DatabaseMaintenanceService>();
         services.AddScoped<DatabaseBackupService>();
