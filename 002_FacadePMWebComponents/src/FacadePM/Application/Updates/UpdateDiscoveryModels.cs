@@ -44,9 +44,6 @@ public sealed record UpdateDiscoveryResult
     public string? ManifestFingerprint { get; init; }
     public string? SignerSubject { get; init; }
 
-    /// <summary>Identifies this exact release for defer and decline.</summary>
-    public string ReleaseKey => $"{ReleaseId}|{AvailableVersion}|{Channel}";
-
     public static UpdateDiscoveryResult Failed(string currentVersion, string reason) =>
         new() { CurrentVersion = currentVersion, FailureReason = reason };
 }
