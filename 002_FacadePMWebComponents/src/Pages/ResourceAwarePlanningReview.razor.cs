@@ -20,7 +20,7 @@ public partial class ResourceAwarePlanningReview
     private int projectId;
     private DateOnly? dateFrom;
     private DateOnly? dateTo;
-    private ResourceDemandPeriodType periodType = ResourceDemandPeriodType.Week;
+    private ResourceDemandPeriodType periodType = ResourceDemandPeriodType.Weekly;
     private string? errorMessage;
     private readonly ResourceDemandPeriodType[] periodTypes = Enum.GetValues<ResourceDemandPeriodType>();
 
@@ -79,7 +79,7 @@ public partial class ResourceAwarePlanningReview
         projectId = ProjectId ?? 0;
         dateFrom = null;
         dateTo = null;
-        periodType = ResourceDemandPeriodType.Week;
+        periodType = ResourceDemandPeriodType.Weekly;
         await GenerateAsync();
     }
 

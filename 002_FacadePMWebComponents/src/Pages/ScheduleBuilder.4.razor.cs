@@ -514,7 +514,7 @@ public partial class ScheduleBuilder : ComponentBase, IAsyncDisposable
             ProjectId = selectedProjectId,
             DateFrom = projectActivities.Min(activity => activity.PlannedStartDate),
             DateTo = projectActivities.Max(activity => activity.PlannedFinishDate),
-            PeriodType = ResourceDemandPeriodType.Week
+            PeriodType = ResourceDemandPeriodType.Weekly
         });
         resourceColumnRows = summary.Activities.ToDictionary(row => row.ActivityId);
     }

@@ -1,4 +1,5 @@
 using FacadePM.Application.Activities;
+using FacadePM.Application.Resources;
 using FacadePM.Infrastructure.Data;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
@@ -42,6 +43,12 @@ public static class InfrastructureServiceCollectionExtensions
         // Baselines and change control (step 8)
 
         // Resources (steps 9 and 10)
+        services.AddScoped<ResourceManagementService>();
+        services.AddScoped<ActivityResourceAssignmentService>();
+        services.AddScoped<ResourceDemandService>();
+        services.AddScoped<ResourcePlanningService>();
+        services.AddScoped<ResourceOperationsService>();
+        services.AddScoped<ResourceAwarePlanningReviewService>();
 
         // Commercial and earned value (steps 12 and 13)
 
