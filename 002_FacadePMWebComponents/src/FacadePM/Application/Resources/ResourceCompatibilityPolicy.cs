@@ -27,7 +27,7 @@ public static class ResourceCompatibilityPolicy
     public static IReadOnlyList<ResourceKind> AssignmentKindsFor(ResourceKind demandKind) => demandKind switch
     {
         ResourceKind.Generic => Enum.GetValues<ResourceKind>(),
-        ResourceKind.Role => [ResourceKind.Role, ResourceKind.Person, ResourceKind.Crew],
+        ResourceKind.Role => [ResourceKind.Person, ResourceKind.Crew],
         ResourceKind.Subcontractor => [ResourceKind.Subcontractor, ResourceKind.Crew],
         _ => [demandKind]
     };

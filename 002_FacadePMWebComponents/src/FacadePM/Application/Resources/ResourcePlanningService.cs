@@ -23,8 +23,9 @@ public sealed class ResourcePlanningFilter
 
 /// <summary>
 /// Demand against capacity for one period, resource type and unit. PlannedDemand is allocation
-/// demand plus demand not yet covered by assignments. Capacity, Variance (capacity minus demand),
-/// UtilisationPercent and IsOverloaded only count capacity-tracked resources.
+/// demand plus demand not yet covered by assignments. Capacity, Variance (capacity minus demand)
+/// and UtilisationPercent only count capacity-tracked resources; IsOverloaded is set when, on any
+/// day of the period, their demand exceeds their capacity.
 /// </summary>
 public sealed record ResourcePlanningPeriodRow
 {
@@ -274,7 +275,7 @@ public sealed class ResourcePlanningService(IDbContextFactory<FacadePmDbContext>
         var periodOf = periods.SelectMany((period, index) => ResourcePlanningMath.Days(period.Start, period.End, period.Start, period.End).Select(day => (day, index)))
             .ToDictionary(pair => pair.day, pair => pair.index);
         var buckets = cells.Where(cell => periodOf.ContainsKey(cell.Key.Day))
-            .Select(cell => (Period: periodOf[cell.Key.Day], Resource: load.Resources[cell.Key.ResourceId], cell.Value))
+            .Select(cell => (Period: periodOf[cell.Key.Day], cell.Key.Day, Resource: load.Resources[cell.Key.ResourceId], cell.Value))
             .ToLookup(item => (item.Period, item.Resource.ResourceType, Unit: item.Resource.UnitOfMeasure.Trim()));
         return periods.SelectMany((period, index) => groups.Select(group =>
         {
@@ -296,7 +297,8 @@ public sealed class ResourcePlanningService(IDbContextFactory<FacadePmDbContext>
                 UnfilledDemand = inGroup.Sum(pair => pair.Value.Unfilled),
                 OverAssignedDemand = inGroup.Sum(pair => pair.Value.Over),
                 UnavailableConflictCount = inGroup.Sum(pair => pair.Value.Conflicts),
-                IsOverloaded = hasTracked && trackedDemand > capacity
+                IsOverloaded = inGroup.Where(pair => pair.Resource.IsCapacityTracked).GroupBy(pair => pair.Day)
+                    .Any(day => day.Sum(pair => pair.Value.Demand) > day.Sum(pair => pair.Value.Capacity))
             };
         })).ToList();
     }
