@@ -6,6 +6,7 @@ using FacadePM.Application.Auth;
 using FacadePM.Application.Reporting;
 using FacadePM.Application.Dashboard;
 using FacadePM.Application.Scheduling;
+using FacadePM.Application.Resources;
 using FacadePM.Infrastructure.Data;
 using FacadePM.Stubs.LicenceAuthority;
 using FacadePM.Application.Updates;
@@ -79,6 +80,12 @@ public static class InfrastructureServiceCollectionExtensions
         // Baselines and change control (step 8)
 
         // Resources (steps 9 and 10)
+        services.AddScoped<ResourceManagementService>();
+        services.AddScoped<ActivityResourceAssignmentService>();
+        services.AddScoped<ResourceDemandService>();
+        services.AddScoped<ResourcePlanningService>();
+        services.AddScoped<ResourceOperationsService>();
+        services.AddScoped<ResourceAwarePlanningReviewService>();
 
         // Commercial and earned value (steps 12 and 13)
         services.AddScoped<DashboardMetricsService>();
