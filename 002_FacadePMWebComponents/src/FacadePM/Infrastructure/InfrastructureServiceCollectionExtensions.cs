@@ -1,4 +1,5 @@
 using FacadePM.Application.Activities;
+using FacadePM.Application.Scheduling;
 using FacadePM.Infrastructure.Data;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
@@ -38,6 +39,16 @@ public static class InfrastructureServiceCollectionExtensions
         services.AddScoped<ProjectWbsService>();
 
         // Scheduling engine and schedule analysis (step 7)
+        services.AddScoped<ProjectCalendarService>();
+        services.AddScoped<WorkingDayService>();
+        services.AddScoped<ProjectScheduleCalculationService>();
+        services.AddScoped<ProjectScheduleStatusDateService>();
+        services.AddScoped<CriticalPathService>();
+        services.AddScoped<ScheduleDashboardService>();
+        services.AddScoped<LookaheadPlanningService>();
+        services.AddScoped<ScheduleDelayImpactService>();
+        services.AddScoped<ScheduleRecoveryScenarioService>();
+        services.AddScoped<ScheduleReportingPackService>();
 
         // Baselines and change control (step 8)
 
