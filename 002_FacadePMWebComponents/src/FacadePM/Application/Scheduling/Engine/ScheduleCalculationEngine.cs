@@ -373,6 +373,12 @@ public static class ScheduleCalculationEngine
             case ScheduleConstraintType.MustFinishOn: late = Math.Min(late, constraint + 1); break;
         }
 
+        if ((node.Activity.ConstraintType == ScheduleConstraintType.FinishNoLaterThan && node.EF > constraint + 1)
+            || (node.Activity.ConstraintType == ScheduleConstraintType.StartNoLaterThan && !node.InProgress && node.RS > constraint))
+        {
+            node.Diagnostics.Add(new("ConstraintConflict", $"{node.Code}: {node.Activity.ConstraintType} {node.Activity.ConstraintDate:yyyy-MM-dd} cannot be met; the early dates are later.", false, node.Id));
+        }
+
         node.LF = node.Milestone ? SnapStartBack(cal, late) : SnapFinishBack(cal, late);
         node.LRS = node.Milestone ? node.LF : Retreat(cal, node.LF, node.Remaining);
         node.TotalFloat = Between(work, node.EF, node.LF);
