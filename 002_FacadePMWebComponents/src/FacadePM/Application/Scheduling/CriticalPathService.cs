@@ -72,11 +72,13 @@ public sealed class CriticalPathService(ProjectScheduleCalculationService calcul
         var result = calculation.Calculation;
         var activities = calculation.Input.Activities.ToDictionary(activity => activity.Id);
         var code = (int id) => activities[id].ActivityCode;
+        var bySuccessor = result.Relationships.ToLookup(link => link.SuccessorActivityId);
+        var byPredecessor = result.Relationships.ToLookup(link => link.PredecessorActivityId);
         var rows = result.Activities.Select(item =>
         {
             var activity = activities[item.ActivityId];
-            var incoming = result.Relationships.Where(link => link.SuccessorActivityId == item.ActivityId).ToList();
-            var outgoing = result.Relationships.Where(link => link.PredecessorActivityId == item.ActivityId).ToList();
+            var incoming = bySuccessor[item.ActivityId].ToList();
+            var outgoing = byPredecessor[item.ActivityId].ToList();
             var duration = item.DurationDays == 0 || item.EarlyStart is not { } start || item.EarlyFinish is not { } finish
                 ? item.DurationDays ?? 0
                 : workingDays.CountWorkingDays(start, finish, calculation.Input.WorkingDays);

@@ -97,12 +97,15 @@ public sealed class ScheduleDelayImpactService(IDbContextFactory<FacadePmDbConte
         var activities = calculation.Input.Activities.ToDictionary(activity => activity.Id);
         var variance = result.Activities.ToDictionary(item => item.ActivityId, item =>
             item.IsCalculated && item.EarlyFinish is { } finish ? workingDays.GetWorkingDayVariance(activities[item.ActivityId].PlannedFinishDate, finish, calculation.Input.WorkingDays) : (int?)null);
+        var driving = result.Relationships.Where(link => link.IsDriving).ToList();
+        var drivers = driving.ToLookup(link => link.SuccessorActivityId, link => link.PredecessorActivityId);
+        var driven = driving.ToLookup(link => link.PredecessorActivityId, link => activities[link.SuccessorActivityId].ActivityCode);
         var delayed = result.Activities.Where(item => item.IsCalculated && !item.IsComplete && variance[item.ActivityId] > 0).Select(item => item.ActivityId).ToHashSet();
         return result.Activities.Select(item =>
         {
             var activity = activities[item.ActivityId];
-            var driving = result.Relationships.Where(link => link.IsDriving && link.SuccessorActivityId == item.ActivityId).Select(link => link.PredecessorActivityId).Distinct().ToList();
-            var delayedDrivers = driving.Where(delayed.Contains).ToList();
+            var drivingIds = drivers[item.ActivityId].Distinct().ToList();
+            var delayedDrivers = drivingIds.Where(delayed.Contains).ToList();
             var isDelayed = delayed.Contains(item.ActivityId);
             var isAffected = !isDelayed && item.IsCalculated && !item.IsComplete && delayedDrivers.Count > 0;
             var priority = !item.IsCalculated ? "Not calculated"
@@ -135,9 +138,9 @@ public sealed class ScheduleDelayImpactService(IDbContextFactory<FacadePmDbConte
                 RemainingDurationDays = item.RemainingDurationDays,
                 IsCritical = item.IsCritical,
                 IsNearCritical = item.IsNearCritical,
-                DrivenSuccessorCodes = result.Relationships.Where(link => link.IsDriving && link.PredecessorActivityId == item.ActivityId).Select(link => activities[link.SuccessorActivityId].ActivityCode).Distinct().ToList(),
+                DrivenSuccessorCodes = driven[item.ActivityId].Distinct().ToList(),
                 DelayedDrivingPredecessorCodes = delayedDrivers.Select(id => activities[id].ActivityCode).ToList(),
-                DrivingPredecessorCodes = driving.Select(id => activities[id].ActivityCode).ToList()
+                DrivingPredecessorCodes = drivingIds.Select(id => activities[id].ActivityCode).ToList()
             };
         }).ToList();
     }
