@@ -1,6 +1,17 @@
 using FacadePM.Application.Activities;
+using FacadePM.Application.Commercial;
+using FacadePM.Application.Dashboard;
+using FacadePM.Application.Admin;
+using FacadePM.Application.Auth;
+using FacadePM.Application.Reporting;
+using FacadePM.Application.Dashboard;
 using FacadePM.Application.Scheduling;
 using FacadePM.Infrastructure.Data;
+using FacadePM.Stubs.LicenceAuthority;
+using FacadePM.Application.Updates;
+using FacadePM.Infrastructure.Data;
+using FacadePM.Stubs.FacadeOpsDesktop;
+using FacadePM.Stubs.ReleaseServer;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 
@@ -28,12 +39,37 @@ public static class InfrastructureServiceCollectionExtensions
         services.AddScoped(provider => provider.GetRequiredService<IDbContextFactory<FacadePmDbContext>>().CreateDbContext());
 
         // Start, sign-in, admin, licence (steps 2 and 3)
+        services.AddScoped<ApplicationAuditService>();
+        services.AddScoped<ApplicationSettingsService>();
+        services.AddScoped<LocalUserService>();
+        services.AddSingleton<ILicenceAuthority, RefusingLicenceAuthority>();
+        services.AddScoped<ApplicationLicenceService>();
+        services.AddScoped<CommercialFeatureGate>();
+        services.AddScoped<SchedulePrintRevisionService>();
+        services.AddSingleton(new DatabaseProfile(configuration["Database:Provider"]));
+        services.AddScoped<DatabaseMaintenanceService>();
+        services.AddScoped<DatabaseBackupService>();
+        services.AddScoped<SupportDiagnosticsService>();
 
         // Updates (steps 2 and 3)
+        services.AddHttpClient();
+        services.AddSingleton(configuration.GetSection(FacadeOpsDesktopClientOptions.SectionName).Get<FacadeOpsDesktopClientOptions>() ?? new FacadeOpsDesktopClientOptions());
+        services.AddSingleton<IFacadeOpsDesktopSession, StandInFacadeOpsDesktopSession>();
+        services.AddSingleton<IInstallerSignatureVerifier, StandInInstallerSignatureVerifier>();
+        services.AddSingleton<IUpdateVersionProvider, AssemblyUpdateVersionProvider>();
+        services.AddScoped<UpdateDiscoveryService>();
+        services.AddSingleton<IUpdateCheckCoordinator, UpdateCheckCoordinator>();
+        services.AddSingleton<IUpdateInstallationCoordinator, UpdateInstallationCoordinator>();
+        services.AddSingleton<UpdateCheckScheduleLoop>();
 
         // Projects, site structure, notes, portfolio (step 4)
+        services.AddScoped<ActivityLogService>();
+        services.AddScoped<PortfolioDashboardService>();
 
         // Activities and dependencies (step 5)
+        services.AddScoped<FacadeActivityService>();
+        services.AddScoped<FacadeActivityRelationshipService>();
+        services.AddScoped<ActivityDependencyService>();
 
         // WBS, calendars, programme exchange (step 6)
         services.AddScoped<ProjectWbsService>();
@@ -55,6 +91,10 @@ public static class InfrastructureServiceCollectionExtensions
         // Resources (steps 9 and 10)
 
         // Commercial and earned value (steps 12 and 13)
+        services.AddScoped<DashboardMetricsService>();
+        services.AddScoped<ProgressClaimSuggestionService>();
+        services.AddScoped<ProgressClaimReportService>();
+        services.AddScoped<CashFlowForecastGenerationService>();
 
         // Quality (step 14)
 
