@@ -760,7 +760,7 @@ public class ItpHandover : ComponentBase
     private static ItpHandoverItem NewItem() =>
         new()
         {
-            ItemType = ItpHandoverItemType.Itp,
+            ItemType = ItpHandoverItemType.ItpChecklist,
             Status = ItpHandoverStatus.NotStarted
         };
 

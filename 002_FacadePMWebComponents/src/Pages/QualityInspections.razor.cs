@@ -599,7 +599,7 @@ public class QualityInspections : ComponentBase
         return new QualityInspection
         {
             InspectionDate = DateOnly.FromDateTime(DateTime.Today),
-            Status = QualityInspectionStatus.Draft,
+            Status = QualityInspectionStatus.Planned,
             Result = QualityInspectionResult.Pending,
         };
     }

@@ -3,6 +3,7 @@ using FacadePM.Application.Commercial;
 using FacadePM.Application.Dashboard;
 using FacadePM.Application.Admin;
 using FacadePM.Application.Auth;
+using FacadePM.Application.Quality;
 using FacadePM.Application.Reporting;
 using FacadePM.Application.Dashboard;
 using FacadePM.Application.Scheduling;
@@ -87,6 +88,9 @@ public static class InfrastructureServiceCollectionExtensions
         services.AddScoped<CashFlowForecastGenerationService>();
 
         // Quality (step 14)
+        services.AddScoped<QualityInspectionService>();
+        services.AddScoped<QualityDefectService>();
+        services.AddScoped<ItpHandoverService>();
 
         // Risks and safety (step 15)
 
