@@ -15,6 +15,10 @@ using Microsoft.Extensions.Hosting;
 
 namespace FacadePM.Tests;
 
+/// <summary>
+/// Shares a collection with LauncherTests, which sets a process-wide environment variable.
+/// </summary>
+[Collection("ProcessEnvironment")]
 public class StartupTests(FacadePmFactory factory) : IClassFixture<FacadePmFactory>
 {
     private Task<T> QueryAsync<T>(Func<FacadePmDbContext, Task<T>> query) => QueryAsync(factory, query);
@@ -175,6 +179,7 @@ public class StartupTests(FacadePmFactory factory) : IClassFixture<FacadePmFacto
     }
 }
 
+[Collection("ProcessEnvironment")]
 public class LauncherTests
 {
     [Fact]
