@@ -256,7 +256,7 @@ public partial class EarnedValue : ComponentBase
     private static string Index(decimal? value) => value.HasValue ? value.Value.ToString("0.000", CultureInfo.CurrentCulture) : "N/A";
     private static string RuleLabel(EvmRuleOfCredit rule) => rule switch
     {
-        EvmRuleOfCredit.ZeroZero => "0/100",
+        EvmRuleOfCredit.ZeroHundred => "0/100",
         EvmRuleOfCredit.FiftyFifty => "50/50",
         EvmRuleOfCredit.PercentComplete => "Percent complete",
         EvmRuleOfCredit.Manual => "Manual",

@@ -1,6 +1,7 @@
 using FacadePM.Application.Activities;
 using FacadePM.Application.Commercial;
 using FacadePM.Application.Dashboard;
+using FacadePM.Application.EarnedValue;
 using FacadePM.Application.Admin;
 using FacadePM.Application.Auth;
 using FacadePM.Application.Reporting;
@@ -85,6 +86,7 @@ public static class InfrastructureServiceCollectionExtensions
         services.AddScoped<ProgressClaimSuggestionService>();
         services.AddScoped<ProgressClaimReportService>();
         services.AddScoped<CashFlowForecastGenerationService>();
+        services.AddScoped<EarnedValueService>();
 
         // Quality (step 14)
 
