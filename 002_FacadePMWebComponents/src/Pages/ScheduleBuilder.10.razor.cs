@@ -1,10 +1,8 @@
 using FacadePM.Application;
-using FacadePM.Application.Interfaces.Repositories;
 using FacadePM.Application.Scheduling;
 using FacadePM.Application.Scheduling.Engine;
 using FacadePM.Domain.Entities;
 using FacadePM.Domain.Enums;
-using FacadePM.Infrastructure.Services;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
@@ -375,7 +373,7 @@ public partial class ScheduleBuilder
 
         classes.Add(executionState.ExecutionState switch
         {
-            ScheduleActivityExecutionState.Completed => "schedule-gantt-status-complete",
+            ScheduleActivityExecutionState.Complete => "schedule-gantt-status-complete",
             ScheduleActivityExecutionState.InProgress => "schedule-gantt-status-in-progress",
             _ => "schedule-gantt-status-not-started"
         });

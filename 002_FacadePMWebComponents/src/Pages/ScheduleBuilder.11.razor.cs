@@ -1,9 +1,7 @@
 using System.Globalization;
 using FacadePM.Application.Activities;
-using FacadePM.Application.Projects;
 using FacadePM.Application.Scheduling;
 using FacadePM.Application.Scheduling.Engine;
-using FacadePM.Application.WBS;
 using FacadePM.Domain.Entities;
 using FacadePM.Domain.Enums;
 using Microsoft.AspNetCore.Components;
@@ -23,7 +21,7 @@ public partial class ScheduleBuilder : IAsyncDisposable
     /// </summary>
     private IReadOnlyList<FacadeActivity> ActivitiesForSummary(ScheduleOutlineRow row)
     {
-        if (row.RowType == ScheduleOutlineRowType.Unassigned)
+        if (row.RowType == ScheduleOutlineRowType.UnassignedGroup)
         {
             var knownWbsIds = outlineRows
                 .Where(item => item.WbsNode is not null)

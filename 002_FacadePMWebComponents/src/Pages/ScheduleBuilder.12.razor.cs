@@ -6,7 +6,6 @@ using FacadePM.Application.Scheduling;
 using FacadePM.Application.Scheduling.Engine;
 using FacadePM.Domain.Entities;
 using FacadePM.Domain.Enums;
-using FacadePM.Domain.Helpers;
 using FacadePM.Infrastructure.Data;
 using FacadePM.Web.Services;
 using Microsoft.AspNetCore.Components;
@@ -63,6 +62,8 @@ public partial class ScheduleBuilder : IAsyncDisposable
     [Inject] private FacadeActivityService ActivityService { get; set; } = null!;
     [Inject] private ScheduleOutlineService OutlineService { get; set; } = null!;
     [Inject] private IDbContextFactory<FacadePmDbContext> DbFactory { get; set; } = null!;
+    /// <summary>Other pages link here with ?projectId=; it wins over the project stored in the browser.</summary>
+    [SupplyParameterFromQuery(Name = "projectId")] public int? ProjectIdFromQuery { get; set; }
     /// <summary>
     /// Enum value arrays are read once per component so dropdowns do not call Enum.GetValues on
     /// every render.
@@ -116,7 +117,7 @@ public partial class ScheduleBuilder : IAsyncDisposable
     /// Baseline comparison starts on the project baseline slot; the message matches the state
     /// before any assignment loads.
     /// </summary>
-    private string selectedBaselineComparisonSlot = ScheduleBaselineAssignmentType.ProjectBaseline.ToString();
+    private string selectedBaselineComparisonSlot = ScheduleBaselineAssignmentType.Project.ToString();
     private string ganttBaselineMessage = "Project Baseline is unassigned. No baseline bars are shown.";
     private WorkingDayOptions ganttBaselineWorkingDayOptions = new();
     private bool showRelationshipLinks = true;

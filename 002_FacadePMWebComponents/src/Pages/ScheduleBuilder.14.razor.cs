@@ -15,8 +15,6 @@ namespace FacadePM.Web.Components.Pages;
 [Route("/schedule-builder")]
 public partial class ScheduleBuilder : ComponentBase, IAsyncDisposable
 {
-    private sealed record GanttScaleSegment(string Label, string LeftPx, string WidthPx);
-
     private sealed record GanttGridLine(string LeftPx, string ClassName);
 
     private sealed record RelationshipOptionalColumn(string Key, string Label);
@@ -49,7 +47,7 @@ public partial class ScheduleBuilder : ComponentBase, IAsyncDisposable
                 => activity.ActualStartDate.HasValue && percentComplete == 0m
                     ? 8m
                     : Math.Clamp(percentComplete, 2m, 99.99m),
-            ScheduleActivityExecutionState.Completed => 100m,
+            ScheduleActivityExecutionState.Complete => 100m,
             _ => 0m
         };
 

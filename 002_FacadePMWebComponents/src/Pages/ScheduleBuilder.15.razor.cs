@@ -68,10 +68,10 @@ public partial class ScheduleBuilder : IAsyncDisposable
 
     private async Task UpdateRelationshipAsync(
         FacadeActivityRelationship relationship,
-        ActivityRelationshipType? relationshipType,
-        int? lagDays,
-        ScheduleLagBasis? lagBasis,
-        string? notes)
+        ActivityRelationshipType? relationshipType = null,
+        int? lagDays = null,
+        ScheduleLagBasis? lagBasis = null,
+        string? notes = null)
     {
         try
         {

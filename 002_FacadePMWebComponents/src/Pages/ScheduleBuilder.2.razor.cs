@@ -7,7 +7,6 @@ using Microsoft.AspNetCore.Components.Web;
 using FacadePM.Application.Scheduling;
 using FacadePM.Domain.Entities;
 using FacadePM.Domain.Enums;
-using FacadePM.Web.Components.Pages.ProjectSchedule;
 
 namespace FacadePM.Web.Components.Pages;
 
@@ -533,7 +532,7 @@ public partial class ScheduleBuilder
         // activities.
         builder.AddAttribute(240, "disabled", SelectedActivity is null);
         builder.AddAttribute(241, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, EditSelectedActivity));
-        builder.AddMarkupContent(242, "ÃƒÂ¢Ã…â€œÃ…Â½");
+        builder.AddMarkupContent(242, "✎");
         builder.CloseElement();
 
         // A link with an href can't be disabled, so with no selection a styled span stands in for
@@ -545,12 +544,12 @@ public partial class ScheduleBuilder
             builder.AddAttribute(245, "title", "Open selected activity");
             builder.AddAttribute(246, "aria-label", "Open selected activity");
             builder.AddAttribute(247, "href", $"activities/{SelectedActivity.Id}/edit");
-            builder.AddMarkupContent(248, "ÃƒÂ¢Ã¢â‚¬Â\u00A0Ã¢â‚¬â€\u009D");
+            builder.AddMarkupContent(248, "↗");
             builder.CloseElement();
         }
         else
         {
-            builder.AddMarkupContent(249, "<span class=\"schedule-rail-button schedule-rail-button-disabled\" title=\"Open selected activity\" aria-label=\"Open selected activity\">ÃƒÂ¢Ã¢â‚¬Â\u00A0Ã¢â‚¬â€\u009D</span>");
+            builder.AddMarkupContent(249, "<span class=\"schedule-rail-button schedule-rail-button-disabled\" title=\"Open selected activity\" aria-label=\"Open selected activity\">↗</span>");
         }
 
         builder.OpenElement(250, "button");
@@ -560,7 +559,7 @@ public partial class ScheduleBuilder
         builder.AddAttribute(254, "aria-label", "Archive selected activity");
         builder.AddAttribute(255, "disabled", !HasActivitySelection);
         builder.AddAttribute(256, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ArchiveSelectedActivitiesAsync));
-        builder.AddMarkupContent(257, "ÃƒÂ¢Ã…â€™Ã‚Â«");
+        builder.AddMarkupContent(257, "⌫");
         builder.CloseElement();
         builder.AddMarkupContent(258, "\n            ");
 
@@ -571,7 +570,7 @@ public partial class ScheduleBuilder
         builder.AddAttribute(263, "aria-label", "Cut selected activities");
         builder.AddAttribute(264, "disabled", !HasActivitySelection);
         builder.AddAttribute(265, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, CutSelectedActivities));
-        builder.AddMarkupContent(266, "ÃƒÂ¢Ã…â€œÃ¢â‚¬Å¡");
+        builder.AddMarkupContent(266, "✂");
         builder.CloseElement();
         builder.AddMarkupContent(267, "\n            ");
 
@@ -584,7 +583,7 @@ public partial class ScheduleBuilder
         // checks.
         builder.AddAttribute(273, "disabled", !CanPasteToSelection);
         builder.AddAttribute(274, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, PasteCutActivitiesToSelectionAsync));
-        builder.AddMarkupContent(275, "ÃƒÂ¢Ã…Â½Ã‹Å“");
+        builder.AddMarkupContent(275, "⎘");
         builder.CloseElement();
         builder.AddMarkupContent(276, "\n            ");
 
@@ -597,7 +596,7 @@ public partial class ScheduleBuilder
         // or not.
         builder.AddAttribute(282, "disabled", !SelectedActivityHasDirtyEdit);
         builder.AddAttribute(283, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, SaveSelectedActivityEditAsync));
-        builder.AddMarkupContent(284, "ÃƒÂ¢Ã…â€œÃ¢â‚¬Å“");
+        builder.AddMarkupContent(284, "✓");
         builder.CloseElement();
         builder.AddMarkupContent(285, "\n            ");
 
@@ -608,7 +607,7 @@ public partial class ScheduleBuilder
         builder.AddAttribute(290, "aria-label", "Cancel selected row edit");
         builder.AddAttribute(291, "disabled", !SelectedActivityIsEditing);
         builder.AddAttribute(292, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, CancelSelectedActivityEdit));
-        builder.AddMarkupContent(293, "ÃƒÆ’Ã¢â‚¬â€\u009D");
+        builder.AddMarkupContent(293, "×");
         builder.CloseElement();
         builder.AddMarkupContent(294, "\n            ");
 
@@ -640,7 +639,7 @@ public partial class ScheduleBuilder
         // Refresh has nothing to update while the preview card is closed.
         builder.AddAttribute(316, "disabled", !showCalculationPreview);
         builder.AddAttribute(317, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, RefreshCalculationPreviewAsync));
-        builder.AddMarkupContent(318, "ÃƒÂ¢Ã¢â‚¬Â\u00A0Ã‚Â»");
+        builder.AddMarkupContent(318, "↻");
         builder.CloseElement();
         builder.AddMarkupContent(319, "\n            ");
 

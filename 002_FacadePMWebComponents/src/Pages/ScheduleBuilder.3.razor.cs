@@ -1,13 +1,8 @@
-using FacadePM.Application.Abstractions.Services;
 using FacadePM.Application.Activities;
-using FacadePM.Application.Common.Models;
-using FacadePM.Application.Estimating;
-using FacadePM.Application.Projects;
 using FacadePM.Application.Scheduling;
 using FacadePM.Application.Scheduling.Engine;
 using FacadePM.Domain.Entities;
 using FacadePM.Domain.Enums;
-using FacadePM.Web.Components.Shared;
 using Microsoft.AspNetCore.Components.Web;
 using ProjectStatus = FacadePM.Domain.Enums.ProjectStatus;
 using Microsoft.AspNetCore.Components;
@@ -283,7 +278,7 @@ public partial class ScheduleBuilder : ComponentBase, IAsyncDisposable
     {
         get
         {
-            var availableIds = activeRelationshipTab == RelationshipTab.ActivityId
+            var availableIds = activeRelationshipTab == RelationshipTab.Predecessors
                 ? AvailablePredecessorActivityIds
                 : AvailableSuccessorActivityIds;
 

@@ -1,19 +1,12 @@
 using System.Security.Claims;
 using FacadePM.Application.Activities;
-using FacadePM.Application.Calendars;
-using FacadePM.Application.Common;
 using FacadePM.Application.Evm;
-using FacadePM.Application.ResourceLibrary;
 using FacadePM.Application.Resources;
-using FacadePM.Application.Rbac;
-using FacadePM.Application.Subscriptions;
 using FacadePM.Application.Scheduling;
 using FacadePM.Application.Scheduling.Engine;
-using FacadePM.Application.Wbs;
 using FacadePM.Domain.Entities;
 using FacadePM.Domain.Enums;
 using FacadePM.Infrastructure.Data;
-using FacadePM.Web.Tenancy;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Authorization;
@@ -24,7 +17,6 @@ using Microsoft.JSInterop;
  
 namespace FacadePM.Web.Components.Pages;
 
-[Route("/schedule-builder")]
 public partial class ScheduleBuilder : ComponentBase, IAsyncDisposable
 {
     protected override async Task OnInitializedAsync()
@@ -42,6 +34,12 @@ public partial class ScheduleBuilder : ComponentBase, IAsyncDisposable
         await using var db = await DbFactory.CreateDbContextAsync();
         // Archived projects cannot be selected. The list is ordered by project number.
         projects = await db.Projects.Where(project => !project.IsArchived).OrderBy(project => project.ProjectNumber).ToListAsync();
+        if (ProjectIdFromQuery is int queryProjectId && projects.Any(project => project.Id == queryProjectId))
+        {
+            selectedProjectId = queryProjectId;
+            await LoadOutlineAsync();
+            await SelectFirstVisibleRowAsync();
+        }
     }
 
     protected override async Task OnAfterRenderAsync(bool firstRender)
@@ -124,7 +122,7 @@ public partial class ScheduleBuilder : ComponentBase, IAsyncDisposable
         }
 
         contextMenuNeedsMeasurement = false;
-        if (await SetContextMenuPositionAsync(contextMenuAnchorX, contextMenuAnchorY, clampInitialPosition: true))
+        if (await SetContextMenuPositionAsync(contextMenuAnchorX, contextMenuAnchorY, measureRenderedMenu: true))
         {
             StateHasChanged();
         }
@@ -418,7 +416,7 @@ public partial class ScheduleBuilder : ComponentBase, IAsyncDisposable
         }
     }
 
-    private async Task LoadCalculationPreviewAsync(bool forceRefresh = false)
+    private async Task LoadCalculationPreviewAsync(bool forceRefresh = false, bool reportErrors = true)
     {
         // The cached report is reused when it belongs to the current project. A null report gives
         // a null ProjectId, which never equals an int, so it always reloads.
@@ -428,6 +426,7 @@ public partial class ScheduleBuilder : ComponentBase, IAsyncDisposable
         }
 
         calculationPreview = ganttCalculationReport;
+        if (!reportErrors && calculationPreview is null) return;
         previewStatusMessage = calculationPreview is null
             ? previewStatusMessage ?? "The scheduling engine calculation is not available for this project."
             : null;

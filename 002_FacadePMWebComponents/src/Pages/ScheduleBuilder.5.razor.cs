@@ -1,8 +1,6 @@
 using FacadePM.Application.Scheduling;
 using FacadePM.Application.Activities;
-using FacadePM.Application.Constraints;
 using FacadePM.Application.Resources;
-using FacadePM.Application.Organizations;
 using FacadePM.Domain.Entities;
 using FacadePM.Domain.Enums;
 using Microsoft.AspNetCore.Components;
@@ -392,13 +390,16 @@ public partial class ScheduleBuilder
 
         // IndexOf compares by reference, so row must be an instance taken from outlineRows.
         var rowIndex = outlineRows.IndexOf(row);
+        var lowestLevel = row.Level;
         for (var i = rowIndex - 1; i >= 0; i--)
         {
             var parent = outlineRows[i];
-            if (!parent.IsSummary || parent.Level >= row.Level)
+            if (!parent.IsSummary || parent.Level >= lowestLevel)
             {
                 continue;
             }
+
+            lowestLevel = parent.Level;
 
             if (!expandedRows.Contains(parent.Key))
             {
@@ -513,7 +514,7 @@ public partial class ScheduleBuilder
 
     private async Task AddRelationshipFromFlyoutAsync(int activityId)
     {
-        if (activeRelationshipTab == FacadePM.Web.Components.Layout.SidebarState.SchedulePanelTab.Predecessors)
+        if (activeRelationshipTab == RelationshipTab.Predecessors)
         {
             await AddPredecessorAsync(activityId);
         }
@@ -593,37 +594,6 @@ public partial class ScheduleBuilder
     private Task UpdateNotesAsync(FacadeActivityRelationship relationship, ChangeEventArgs args) =>
         UpdateRelationshipAsync(relationship, notes: args.Value?.ToString() ?? string.Empty);
 
-    private async Task UpdateRelationshipAsync(
-        FacadeActivityRelationship relationship,
-        ActivityRelationshipType? relationshipType = null,
-        int? lagDays = null,
-        ScheduleLagBasis? lagBasis = null,
-        string? notes = null)
-    {
-        try
-        {
-            errorMessage = null;
-            // Each null argument keeps the relationship's current value, so every caller changes
-            // only one field.
-            await RelationshipService.UpdateAsync(
-                relationship.Id,
-                relationshipType ?? relationship.RelationshipType,
-                lagDays ?? relationship.LagDays,
-                lagBasis ?? relationship.LagBasis,
-                notes ?? relationship.Notes);
-            await LoadRelationshipsAsync();
-            await LoadGanttCalculationAsync();
-        }
-        catch (InvalidOperationException ex)
-        {
-            // The service reports rule violations as InvalidOperationException. Any other
-            // exception type is not caught here.
-            errorMessage = ex.Message;
-            await LoadRelationshipsAsync();
-            relationshipInputVersion++;
-        }
-    }
-
     private async Task RemoveRelationshipAsync(int relationshipId)
     {
         await RelationshipService.DeleteAsync(relationshipId);
@@ -644,7 +614,7 @@ public partial class ScheduleBuilder
         // empty. It starts expanded so the draft row shows.
         var unassigned = new ScheduleOutlineRow
         {
-            RowType = ScheduleOutlineRowType.UnassignedBucket,
+            RowType = ScheduleOutlineRowType.UnassignedGroup,
             Key = "unassigned",
             ActivityCount = 0,
             Level = 0
@@ -727,43 +697,10 @@ public partial class ScheduleBuilder
             return;
         }
 
-        // An activity row at level 2 or deeper places the new activity beside it, under its
-        // ParentActivityId. Otherwise the parent is the anchor's ParentActivity, or the anchor's
-        // own activity when there is none. A summary row with neither gives null.
-        var parentActivityId = anchor.Level >= 2 && anchor.Activity is not null
-            ? anchor.Activity.ParentActivityId
-            : anchor.ParentActivity?.Id ?? anchor.Activity?.Id;
-        // When the anchor yields no parent, the code is numbered under the defaults activity's
-        // parent instead.
-        var code = await NextCodeAsync(parentActivityId ?? defaultsFrom?.ParentActivityId);
-        // The start date falls back in order: the defaults activity's start, then the anchor row's
-        // start, then the first dated activity that is the parent or a child of it, then today in
-        // UTC.
-        var baseDate = defaultsFrom?.PlannedStartDate
-            ?? anchor.StartDate
-            ?? (parentActivityId.HasValue
-                ? activities
-                    .Where(item => item.ParentActivityId == parentActivityId || item.Id == parentActivityId)
-                    .Where(item => item.PlannedStartDate.HasValue)
-                    .Select(item => (DateOnly?)item.PlannedStartDate)
-                    .FirstOrDefault()
-                : null)
-            ?? DateOnly.FromDateTime(DateTime.UtcNow);
-
-        // The row passed for draft defaults follows the same level rule as the parent choice
-        // above.
-        newActivityDraft = NewActivityDraft(anchor.Level >= 2 ? anchor : anchor.ParentActivity ?? anchor, defaultsFrom, code, baseDate);
-        newActivityAnchorRowKey = anchor.Key;
-        newActivityError = null;
-        continueInlineActivityEntry = continueEntry;
-        newActivityNeedsFocus = true;
+        await BeginNewActivityRow(defaultsFrom, anchor, continueEntry);
         // The anchor and its parent summary are expanded so the inline draft row is visible. The
         // parent summary is keyed "summary:{id}".
         expandedRows.Add(anchor.Key);
-        if (anchor.ParentActivity is not null)
-        {
-            expandedRows.Add($"summary:{anchor.ParentActivity.Id}");
-        }
     }
 
     private async Task SaveNewActivityAsync()

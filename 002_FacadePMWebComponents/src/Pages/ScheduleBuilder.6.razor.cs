@@ -594,7 +594,7 @@ public partial class ScheduleBuilder
 
         // Dropping on the unassigned group moves activities out of any WBS node by passing a null
         // target.
-        int? targetWbsNodeId = row.RowType == ScheduleOutlineRowType.UnassignedActivities ? null : row.WbsNode?.Id;
+        int? targetWbsNodeId = row.RowType == ScheduleOutlineRowType.UnassignedGroup ? null : row.WbsNode?.Id;
         await MoveActivitiesAsync(draggedActivityIds.ToList(), targetWbsNodeId, TargetLabel(row));
         draggedActivityIds.Clear();
     }
@@ -718,7 +718,7 @@ public partial class ScheduleBuilder
         // An activity row supplies its own WBS node; otherwise a group row is used, with the
         // unassigned group mapping to null.
         var targetWbsNodeId = row.Activity?.WbsNodeId ??
-            (row.RowType == ScheduleOutlineRowType.UnassignedActivities ? null : row.WbsNode?.Id);
+            (row.RowType == ScheduleOutlineRowType.UnassignedGroup ? null : row.WbsNode?.Id);
         await MoveActivitiesAsync(pendingCutActivityIds.ToList(), targetWbsNodeId, TargetLabel(row));
         pendingCutActivityIds.Clear();
     }

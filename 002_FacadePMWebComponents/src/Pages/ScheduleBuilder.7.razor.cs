@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.JSInterop;
 using FacadePM.Application.Scheduling;
 using FacadePM.Domain.Entities;
 
@@ -363,12 +364,12 @@ public partial class ScheduleBuilder
         this.visibleColumnKeys = ScheduleBuilderColumnDefinition.NormalizeVisibleKeys(this.visibleColumnKeys);
         // Only the data source tied to the toggled column is reloaded, which avoids reloading both
         // sources on every toggle.
-        if (this.IsResourceColumn(column.Key))
+        if (IsResourceColumn(column.Key))
         {
             await this.LoadProjectResourceColumnRowsAsync();
         }
 
-        if (this.IsBaselineComparisonColumn(column.Key))
+        if (IsBaselineComparisonColumn(column.Key))
         {
             await this.LoadGanttBaselineAsync();
         }

@@ -1,10 +1,6 @@
 using System.Security.Claims;
 using System.Text.Json;
 using FacadePM.Application.Activities;
-using FacadePM.Application.Access;
-using FacadePM.Application.Calendars;
-using FacadePM.Application.CostRates;
-using FacadePM.Application.Projects;
 using FacadePM.Application.Resources;
 using FacadePM.Domain.Entities;
 using FacadePM.Domain.Enums;
@@ -68,7 +64,7 @@ public partial class ScheduleBuilder : ComponentBase, IAsyncDisposable
 
         // Each pane has its own pixel range. Any parsed target other than Table or Bottom adjusts
         // the bottom pane height, so the width argument carries a height in that case.
-        if (paneTarget == SchedulePaneResizeTarget.Table)
+        if (paneTarget == SchedulePaneResizeTarget.Top)
         {
             ganttTablePaneWidthPx = Math.Clamp(width, 420, 1800);
         }
@@ -152,8 +148,8 @@ public partial class ScheduleBuilder : ComponentBase, IAsyncDisposable
             "duration-basis" => FormatDurationBasis(activity.DurationBasis),
             "baseline-start" => BaselineStartText(activity),
             "baseline-finish" => BaselineFinishText(activity),
-            "start-variance" => BaselineVarianceText(activity, isStart: true),
-            "finish-variance" => BaselineVarianceText(activity, isStart: false),
+            "start-variance" => BaselineVarianceText(activity, start: true),
+            "finish-variance" => BaselineVarianceText(activity, start: false),
             "planned-duration" => FormatDurationDays(ActivityDisplay(activity).PlannedDurationDays),
             "remaining-duration" => FormatDurationDays(ActivityDisplay(activity).RemainingDurationDays),
             "at-completion-duration" => FormatDurationDays(ActivityDisplay(activity).AtCompletionDurationDays),

@@ -1,4 +1,3 @@
-using FacadePM.Application.Projects;
 using FacadePM.Application.Scheduling;
 using FacadePM.Application.Scheduling.Engine;
 using FacadePM.Domain.Entities;

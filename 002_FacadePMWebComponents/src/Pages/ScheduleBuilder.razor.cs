@@ -1,21 +1,8 @@
 using System.Text.Json;
-using FacadePM.Application.Audit;
-using FacadePM.Application.Audit.Models;
-using FacadePM.Application.Common.Models;
-using FacadePM.Application.Permissions;
-using FacadePM.Application.Records;
-using FacadePM.Application.Relationships;
 using FacadePM.Application.Resources;
-using FacadePM.Application.Serialization;
 using FacadePM.Application.Scheduling;
 using FacadePM.Application.Scheduling.Engine;
-using FacadePM.Application.Scheduling.Interfaces;
-using FacadePM.Application.Scheduling.Services;
-using FacadePM.Application.Settings.Models;
-using FacadePM.Application.Templates.Interfaces;
-using FacadePM.Application.Templates.Models;
 using FacadePM.Domain.Entities;
-using FacadePM.Web.Components.Gantt;
 using FacadePM.Web.Services;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components;
@@ -27,7 +14,6 @@ using Microsoft.JSInterop;
 
 namespace FacadePM.Web.Components.Pages;
 
-[Route("/schedule-builder")]
 public partial class ScheduleBuilder : ComponentBase, IAsyncDisposable
 {
     /// <summary>
@@ -49,6 +35,7 @@ public partial class ScheduleBuilder : ComponentBase, IAsyncDisposable
     private const int GanttFeedbackRowHeight = 24;
     private const int MinColumnWidth = 44;
     private const int MaxColumnWidth = 520;
+    private const int ExecutionMeterDivisions = 10;
 
     private ActivityResourcePanelModel selectedResourcePanel;
     private ActivityResourcePlanningPanelModel selectedActivityPlanningPanel;

@@ -99,6 +99,9 @@ public static class InfrastructureServiceCollectionExtensions
         services.AddScoped<ResourceOperationsService>();
         services.AddScoped<ResourceAwarePlanningReviewService>();
 
+        // Schedule builder (step 11)
+        services.AddScoped<ScheduleOutlineService>();
+
         // Commercial and earned value (steps 12 and 13)
         services.AddScoped<DashboardMetricsService>();
         services.AddScoped<ProgressClaimSuggestionService>();
