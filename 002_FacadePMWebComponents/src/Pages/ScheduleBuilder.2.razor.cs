@@ -617,6 +617,7 @@ public partial class ScheduleBuilder
         builder.AddAttribute(298, "title", "Columns");
         builder.AddAttribute(299, "aria-label", "Columns");
         builder.AddAttribute(300, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ShowColumnContextMenuFromRailAsync));
+        builder.AddEventStopPropagationAttribute(1389, "onclick", true);
         builder.AddContent(301, "Cols");
         builder.CloseElement();
         builder.AddMarkupContent(302, "\n            ");
