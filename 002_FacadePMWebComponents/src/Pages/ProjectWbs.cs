@@ -993,7 +993,7 @@ public class ProjectWbs : ComponentBase, IAsyncDisposable
                 Id = node.Id,
                 ParentId = node.ParentId,
                 Code = node.Code,
-                ManualCode = true,
+                ManualCode = node.ManualCode,
                 Name = node.Name,
                 Description = node.Description,
                 SortOrder = node.SortOrder,
@@ -1441,10 +1441,9 @@ public class ProjectWbs : ComponentBase, IAsyncDisposable
 
         try
         {
-            // The index from the Select overload is unused. ParentRowIndex comes from
-            // rows.IndexOf, so it counts archived rows too. Once archived rows are filtered out,
-            // that index can point at a different request.
-            var requests = rows.Where(row => !row.IsArchived).Select((row, index) => new ProjectWbsTableRowRequest
+            // ParentRowIndex indexes the live rows, the same list the requests are built from.
+            var liveRows = rows.Where(row => !row.IsArchived).ToList();
+            var requests = liveRows.Select((row, index) => new ProjectWbsTableRowRequest
             {
                 Id = row.Id ?? 0,
                 ProjectId = selectedProjectId,
@@ -1452,9 +1451,9 @@ public class ProjectWbs : ComponentBase, IAsyncDisposable
                     ? rows.FirstOrDefault(candidate => candidate.Key == row.ParentKey)?.Id
                     : null,
                 ParentRowIndex = row.ParentKey is not null && rows.FirstOrDefault(candidate => candidate.Key == row.ParentKey) is { Id: null } parentRow
-                    ? rows.IndexOf(parentRow)
+                    ? liveRows.IndexOf(parentRow)
                     : null,
-                Code = row.ManualCode ? row.Code : null!,
+                Code = row.Code,
                 UseManualCode = row.ManualCode,
                 Name = row.Name,
                 Description = row.Description,

@@ -1,6 +1,7 @@
 using FacadePM.Application.Activities;
 using FacadePM.Application.Commercial;
 using FacadePM.Application.Dashboard;
+using FacadePM.Application.DataExchange;
 using FacadePM.Application.Admin;
 using FacadePM.Application.Auth;
 using FacadePM.Application.Reporting;
@@ -73,6 +74,7 @@ public static class InfrastructureServiceCollectionExtensions
 
         // WBS, calendars, programme exchange (step 6)
         services.AddScoped<ProjectWbsService>();
+        services.AddScoped<ProgrammeDataExchangeService>();
 
         // Scheduling engine and schedule analysis (step 7)
 

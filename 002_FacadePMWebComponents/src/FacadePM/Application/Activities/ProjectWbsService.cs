@@ -198,6 +198,9 @@ public sealed class ProjectWbsService(FacadePmDbContext context)
         // The dictionary is keyed by request instance, which is a reference-equality key. Passing
         // the same request object twice maps both positions to one entity.
         Dictionary<ProjectWbsTableRowRequest, ProjectWbsNode> entities = [];
+        DateTime now = DateTime.UtcNow;
+        try
+        {
         foreach (ProjectWbsTableRowRequest request in rows)
         {
             ProjectWbsNode node;
@@ -249,13 +252,13 @@ public sealed class ProjectWbsService(FacadePmDbContext context)
             }
 
             node.ProjectId = request.ProjectId;
-            // Code.Trim() throws NullReferenceException when Code is null. The page sends null for
-            // rows that do not have a manual code.
+            // The page sends every row's code, the automatic ones as it numbered them.
             node.Code = request.Code.Trim();
             node.Name = request.Name.Trim();
             node.Description = string.IsNullOrWhiteSpace(request.Description) ? null : request.Description.Trim();
             node.SortOrder = request.SortOrder;
             node.ManualCode = request.UseManualCode;
+            if (node.Id == 0) node.CreatedUtc = now; else node.UpdatedUtc = now;
             // These checks run after the fields are assigned. Throwing here leaves the added
             // entities in the context's change tracker, and nothing has been saved yet.
             if (node.ProjectId <= 0)
@@ -276,6 +279,13 @@ public sealed class ProjectWbsService(FacadePmDbContext context)
 
 
         await context.SaveChangesAsync(cancellationToken);
+        }
+        catch
+        {
+            // A refused or failed save must not leave its nodes tracked for the next save.
+            context.ChangeTracker.Clear();
+            throw;
+        }
     }
 
     /// <summary>
