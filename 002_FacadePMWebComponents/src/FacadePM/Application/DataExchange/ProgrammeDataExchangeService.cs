@@ -155,7 +155,7 @@ public sealed class ProgrammeDataExchangeService(IDbContextFactory<FacadePmDbCon
             activity.PlannedFinishDate = row.PlannedFinishDate!.Value;
             activity.ActualStartDate = row.ActualStartDate;
             activity.ActualFinishDate = row.ActualFinishDate;
-            activity.PlannedDurationDays = row.DurationDays ?? (row.ActivityType == ActivityType.Milestone && row.PlannedStartDate == row.PlannedFinishDate ? 0 : WorkingDays(activity.PlannedStartDate, activity.PlannedFinishDate));
+            activity.PlannedDurationDays = row.DurationDays;
             activity.DurationBasis = ScheduleDurationBasis.WorkingDays;
             activity.DurationSource = ScheduleDurationSource.Imported;
             activity.Status = row.Status;
@@ -324,15 +324,6 @@ public sealed class ProgrammeDataExchangeService(IDbContextFactory<FacadePmDbCon
     {
         if (string.IsNullOrWhiteSpace(value)) errors.Add($"{label} is required.");
         else if (value.Length > maxLength) errors.Add($"{label} must be at most {maxLength} characters.");
-    }
-
-    /// <summary>Monday to Friday days from start to finish inclusive.</summary>
-    private static int WorkingDays(DateOnly start, DateOnly finish)
-    {
-        int days = 0;
-        for (var day = start; day <= finish; day = day.AddDays(1))
-            if (day.DayOfWeek is not (DayOfWeek.Saturday or DayOfWeek.Sunday)) days++;
-        return days;
     }
 
     private static bool Same(string? left, string? right) => string.Equals(left, right, StringComparison.OrdinalIgnoreCase);
