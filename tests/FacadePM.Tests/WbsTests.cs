@@ -239,7 +239,7 @@ public class WbsTests(FacadePmFactory factory) : IClassFixture<FacadePmFactory>
             "%T\tPROJECT", "%F\tproj_id\tproj_short_name\tplan_start_date\tplan_end_date",
             "%R\t7\tXER-1\t2026-03-02 08:00\t2026-06-30 17:00",
             "%T\tPROJWBS", "%F\twbs_id\tproj_id\tparent_wbs_id\twbs_short_name\twbs_name\tproj_node_flag",
-            "%R\t100\t7\t\tXER-1\tRiverside Tower\tY", "%R\t101\t7\t100\tENV\tEnvelope\tN", "%R\t102\t7\t101\tCW\tCurtain wall\tN",
+            "%R\t100\t7\t\tXER-1\tRiverside Tower\tY", "%R\t102\t7\t101\tCW\tCurtain wall\tN", "%R\t101\t7\t100\tENV\tEnvelope\tN",
             "%T\tTASK", "%F\ttask_id\tproj_id\twbs_id\ttask_code\ttask_name\tstatus_code\ttask_type\ttarget_start_date\ttarget_end_date\tact_start_date\tphys_complete_pct\ttarget_drtn_hr_cnt",
             "%R\t1\t7\t101\tA100\tDesign\tTK_Active\tTT_Task\t2026-03-02 08:00\t2026-03-13 17:00\t2026-03-02 08:00\t40\t80",
             "%R\t2\t7\t102\tA200\tInstall panels\tTK_NotStart\tTT_Task\t2026-03-16 08:00\t2026-04-10 17:00\t\t0\t160",

@@ -123,9 +123,10 @@ public sealed class ProgrammeDataExchangeService(IDbContextFactory<FacadePmDbCon
             : node.Parent == parent || parent.Id != 0 && node.ParentId == parent.Id;
         int createdWbs = 0, reusedWbs = 0;
         var pending = preview.WbsRows.ToList();
-        for (var ready = pending; ready.Count > 0; ready = pending.Where(row => row.ParentCode is null || wbs.ContainsKey(row.ParentCode)).ToList())
+        List<ProgrammeImportWbsRow> ready;
+        while ((ready = pending.Where(row => row.ParentCode is null || wbs.ContainsKey(row.ParentCode)).ToList()).Count > 0)
         {
-            foreach (var row in ready.ToList())
+            foreach (var row in ready)
             {
                 pending.Remove(row);
                 if (wbs.ContainsKey(row.Code)) { reusedWbs++; continue; }
