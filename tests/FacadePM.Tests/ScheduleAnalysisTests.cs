@@ -13,8 +13,20 @@ namespace FacadePM.Tests;
 /// parallel, A30 to A35 with a 1 working-day lag, both into A40 (finish no later than Wed 19);
 /// the project calendar has Wed 12 March as a holiday.
 /// </summary>
-public class ScheduleAnalysisTests
+public class ScheduleAnalysisTests(FacadePmFactory factory) : IClassFixture<FacadePmFactory>
 {
+    [Fact]
+    public async Task CriticalPathPageRunsOnLoadFromTheQueryAndReportsAnUnknownProject()
+    {
+        var browser = await factory.SignInAsAdminAsync();
+        int projectId;
+        await using (var scope = factory.Services.CreateAsyncScope())
+            projectId = await SeedAsync(scope.ServiceProvider);
+
+        Assert.Contains("A10 -&gt; A20 -&gt; A40", await browser.GetStringAsync($"/critical-path?projectId={projectId}"));
+        Assert.Contains("Project was not found.", await browser.GetStringAsync("/critical-path?projectId=999999"));
+    }
+
     private static async Task<int> SeedAsync(IServiceProvider services)
     {
         var db = services.GetRequiredService<FacadePmDbContext>();
