@@ -1,10 +1,8 @@
 using System.Linq.Expressions;
 using System.Security.Claims;
-using FacadePM.Application.Licensing;
 using FacadePM.Application.Risk;
 using FacadePM.Domain.Entities;
 using FacadePM.Domain.Enums;
-using FacadePM.Infrastructure.Persistence;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Authorization;
@@ -20,6 +18,7 @@ namespace FacadePM.Web.Components.Pages;
 [InteractiveServerRenderMode]
 public partial class ProjectRisks : ComponentBase, IAsyncDisposable
 {
+#if false
     /// <summary>
     /// Probability values 1 to 5 are multiplied by impact, so they feed scores from 1 to 25.
     /// </summary>
@@ -685,6 +684,7 @@ public partial class ProjectRisks : ComponentBase, IAsyncDisposable
 
         await Task.CompletedTask;
     }
+#endif
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
@@ -1148,7 +1148,7 @@ public partial class ProjectRisks : ComponentBase, IAsyncDisposable
                 builder.AddComponentParameter(311, "class", "risk-v2-editor");
                 // The edit form's content is the RenderEditor method itself; the EditContext
                 // argument is not used.
-                builder.AddComponentParameter(312, "ChildContent", (RenderFragment<EditContext>)(context => RenderEditor));
+                builder.AddComponentParameter(312, "ChildContent", (RenderFragment<EditContext>)EditForm);
                 builder.CloseComponent();
             }
             else if (selected is null)
@@ -1180,6 +1180,7 @@ public partial class ProjectRisks : ComponentBase, IAsyncDisposable
         builder.CloseElement();
     }
 
+#if false
     private void RenderEditor(RenderTreeBuilder builder)
     {
         builder.OpenComponent<DataAnnotationsValidator>(313);
@@ -1745,6 +1746,7 @@ public partial class ProjectRisks : ComponentBase, IAsyncDisposable
         builder.CloseElement();
         builder.CloseElement();
     }
+#endif
 
     private void RenderReadOnly(RenderTreeBuilder builder, ProjectRisk risk)
     {
@@ -1900,7 +1902,7 @@ public partial class ProjectRisks : ComponentBase, IAsyncDisposable
         builder.OpenComponent<EditForm>(874);
         builder.AddComponentParameter(875, "Model", actionForm);
         builder.AddComponentParameter(876, "OnValidSubmit", EventCallback.Factory.Create<EditContext>(this, AddActionAsync));
-        builder.AddComponentParameter(877, "ChildContent", (RenderFragment<EditContext>)(context => RenderActionForm));
+        builder.AddComponentParameter(877, "ChildContent", (RenderFragment<EditContext>)ActionFormContent);
         builder.CloseComponent();
         builder.AddMarkupContent(926, "\n");
 
@@ -1939,6 +1941,7 @@ public partial class ProjectRisks : ComponentBase, IAsyncDisposable
         builder.CloseElement();
     }
 
+#if false
     private void RenderActionForm(RenderTreeBuilder builder)
     {
         builder.OpenComponent<DataAnnotationsValidator>(878);
@@ -1994,6 +1997,7 @@ public partial class ProjectRisks : ComponentBase, IAsyncDisposable
         builder.AddMarkupContent(925, "<button class=\"button\" type=\"submit\">+ Add action</button>");
         builder.CloseElement();
     }
+#endif
 
     private void RenderReviewsTab(RenderTreeBuilder builder, ProjectRisk risk)
     {

@@ -183,6 +183,7 @@ public partial class ProjectRisks : ComponentBase, IAsyncDisposable
         {
             saving = true;
             ClearMessages();
+            if (!await LicensedAsync()) return;
             // The form is always saved against the project chosen in the toolbar, not the one it
             // was loaded with.
             form.ProjectId = projectId;
@@ -261,6 +262,7 @@ public partial class ProjectRisks : ComponentBase, IAsyncDisposable
     {
         try
         {
+            if (!await LicensedAsync()) return;
             await RiskService.ArchiveAsync(id, await ActorAsync());
             selected = null;
             editing = false;
@@ -278,6 +280,7 @@ public partial class ProjectRisks : ComponentBase, IAsyncDisposable
         if (selected is null) return;
         try
         {
+            if (!await LicensedAsync()) return;
             actionForm.ProjectRiskId = selected.Id;
             await RiskService.AddActionAsync(actionForm, await ActorAsync());
             // The risk is fetched again so its action list and next action number include the one
@@ -300,6 +303,7 @@ public partial class ProjectRisks : ComponentBase, IAsyncDisposable
 
         try
         {
+            if (!await LicensedAsync()) return;
             await RiskService.AddReviewAsync(new RiskReviewRequest(
                 selected.Id,
                 reviewer,
@@ -522,10 +526,22 @@ public partial class ProjectRisks : ComponentBase, IAsyncDisposable
     private static string ExposureSourceLabel(RiskExposureDateSource source) => source switch
     {
         RiskExposureDateSource.LinkedActivity => "Linked activity",
-        RiskExposureDateSource.Override => "Manual override",
+        RiskExposureDateSource.ManualOverride => "Manual override",
         RiskExposureDateSource.OpenEnded => "Open-ended",
         _ => source.ToString()
     };
+
+    /// <summary>
+    /// The licence is evaluated again before every change, so a licence that lapses while the page
+    /// is open stops the write and shows its reason.
+    /// </summary>
+    private async Task<bool> LicensedAsync()
+    {
+        var access = await LicenceService.EvaluateFeatureAsync("Risk.Management");
+        (licenceEnabled, licenceMessage) = (access.IsEnabled, access.Reason);
+        if (!licenceEnabled) errorMessage = licenceMessage;
+        return licenceEnabled;
+    }
 
     private async Task<string> ActorAsync()
     {

@@ -41,12 +41,14 @@ public partial class ProjectRisks : ComponentBase, IAsyncDisposable
     private ProjectRisk form = NewRisk();
     private RiskTreatmentAction actionForm = new();
 
+#if false
     private string searchText = "";
     private string statusText = "";
     private string categoryText = "";
     private int projectId;
     private bool overdueOnly;
     private bool showArchived;
+#endif
     private string activeTab = "details";
 
     /// <summary>

@@ -34,7 +34,7 @@ public partial class ProjectRisks : Microsoft.AspNetCore.Components.ComponentBas
         builder.OpenComponent<InputSelect<RiskActionStatus>>(8);
         builder.AddComponentParameter(9, "Value", actionForm.Status);
         builder.AddComponentParameter(10, "ValueChanged",
-            EventCallback.Factory.Create<RiskActionStatus>(this, v => actionForm.Status = v));
+            EventCallback.Factory.Create<RiskActionStatus>(this, v => { actionForm.Status = v; actionForm.CompletedDate = v == RiskActionStatus.Completed ? Today : null; }));
         // InputBase requires ValueExpression to identify the bound field, so validation messages
         // attach to actionForm.Status.
         builder.AddComponentParameter(11, "ValueExpression",
@@ -105,6 +105,7 @@ public partial class ProjectRisks : Microsoft.AspNetCore.Components.ComponentBas
 
     private void SetReviewer(string? value) => reviewer = value!;
     private void SetReviewStatus(RiskStatus value) => reviewStatus = value;
+#if false
     private void RenderStatusOptions(RenderTreeBuilder builder)
     {
         foreach (var value in statuses)
@@ -115,6 +116,7 @@ public partial class ProjectRisks : Microsoft.AspNetCore.Components.ComponentBas
             builder.CloseElement();
         }
     }
+#endif
     /// <summary>
     /// A null event value is treated as 1.
     /// </summary>

@@ -504,7 +504,7 @@ namespace FacadePM.Web.Components.Pages
         private static SafetyObservation NewObservation() => new()
         {
             ObservationDate = DateOnly.FromDateTime(DateTime.Today),
-            ObservationType = SafetyObservationType.Observation,
+            ObservationType = SafetyObservationType.Other,
             Severity = SafetySeverity.Low,
             Status = SafetyObservationStatus.Open
         };

@@ -4,6 +4,8 @@ using FacadePM.Application.Dashboard;
 using FacadePM.Application.Admin;
 using FacadePM.Application.Auth;
 using FacadePM.Application.Reporting;
+using FacadePM.Application.Risk;
+using FacadePM.Application.Safety;
 using FacadePM.Application.Dashboard;
 using FacadePM.Application.Scheduling;
 using FacadePM.Infrastructure.Data;
@@ -89,6 +91,8 @@ public static class InfrastructureServiceCollectionExtensions
         // Quality (step 14)
 
         // Risks and safety (step 15)
+        services.AddScoped<ProjectRiskService>();
+        services.AddScoped<SafetyObservationService>();
 
         // Document control (step 16)
 
