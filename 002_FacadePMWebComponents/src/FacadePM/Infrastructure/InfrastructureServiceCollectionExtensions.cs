@@ -7,6 +7,8 @@ using FacadePM.Application.Admin;
 using FacadePM.Application.Auth;
 using FacadePM.Application.Quality;
 using FacadePM.Application.Reporting;
+using FacadePM.Application.Risk;
+using FacadePM.Application.Safety;
 using FacadePM.Application.Dashboard;
 using FacadePM.Application.Scheduling;
 using FacadePM.Application.Resources;
@@ -114,6 +116,8 @@ public static class InfrastructureServiceCollectionExtensions
         services.AddScoped<ItpHandoverService>();
 
         // Risks and safety (step 15)
+        services.AddScoped<ProjectRiskService>();
+        services.AddScoped<SafetyObservationService>();
 
         // Document control (step 16)
 
