@@ -982,7 +982,7 @@ public class ProjectDocuments : ComponentBase
     /// <summary>
     /// New documents default to Other and Active so the enum selects always start on a valid value.
     /// </summary>
-    private static ProjectDocumentRequest NewForm() => new() { DocumentType = ProjectDocumentType.Other, Status = ProjectDocumentStatus.Active };
+    private static ProjectDocumentRequest NewForm() => new() { DocumentType = ProjectDocumentType.General, Status = ProjectDocumentStatus.Received };
     /// <summary>
     /// A new revision starts as UnderReview. It inherits the document's due date and responsible
     /// party, which the user can change before submitting.

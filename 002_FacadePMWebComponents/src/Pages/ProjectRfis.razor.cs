@@ -810,9 +810,18 @@ public class ProjectRfis : ComponentBase
             return;
         }
 
-        await RfiService.UpdateStatusAsync(selectedRfi.ProjectId, selectedRfi.Id, status, responseForm.ActionBy, responseForm.Comments);
-        successMessage = $"RFI moved to {status}.";
-        await RefreshSelectedRfiAsync();
+        errorMessage = null;
+        successMessage = null;
+        try
+        {
+            await RfiService.UpdateStatusAsync(selectedRfi.ProjectId, selectedRfi.Id, status, responseForm.ActionBy, responseForm.Comments);
+            successMessage = $"RFI moved to {status}.";
+            await RefreshSelectedRfiAsync();
+        }
+        catch (Exception error)
+        {
+            errorMessage = error.Message;
+        }
     }
 
     private async Task CloseSelectedAsync()
@@ -822,9 +831,18 @@ public class ProjectRfis : ComponentBase
             return;
         }
 
-        await RfiService.CloseAsync(selectedRfi.ProjectId, selectedRfi.Id, responseForm.ClosedDate, responseForm.ActionBy, responseForm.Comments);
-        successMessage = "RFI closed.";
-        await RefreshSelectedRfiAsync();
+        errorMessage = null;
+        successMessage = null;
+        try
+        {
+            await RfiService.CloseAsync(selectedRfi.ProjectId, selectedRfi.Id, responseForm.ClosedDate, responseForm.ActionBy, responseForm.Comments);
+            successMessage = "RFI closed.";
+            await RefreshSelectedRfiAsync();
+        }
+        catch (Exception error)
+        {
+            errorMessage = error.Message;
+        }
     }
 
     /// <summary>

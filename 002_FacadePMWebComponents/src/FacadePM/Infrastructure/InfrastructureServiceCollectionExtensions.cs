@@ -1,6 +1,7 @@
 using FacadePM.Application.Activities;
 using FacadePM.Application.Commercial;
 using FacadePM.Application.Dashboard;
+using FacadePM.Application.Documents;
 using FacadePM.Application.Admin;
 using FacadePM.Application.Auth;
 using FacadePM.Application.Reporting;
@@ -91,6 +92,10 @@ public static class InfrastructureServiceCollectionExtensions
         // Risks and safety (step 15)
 
         // Document control (step 16)
+        services.AddScoped<ProjectDocumentService>();
+        services.AddScoped<ProjectRfiService>();
+        services.AddScoped<ProjectSubmittalService>();
+        services.AddScoped<DocumentControlDashboardService>();
 
         // Report packs (step 17)
 
