@@ -980,7 +980,7 @@ public class ProjectDocuments : ComponentBase
     }
 
     /// <summary>
-    /// New documents default to Other and Active so the enum selects always start on a valid value.
+    /// New documents default to General and Received so the enum selects always start on a valid value.
     /// </summary>
     private static ProjectDocumentRequest NewForm() => new() { DocumentType = ProjectDocumentType.General, Status = ProjectDocumentStatus.Received };
     /// <summary>

@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Text;
+using FacadePM.Domain.Enums;
 using FacadePM.Infrastructure.Data;
 using Microsoft.EntityFrameworkCore;
 using static FacadePM.Application.Documents.DocumentControlRules;
@@ -72,7 +73,7 @@ public sealed class DocumentControlDashboardService(IDbContextFactory<FacadePmDb
         var undated = all.Count(row => row.IsOpen && row.DueDate is null);
         if (undated > 0)
             warnings.Add(new("Info", $"{undated} open record(s) have no due date."));
-        var resubmit = submittalEntities.Count(s => s.Status == Domain.Enums.ProjectSubmittalStatus.ReviseAndResubmit && s.ClosedDate is null);
+        var resubmit = submittalEntities.Count(s => s.Status == ProjectSubmittalStatus.ReviseAndResubmit && s.ClosedDate is null);
         if (resubmit > 0)
             warnings.Add(new("Warning", $"{resubmit} submittal(s) await resubmission."));
 
