@@ -3,6 +3,7 @@ using FacadePM.Application.Commercial;
 using FacadePM.Application.Dashboard;
 using FacadePM.Application.EarnedValue;
 using FacadePM.Application.DataExchange;
+using FacadePM.Application.Documents;
 using FacadePM.Application.Admin;
 using FacadePM.Application.Auth;
 using FacadePM.Application.Quality;
@@ -120,6 +121,10 @@ public static class InfrastructureServiceCollectionExtensions
         services.AddScoped<SafetyObservationService>();
 
         // Document control (step 16)
+        services.AddScoped<ProjectDocumentService>();
+        services.AddScoped<ProjectRfiService>();
+        services.AddScoped<ProjectSubmittalService>();
+        services.AddScoped<DocumentControlDashboardService>();
 
         // Report packs (step 17)
 
