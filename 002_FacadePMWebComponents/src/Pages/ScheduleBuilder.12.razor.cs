@@ -116,7 +116,7 @@ public partial class ScheduleBuilder : IAsyncDisposable
     /// Baseline comparison starts on the project baseline slot; the message matches the state
     /// before any assignment loads.
     /// </summary>
-    private string selectedBaselineComparisonSlot = ScheduleBaselineAssignmentType.ProjectBaseline.ToString();
+    private string selectedBaselineComparisonSlot = ScheduleBaselineAssignmentType.Project.ToString();
     private string ganttBaselineMessage = "Project Baseline is unassigned. No baseline bars are shown.";
     private WorkingDayOptions ganttBaselineWorkingDayOptions = new();
     private bool showRelationshipLinks = true;

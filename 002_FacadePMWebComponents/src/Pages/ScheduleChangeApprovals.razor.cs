@@ -192,7 +192,7 @@ public partial class ScheduleChangeApprovals
     private static bool IsClosed(ScheduleChangeApprovalStatus status) =>
         status is ScheduleChangeApprovalStatus.Rejected
             or ScheduleChangeApprovalStatus.Superseded
-            or ScheduleChangeApprovalStatus.AppliedToSchedule;
+            or ScheduleChangeApprovalStatus.Applied;
 
     private static string DateText(DateOnly? date) =>
         date is null ? "n/a" : date.Value.ToString();

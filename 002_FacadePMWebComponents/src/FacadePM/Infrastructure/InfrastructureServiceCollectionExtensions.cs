@@ -90,6 +90,13 @@ public static class InfrastructureServiceCollectionExtensions
         services.AddScoped<ScheduleReportingPackService>();
 
         // Baselines and change control (step 8)
+        services.AddScoped<ScheduleBaselineService>();
+        services.AddScoped<ScheduleBaselineAssignmentService>();
+        services.AddScoped<ScheduleChangeProposalService>();
+        services.AddScoped<ScheduleChangeApprovalService>();
+        services.AddScoped<ScheduleChangeReversalService>();
+        services.AddScoped<ScheduleGovernanceGuardrailService>();
+        services.AddScoped<ScheduleGovernanceDashboardService>();
 
         // Resources (steps 9 and 10)
         services.AddScoped<ResourceManagementService>();
