@@ -81,7 +81,7 @@ public sealed class ScheduleGovernanceDashboardService(IDbContextFactory<FacadeP
         var generated = DateTime.UtcNow;
         int Count(ScheduleChangeApprovalStatus status) => records.Count(record => record.Status == status);
         var stale = records.Where(record => record.Status == ScheduleChangeApprovalStatus.PendingReview && record.CreatedAt < generated.AddDays(-stalePendingThresholdDays)).ToList();
-        var approvalByAudit = records.Where(record => record.ScheduleChangeApplyAuditId.HasValue).ToDictionary(record => record.ScheduleChangeApplyAuditId!.Value, record => record.Id);
+        var approvalByAudit = records.Where(record => record.ScheduleChangeApplyAuditId.HasValue).GroupBy(record => record.ScheduleChangeApplyAuditId!.Value).ToDictionary(group => group.Key, group => group.Min(record => record.Id));
         var reversedAudits = reversals.Select(item => item.ScheduleChangeApplyAuditId).Distinct().Count();
         var skipped = audits.Sum(audit => audit.ActivitiesSkipped) + reversals.Sum(item => item.ActivitiesSkipped);
 
