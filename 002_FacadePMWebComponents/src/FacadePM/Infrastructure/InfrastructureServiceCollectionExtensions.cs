@@ -116,6 +116,8 @@ public static class InfrastructureServiceCollectionExtensions
         // Document control (step 16)
 
         // Report packs (step 17)
+        services.AddScoped<ProjectStatusPackService>();
+        services.AddScoped<DashboardExportPackService>();
 
         return services;
     }
