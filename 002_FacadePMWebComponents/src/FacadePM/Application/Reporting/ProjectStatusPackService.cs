@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text;
 using FacadePM.Application.Dashboard;
 using FacadePM.Application.Quality;
@@ -219,7 +220,7 @@ public sealed class ProjectStatusPackService(
                 $"{action.ProjectRisk.RiskNumber}/{action.ActionNumber}", "Treatment action " + Due(action.DueDate, date).ToLowerInvariant());
         var threats = risks.Where(risk => risk.Category != RiskCategory.Opportunity).ToList();
         Section("Risk", "Open risks", risks.Count,
-            $"{risks.Count - threats.Count} opportunities; average residual score {(risks.Count == 0 ? 0 : Math.Round(risks.Average(r => r.ResidualScore), 1))}");
+            $"{risks.Count - threats.Count} opportunities; average residual score {(risks.Count == 0 ? 0 : risks.Average(r => r.ResidualScore)).ToString("0.#", CultureInfo.InvariantCulture)}");
         Section("Risk", "High / extreme", threats.Count(r => r.ResidualScore >= 12), "Residual score 12 or more");
         Section("Risk", "Overdue reviews", risks.Count(r => Overdue(r.ReviewDueDate)), $"Review due before {Date(date)}");
         Section("Risk", "Overdue treatment actions", riskActions.Count(a => Overdue(a.DueDate)), $"{riskActions.Count} open action(s)");
