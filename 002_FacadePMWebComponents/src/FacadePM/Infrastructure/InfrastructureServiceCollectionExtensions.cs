@@ -134,6 +134,8 @@ public static class InfrastructureServiceCollectionExtensions
         services.AddScoped<DocumentControlDashboardService>();
 
         // Report packs (step 17)
+        services.AddScoped<ProjectStatusPackService>();
+        services.AddScoped<DashboardExportPackService>();
 
         return services;
     }
