@@ -103,8 +103,8 @@ public class ChangeControlTests(FacadePmFactory factory) : IClassFixture<FacadeP
         inputs[0].Change("BL-1");
         cut.FindAll(".schedule-baselines-capture-grid input")[1].Change("Planner");
         cut.Find(".schedule-baselines-capture-panel form").Submit();
-        // The page clears its success message when it reloads, so the opened details show the capture.
         cut.WaitForAssertion(() => Assert.Contains("BL-1 details", cut.Markup));
+        Assert.Contains("Schedule baseline captured.", cut.Markup);
         Assert.Equal(3, cut.FindAll(".schedule-baselines-detail-panel tbody tr").Count(row => row.TextContent.Contains("Matches baseline")));
 
         int baselineId;

@@ -57,7 +57,6 @@ public partial class ScheduleBaselines
     private async Task LoadAsync()
     {
         errorMessage = null;
-        successMessage = null;
         await LoadProjectsAsync();
         IReadOnlyList<ScheduleBaseline> results = await BaselineService.ListAsync(new ScheduleBaselineFilter
         {
