@@ -2,10 +2,14 @@ using FacadePM.Application.Activities;
 using FacadePM.Application.Commercial;
 using FacadePM.Application.Dashboard;
 using FacadePM.Application.EarnedValue;
+using FacadePM.Application.DataExchange;
+using FacadePM.Application.Documents;
 using FacadePM.Application.Admin;
 using FacadePM.Application.Auth;
 using FacadePM.Application.Quality;
 using FacadePM.Application.Reporting;
+using FacadePM.Application.Risk;
+using FacadePM.Application.Safety;
 using FacadePM.Application.Dashboard;
 using FacadePM.Application.Scheduling;
 using FacadePM.Application.Resources;
@@ -76,6 +80,7 @@ public static class InfrastructureServiceCollectionExtensions
 
         // WBS, calendars, programme exchange (step 6)
         services.AddScoped<ProjectWbsService>();
+        services.AddScoped<ProgrammeDataExchangeService>();
 
         // Scheduling engine and schedule analysis (step 7)
         services.AddScoped<ProjectCalendarService>();
@@ -90,6 +95,13 @@ public static class InfrastructureServiceCollectionExtensions
         services.AddScoped<ScheduleReportingPackService>();
 
         // Baselines and change control (step 8)
+        services.AddScoped<ScheduleBaselineService>();
+        services.AddScoped<ScheduleBaselineAssignmentService>();
+        services.AddScoped<ScheduleChangeProposalService>();
+        services.AddScoped<ScheduleChangeApprovalService>();
+        services.AddScoped<ScheduleChangeReversalService>();
+        services.AddScoped<ScheduleGovernanceGuardrailService>();
+        services.AddScoped<ScheduleGovernanceDashboardService>();
 
         // Resources (steps 9 and 10)
         services.AddScoped<ResourceManagementService>();
@@ -115,10 +127,18 @@ public static class InfrastructureServiceCollectionExtensions
         services.AddScoped<ItpHandoverService>();
 
         // Risks and safety (step 15)
+        services.AddScoped<ProjectRiskService>();
+        services.AddScoped<SafetyObservationService>();
 
         // Document control (step 16)
+        services.AddScoped<ProjectDocumentService>();
+        services.AddScoped<ProjectRfiService>();
+        services.AddScoped<ProjectSubmittalService>();
+        services.AddScoped<DocumentControlDashboardService>();
 
         // Report packs (step 17)
+        services.AddScoped<ProjectStatusPackService>();
+        services.AddScoped<DashboardExportPackService>();
 
         return services;
     }
