@@ -98,6 +98,7 @@ public static class InfrastructureServiceCollectionExtensions
         services.AddScoped<ResourcePlanningService>();
         services.AddScoped<ResourceOperationsService>();
         services.AddScoped<ResourceAwarePlanningReviewService>();
+        services.AddScoped<ResourceLevellingService>();
 
         // Commercial and earned value (steps 12 and 13)
         services.AddScoped<DashboardMetricsService>();

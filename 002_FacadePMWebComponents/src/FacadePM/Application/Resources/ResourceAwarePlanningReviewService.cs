@@ -98,7 +98,8 @@ public sealed record ResourceAwarePlanningReviewReport
 public sealed class ResourceAwarePlanningReviewService(
     IDbContextFactory<FacadePmDbContext> dbFactory,
     ResourceDemandService demandService,
-    ResourcePlanningService planningService)
+    ResourcePlanningService planningService,
+    ProjectScheduleCalculationService scheduleCalculation)
 {
     /// <summary>Float at or below this many working days counts as near-critical.</summary>
     public const int NearCriticalThresholdWorkingDays = 2;
@@ -135,7 +136,10 @@ public sealed class ResourceAwarePlanningReviewService(
         var relationships = await db.FacadeActivityRelationships.AsNoTracking().Where(item => projectIds.Contains(item.ProjectId)).ToListAsync();
         var allocations = await db.ResourceAllocations.AsNoTracking().Include(item => item.Resource)
             .Where(item => activityIds.Contains(item.FacadeActivityId) && item.AssignmentStatus != ResourceAssignmentStatus.Cancelled).ToListAsync();
-        var floats = PlannedDateFloatCalculator.TotalFloat(network, relationships);
+        var floats = new Dictionary<int, int?>();
+        foreach (var id in projectIds)
+            foreach (var result in (await scheduleCalculation.CalculateAsync(id, nearCriticalThresholdDays: NearCriticalThresholdWorkingDays)).Calculation.Activities)
+                floats[result.ActivityId] = result.TotalFloatDays;
         var statusById = network.ToDictionary(item => item.Id);
 
         var rows = activities.Select(activity =>
