@@ -110,6 +110,7 @@ public static class InfrastructureServiceCollectionExtensions
         services.AddScoped<ResourcePlanningService>();
         services.AddScoped<ResourceOperationsService>();
         services.AddScoped<ResourceAwarePlanningReviewService>();
+        services.AddScoped<ResourceLevellingService>();
 
         // Schedule builder (step 11)
         services.AddScoped<ScheduleOutlineService>();
