@@ -30,7 +30,8 @@ public class PageSmokeTests(FacadePmFactory factory) : IClassFixture<FacadePmFac
         var response = await browser.GetAsync(route);
         var html = await response.Content.ReadAsStringAsync();
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-        Assert.Contains("<h1", html);
+        // The schedule builder is a full-width workspace without a heading; its project bar stands in.
+        Assert.Contains(route == "/schedule-builder" ? "schedule-project-selector" : "<h1", html);
         Assert.DoesNotContain("Feature not licensed", route == "/feature-not-licensed" ? string.Empty : html);
     }
 }

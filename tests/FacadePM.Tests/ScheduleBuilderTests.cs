@@ -364,6 +364,70 @@ public class ScheduleBuilderTests(FacadePmFactory factory) : IClassFixture<Facad
     }
 
     [Fact]
+    public async Task BaselineComparisonShowsBarsDatesAndVarianceOfTheAssignedSlot()
+    {
+        var seed = await SeedAsync("SB-BASE");
+        await using (var scope = factory.Services.CreateAsyncScope())
+        {
+            var baseline = await scope.ServiceProvider.GetRequiredService<ScheduleBaselineService>()
+                .CaptureAsync(new ScheduleBaselineCaptureRequest { ProjectId = seed.Project.Id, BaselineNumber = "BL-1", CapturedBy = "admin" });
+            await scope.ServiceProvider.GetRequiredService<ScheduleBaselineAssignmentService>().AssignAsync(
+                new(seed.Project.Id, ScheduleBaselineAssignmentType.Project, baseline.Id, null, new(1, "admin", ["Administrator"])));
+            var db = scope.ServiceProvider.GetRequiredService<FacadePmDbContext>();
+            var moved = await db.FacadeActivities.FindAsync(seed.B.Id);
+            (moved!.PlannedStartDate, moved.PlannedFinishDate) = (moved.PlannedStartDate.AddDays(7), moved.PlannedFinishDate.AddDays(7));
+            db.FacadeActivities.Add(new FacadeActivity { ProjectId = seed.Project.Id, ActivityCode = "A50", Name = "Late add", UnitOfMeasure = "m2", ResponsibleParty = "Site", PlannedStartDate = new(2026, 2, 2), PlannedFinishDate = new(2026, 2, 3) });
+            await db.SaveChangesAsync();
+        }
+
+        var js = new BrowserJs();
+        js.Storage["ColumnLayoutPreferences"] = """{"visibleColumns":["baseline-start","baseline-finish","start-variance","finish-variance"]}""";
+        var (context, page) = Open(seed.Project.Id, js);
+        using var _ = context;
+        Assert.Contains("Baseline Start", page.Find("#schedule-builder-table-grid thead").TextContent);
+        Assert.Contains("2026-01-10", Row(page, "A20").TextContent);
+        Assert.Equal(2, Row(page, "A20").QuerySelectorAll("td").Count(cell => cell.TextContent == "+5 wd default"));
+        Assert.Contains("Not baselined", Row(page, "A50").TextContent);
+        Assert.Contains("Project Baseline - BL-1", page.Find(".schedule-gantt-baseline-field").TextContent);
+
+        Button(page, "Show selected comparison baseline bars").Click();
+        page.WaitForAssertion(() => Assert.Equal(4, page.FindAll(".schedule-gantt-baseline-bar").Count));
+        Assert.Single(page.FindAll(".schedule-gantt-baseline-variance"));
+        page.Find(".schedule-gantt-baseline-field select").Change("Primary");
+        page.WaitForAssertion(() => Assert.Contains("Primary Baseline is unassigned. No baseline bars are shown.", page.Markup));
+        Assert.Empty(page.FindAll(".schedule-gantt-baseline-bar"));
+    }
+
+    [Fact]
+    public async Task ResourcesTabResourceColumnsAndActivityLogFollowTheSelectedActivity()
+    {
+        var seed = await SeedAsync("SB-RES");
+        await using (var scope = factory.Services.CreateAsyncScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<FacadePmDbContext>();
+            var crew = new Resource { ResourceCode = "SB-CREW", Name = "Glazing crew", ResourceType = ResourceType.Labour, UnitOfMeasure = "h", CostRateUnit = "h" };
+            db.Add(new ActivityResourceRequirement { ProjectId = seed.Project.Id, FacadeActivityId = seed.B.Id, Resource = crew, RequiredQuantity = 16, UnitsPerDay = 8, PlannedStartDate = seed.B.PlannedStartDate, PlannedFinishDate = seed.B.PlannedFinishDate, IsActive = true });
+            await db.SaveChangesAsync();
+            await scope.ServiceProvider.GetRequiredService<ActivityLogService>().PostAsync(seed.B.Id, ActivityLogEntryType.Information, "Panels arrive Tuesday", 1);
+        }
+
+        var js = new BrowserJs();
+        js.Storage["ColumnLayoutPreferences"] = """{"visibleColumns":["required-resources","unfilled-demand"]}""";
+        var (context, page) = Open(seed.Project.Id, js);
+        using var _ = context;
+        page.WaitForAssertion(() => Assert.Contains("Glazing crew", Row(page, "A20").TextContent));
+        Assert.Contains("16", Row(page, "A20").QuerySelectorAll("td").Last().TextContent);
+
+        Row(page, "A20").Click();
+        page.WaitForAssertion(() => Assert.Contains("Panels arrive Tuesday", page.Markup));
+        page.FindAll(".relationship-bottom-tabs button").Single(button => button.TextContent == "Resources").Click();
+        page.WaitForAssertion(() => Assert.Contains("Glazing crew", page.Find(".schedule-resource-workspace").TextContent));
+        Row(page, "A10").Click();
+        page.WaitForAssertion(() => Assert.Contains("No resource requirements or assignments.", page.Find(".schedule-resource-workspace").TextContent));
+        Assert.DoesNotContain("Panels arrive Tuesday", page.Markup);
+    }
+
+    [Fact]
     public async Task OutlineServiceKeepsDepthFirstOrderCountsAndSendsOrphansToUnassigned()
     {
         var seed = await SeedAsync("SB-OUTLINE");

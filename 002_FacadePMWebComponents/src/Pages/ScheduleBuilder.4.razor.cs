@@ -34,12 +34,6 @@ public partial class ScheduleBuilder : ComponentBase, IAsyncDisposable
         await using var db = await DbFactory.CreateDbContextAsync();
         // Archived projects cannot be selected. The list is ordered by project number.
         projects = await db.Projects.Where(project => !project.IsArchived).OrderBy(project => project.ProjectNumber).ToListAsync();
-        if (ProjectIdFromQuery is int queryProjectId && projects.Any(project => project.Id == queryProjectId))
-        {
-            selectedProjectId = queryProjectId;
-            await LoadOutlineAsync();
-            await SelectFirstVisibleRowAsync();
-        }
     }
 
     protected override async Task OnAfterRenderAsync(bool firstRender)

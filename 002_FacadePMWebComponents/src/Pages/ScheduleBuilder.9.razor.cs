@@ -410,7 +410,7 @@ public partial class ScheduleBuilder : IAsyncDisposable
                 return false;
             }
 
-            var savedProjectId = await Js.InvokeAsync<int?>(
+            var savedProjectId = ProjectIdFromQuery is int queryId && projects.Any(project => project.Id == queryId) ? queryId : await Js.InvokeAsync<int?>(
                 "facadePmScheduleBuilder.getSelectedProjectId");
             if (savedProjectId is null or <= 0)
             {

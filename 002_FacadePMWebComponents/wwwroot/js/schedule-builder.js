@@ -283,25 +283,12 @@
         clearSelectedProjectId: () => remove(keys.project)
     };
 
-    window.facadePmScheduleBottomPanel = {
+    // The resource drawer calls of this object come from resources.js; both files merge into it.
+    window.facadePmScheduleBottomPanel = Object.assign(window.facadePmScheduleBottomPanel || {}, {
         getRelationshipColumns() {
             const columns = read(keys.relationshipColumns);
             return Array.isArray(columns) ? columns.filter(column => typeof column === "string") : null;
         },
-        saveRelationshipColumns: columns => write(keys.relationshipColumns, Array.isArray(columns) ? columns : []),
-        showResourceDrawer() {
-            const dialog = document.getElementById("schedule-resource-editor");
-            if (dialog && !dialog.open) {
-                if (typeof dialog.showModal === "function") dialog.showModal();
-                else dialog.setAttribute("open", "");
-            }
-        },
-        closeResourceDrawer() {
-            const dialog = document.getElementById("schedule-resource-editor");
-            if (dialog && dialog.open) {
-                if (typeof dialog.close === "function") dialog.close();
-                else dialog.removeAttribute("open");
-            }
-        }
-    };
+        saveRelationshipColumns: columns => write(keys.relationshipColumns, Array.isArray(columns) ? columns : [])
+    });
 })();
