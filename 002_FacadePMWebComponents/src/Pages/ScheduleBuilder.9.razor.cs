@@ -450,6 +450,7 @@ public partial class ScheduleBuilder : IAsyncDisposable
             }
 
             await SelectFirstVisibleRowAsync();
+            await PersistSelectedProjectPreferenceAsync();
             return true;
         }
         catch (JSDisconnectedException)

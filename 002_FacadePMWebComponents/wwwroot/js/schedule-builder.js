@@ -11,7 +11,7 @@
         relationshipColumns: "facadePm.scheduleBuilder.relationshipColumns"
     };
     const clamp = (value, min, max) => Math.min(max, Math.max(min, value));
-    const state = { menu: null, drag: null, stretch: null, sync: [], draft: null };
+    const state = { menu: null, drag: null, stretch: null, sync: [], draft: null, observer: null };
 
     function read(key) {
         try {
@@ -94,6 +94,16 @@
         gantt.addEventListener("scroll", onGantt, { passive: true });
         state.sync.push({ table, gantt, onTable, onGantt });
         return true;
+    }
+
+    function fitAndSync() {
+        const thead = document.querySelector("#schedule-builder-table-grid thead");
+        const header = document.querySelector(".schedule-gantt-header");
+        if (thead && header) {
+            const height = `${Math.max(thead.offsetHeight, 44)}px`;
+            if (header.style.height !== height) header.style.height = height;
+        }
+        return syncWorksheetAndGantt();
     }
 
     function disposeSync() {
@@ -216,17 +226,27 @@
         },
 
         // The Gantt header sticks to the top of its scroll box (stylesheet); here its height follows
-        // the table header so the rows line up, and the two panes scroll together vertically.
+        // the table header so the rows line up, and the two panes scroll together vertically. A
+        // mutation observer repeats this whenever Blazor replaces the worksheet or the Gantt.
         freezeGanttTimelineHeader() {
-            const thead = document.querySelector("#schedule-builder-table-grid thead");
-            const header = document.querySelector(".schedule-gantt-header");
-            if (thead && header) {
-                header.style.height = `${Math.max(thead.offsetHeight, 44)}px`;
+            const ok = fitAndSync();
+            if (!state.observer) {
+                let queued = false;
+                state.observer = new MutationObserver(() => {
+                    if (queued) return;
+                    queued = true;
+                    window.requestAnimationFrame(() => { queued = false; fitAndSync(); });
+                });
+                state.observer.observe(document.body, { childList: true, subtree: true });
             }
-            return syncWorksheetAndGantt();
+            return ok;
         },
 
         disposeGanttWorksheetSync() {
+            if (state.observer) {
+                state.observer.disconnect();
+                state.observer = null;
+            }
             disposeSync();
         },
 
@@ -289,6 +309,9 @@
             const columns = read(keys.relationshipColumns);
             return Array.isArray(columns) ? columns.filter(column => typeof column === "string") : null;
         },
-        saveRelationshipColumns: columns => write(keys.relationshipColumns, Array.isArray(columns) ? columns : [])
+        // The page passes its string[] as the interop argument list itself, so each column key
+        // arrives as its own argument (an array is accepted too).
+        saveRelationshipColumns: (...columns) => write(keys.relationshipColumns,
+            (Array.isArray(columns[0]) ? columns[0] : columns).filter(column => typeof column === "string"))
     });
 })();
