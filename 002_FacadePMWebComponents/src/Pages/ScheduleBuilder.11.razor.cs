@@ -172,7 +172,7 @@ public partial class ScheduleBuilder : IAsyncDisposable
                 var isSelected = selectedActivityId.HasValue
                     && (selectedActivityId.Value == predecessor.Id || selectedActivityId.Value == successor.Id);
                 var isDimmed = selectedActivityId.HasValue && !isSelected;
-                var hasWarning = link.DateCheck?.Severity is ActivityRelationshipDateCheckSeverity.Info
+                var hasWarning = link.DateCheck?.Severity is ActivityRelationshipDateCheckSeverity.Error
                     or ActivityRelationshipDateCheckSeverity.Warning;
                 var isCritical = ScheduleBuilderGanttVisualModel.IsCriticalRelationship(
                     link.RelationshipId,

@@ -46,7 +46,7 @@ public partial class ScheduleBuilder
         // top bar and messages.
         if (selectedProjectId <= 0)
         {
-            builder.AddMarkupContent(107, "<p class=\"empty-state\"></p>");
+            builder.AddMarkupContent(107, "<p class=\"empty-state\">Select a project to open its schedule.</p>");
             return;
         }
 

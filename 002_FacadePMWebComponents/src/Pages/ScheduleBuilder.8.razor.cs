@@ -564,7 +564,7 @@ public partial class ScheduleBuilder : ComponentBase, IAsyncDisposable
     private static string DateCheckIssueTitle(ActivityRelationshipVisualSummary summary)
     {
         var issues = summary.Predecessors.Concat(summary.Successors)
-            .Where(link => link.DateCheck is { Severity: ActivityRelationshipDateCheckSeverity.Warning or ActivityRelationshipDateCheckSeverity.Info })
+            .Where(link => link.DateCheck is { Severity: ActivityRelationshipDateCheckSeverity.Warning or ActivityRelationshipDateCheckSeverity.Error })
             .Select(DateCheckTitle)
             .ToList();
 

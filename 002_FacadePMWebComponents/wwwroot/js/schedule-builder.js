@@ -133,6 +133,15 @@
         }
     }
 
+    // Some browsers start an HTML drag only when it carries data; the page itself tracks which
+    // activities are dragged, so a marker is enough.
+    document.addEventListener("dragstart", e => {
+        if (e.dataTransfer && e.target instanceof Element && e.target.closest("tr.schedule-activity-row")) {
+            e.dataTransfer.effectAllowed = "move";
+            e.dataTransfer.setData("text/plain", "facadepm-schedule-activity");
+        }
+    });
+
     window.facadePmScheduleBuilder = {
         registerContextMenuDismissal(dotNetRef) {
             this.disposeContextMenuDismissal();
