@@ -931,7 +931,7 @@ public class ProjectWbs : ComponentBase, IAsyncDisposable
     {
         // The circuit may already be gone when the component is disposed, so a disconnected JS
         // runtime is ignored.
-        try { await JS.InvokeVoidAsync("facadePmProjectWbs.dispose"); } catch (JSDisconnectedException) { }
+        try { await JS.InvokeVoidAsync("facadePmProjectWbs.dispose"); } catch (JSDisconnectedException) { } catch (InvalidOperationException) { }
         dotNetReference?.Dispose();
     }
 
