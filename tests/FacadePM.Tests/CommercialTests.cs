@@ -96,7 +96,7 @@ public class CommercialTests
         var service = scope.ServiceProvider.GetRequiredService<DashboardMetricsService>();
 
         var all = await service.GetMetricsAsync();
-        Assert.Equal((2, 3, 1, 2), (all.TotalProjects, all.TotalActivities, all.CompletedActivities, all.DelayedActivities));
+        Assert.Equal((2, 3, 1, 1), (all.TotalProjects, all.TotalActivities, all.CompletedActivities, all.DelayedActivities));
         Assert.Equal((2, 1, 2), (all.TotalResources, all.ActiveResources, all.TotalResourceAllocations));
         Assert.Equal(new Dictionary<string, int> { ["Complete"] = 1, ["InProgress"] = 1, ["Delayed"] = 1 }, all.ActivitiesByStatus);
         Assert.Equal(new Dictionary<string, int> { ["Labour"] = 1, ["Equipment"] = 1 }, all.ResourcesByType);

@@ -15,12 +15,11 @@ public sealed class DashboardMetricsService(IDbContextFactory<FacadePmDbContext>
     /// <summary>
     /// Null covers every non-archived project; an id restricts every figure to that project (for
     /// resources: those allocated to its activities). An activity is delayed when its status is
-    /// Delayed, or when it is not Complete or Cancelled and its planned finish is before today.
+    /// Delayed.
     /// </summary>
     public async Task<DashboardMetrics> GetMetricsAsync(int? projectId = null)
     {
         await using var db = await dbFactory.CreateDbContextAsync();
-        var today = DateOnly.FromDateTime(DateTime.Today);
 
         var projectIds = await db.Projects.AsNoTracking()
             .Where(p => !p.IsArchived && (projectId == null || p.Id == projectId))
@@ -63,8 +62,7 @@ public sealed class DashboardMetricsService(IDbContextFactory<FacadePmDbContext>
             TotalProjects = projectIds.Count,
             TotalActivities = activities.Count,
             CompletedActivities = activities.Count(a => a.Status == ActivityStatus.Complete),
-            DelayedActivities = activities.Count(a => a.Status == ActivityStatus.Delayed
-                || (a.Status is not (ActivityStatus.Complete or ActivityStatus.Cancelled) && a.PlannedFinishDate < today)),
+            DelayedActivities = activities.Count(a => a.Status == ActivityStatus.Delayed),
             TotalResources = resources.Count,
             ActiveResources = resources.Count(r => r.IsActive),
             TotalResourceAllocations = allocations.Count,
