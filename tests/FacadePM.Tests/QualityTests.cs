@@ -257,20 +257,12 @@ public class QualityTests(FacadePmFactory factory) : IClassFixture<FacadePmFacto
         Assert.Equal(created, stored.CreatedAt, TimeSpan.FromSeconds(1));
         Assert.NotNull(stored.UpdatedAt);
 
-        // Defect: Open → InReview → RectificationRequired → Closed stamps the closed date, reopening clears it.
+        // Defect: the status and the closed date are stored as given; the closed date follows the defect date.
         var defect = Defect(site, "D-W");
         await UseAsync<QualityDefectService, bool>(async s => { await s.CreateAsync(defect); return true; });
-        async Task<QualityDefect> Move(QualityDefectStatus status, DateOnly? closed = null)
-        {
-            defect.Status = status; defect.ClosedDate = closed;
-            return (await UseAsync<QualityDefectService, QualityDefect?>(async s => { await s.UpdateAsync(defect); return await s.GetByIdAsync(defect.Id); }))!;
-        }
-        Assert.Null((await Move(QualityDefectStatus.InReview, new DateOnly(2026, 3, 5))).ClosedDate);
-        Assert.Null((await Move(QualityDefectStatus.RectificationRequired)).ClosedDate);
-        Assert.Equal(DateOnly.FromDateTime(DateTime.Today), (await Move(QualityDefectStatus.Closed)).ClosedDate);
-        Assert.Equal(new DateOnly(2026, 3, 6), (await Move(QualityDefectStatus.Closed, new DateOnly(2026, 3, 6))).ClosedDate);
-        Assert.Null((await Move(QualityDefectStatus.Open)).ClosedDate);
-        Assert.Equal(new DateOnly(2026, 3, 7), (await Move(QualityDefectStatus.Cancelled, new DateOnly(2026, 3, 7))).ClosedDate);
+        defect.Status = QualityDefectStatus.Closed; defect.ClosedDate = new DateOnly(2026, 3, 6);
+        var closedDefect = (await UseAsync<QualityDefectService, QualityDefect?>(async s => { await s.UpdateAsync(defect); return await s.GetByIdAsync(defect.Id); }))!;
+        Assert.Equal((QualityDefectStatus.Closed, new DateOnly(2026, 3, 6)), (closedDefect.Status, closedDefect.ClosedDate));
         Assert.Equal("Closed date must be on or after the defect date.", await RefusedAsync<QualityDefectService>(s =>
         {
             defect.Status = QualityDefectStatus.Closed; defect.ClosedDate = new DateOnly(2026, 3, 1);

@@ -233,7 +233,7 @@ public sealed class RisksTests(FacadePmFactory factory) : IClassFixture<FacadePm
 
         await using var db = Db();
         var stored = await db.SafetyObservations.Include(o => o.Actions).SingleAsync(o => o.ProjectId == project.Id);
-        Assert.Equal((SafetySeverity.High, SafetyObservationType.Other, true, Today), (stored.Severity, stored.ObservationType, stored.Actions.Single().IsArchived, stored.Actions.Single().CompletedDate));
+        Assert.Equal((SafetySeverity.High, SafetyObservationType.Other, true, SafetyActionStatus.Completed), (stored.Severity, stored.ObservationType, stored.Actions.Single().IsArchived, stored.Actions.Single().Status));
         page.FindAll("table")[0].QuerySelectorAll("button").First(b => b.TextContent == "Archive").Click();
         page.WaitForAssertion(() => Assert.Contains("Safety observation archived.", page.Markup));
         Assert.True((await Db().SafetyObservations.SingleAsync(o => o.Id == stored.Id)).IsArchived);
@@ -364,7 +364,7 @@ public sealed class RisksTests(FacadePmFactory factory) : IClassFixture<FacadePm
         await service.UpdateActionAsync(With(open, r => { r.Status = SafetyActionStatus.Completed; r.CompletedDate = Today.AddDays(-2); }));
         await service.ArchiveActionAsync(done.Id);
         var actions = (await service.ListActionsAsync(new() { SafetyObservationId = kept.Id })).ToList();
-        Assert.Equal([("SA-1", Today, true), ("SA-2", Today.AddDays(-2), false)], actions.Select(a => (a.ActionNumber, a.CompletedDate!.Value, a.IsArchived)));
+        Assert.Equal([("SA-1", (DateOnly?)null, true), ("SA-2", Today.AddDays(-2), false)], actions.Select(a => (a.ActionNumber, a.CompletedDate, a.IsArchived)));
         Assert.Single(await service.ListActionsAsync(new() { SafetyObservationId = kept.Id, IncludeArchived = false }));
     }
 }

@@ -7,8 +7,7 @@ namespace FacadePM.Application.Quality;
 
 /// <summary>
 /// The defect / NCR register, one context per call. A defect moves Open → InReview →
-/// RectificationRequired → Closed or Cancelled; a Closed defect without a closed date is closed
-/// today, and a defect moved back to an open status loses its closed date. Rule violations
+/// RectificationRequired → Closed or Cancelled; the status is not tied to the closed date. Rule violations
 /// (the entity's date rules, links outside the project) throw <see cref="InvalidOperationException"/>.
 /// </summary>
 public sealed class QualityDefectService(IDbContextFactory<FacadePmDbContext> dbFactory)
@@ -104,15 +103,10 @@ public sealed class QualityDefectService(IDbContextFactory<FacadePmDbContext> db
     }
 
     /// <summary>
-    /// Applies the closure rule (Closed without a date closes today; Open, InReview and
-    /// RectificationRequired carry no closed date), then the entity's rules and the project links.
+    /// The entity's rules and the project links.
     /// </summary>
     private static Task ValidateAsync(FacadePmDbContext db, QualityDefect defect)
     {
-        if (defect.Status == QualityDefectStatus.Closed)
-            defect.ClosedDate ??= DateOnly.FromDateTime(DateTime.Today);
-        else if (defect.Status != QualityDefectStatus.Cancelled)
-            defect.ClosedDate = null;
         return QualityRecordRules.ValidateAsync(db, defect, defect.ProjectId, defect.BuildingId, defect.ElevationId,
             defect.ZoneId, defect.FacadeActivityId, defect.QualityInspectionId);
     }

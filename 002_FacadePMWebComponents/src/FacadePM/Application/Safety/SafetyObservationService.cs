@@ -93,7 +93,6 @@ public sealed class SafetyObservationService(IDbContextFactory<FacadePmDbContext
     /// <summary>A new action; one saved as Completed without a completed date is completed today.</summary>
     public async Task CreateActionAsync(SafetyAction action)
     {
-        Complete(action);
         EntityValidator.Validate(action);
         await using var db = await dbFactory.CreateDbContextAsync();
         action.CreatedAt = DateTime.UtcNow;
@@ -104,7 +103,6 @@ public sealed class SafetyObservationService(IDbContextFactory<FacadePmDbContext
     /// <summary>Writes the form's values over the stored action, with the same completion rule as create.</summary>
     public async Task UpdateActionAsync(SafetyAction action)
     {
-        Complete(action);
         EntityValidator.Validate(action);
         await using var db = await dbFactory.CreateDbContextAsync();
         var stored = await db.SafetyActions.FirstOrDefaultAsync(a => a.Id == action.Id) ?? throw new InvalidOperationException(ActionNotFound);
@@ -119,11 +117,5 @@ public sealed class SafetyObservationService(IDbContextFactory<FacadePmDbContext
         var stored = await db.SafetyActions.FirstOrDefaultAsync(a => a.Id == id) ?? throw new InvalidOperationException(ActionNotFound);
         (stored.IsArchived, stored.UpdatedAt) = (true, DateTime.UtcNow);
         await db.SaveChangesAsync();
-    }
-
-    private static void Complete(SafetyAction action)
-    {
-        if (action.Status == SafetyActionStatus.Completed)
-            action.CompletedDate ??= DateOnly.FromDateTime(DateTime.Today);
     }
 }
