@@ -27,12 +27,12 @@ public class ScheduleAnalysisTests(FacadePmFactory factory) : IClassFixture<Faca
         Assert.Contains("Project was not found.", await browser.GetStringAsync("/critical-path?projectId=999999"));
     }
 
-    private static async Task<int> SeedAsync(IServiceProvider services)
+    internal static async Task<int> SeedAsync(IServiceProvider services, string projectNumber = "P-7")
     {
         var db = services.GetRequiredService<FacadePmDbContext>();
         var project = new Project
         {
-            Name = "Tower", ProjectNumber = "P-7", ClientName = "Client", Location = "Site", PlannedStartDate = Mon, PlannedFinishDate = D(30), ScheduleDataDate = Mon,
+            Name = "Tower", ProjectNumber = projectNumber, ClientName = "Client", Location = "Site", PlannedStartDate = Mon, PlannedFinishDate = D(30), ScheduleDataDate = Mon,
             ProjectCalendar = new ProjectCalendar { Name = "Site 5-day", Exceptions = { new ProjectCalendarException { Date = D(9), Name = "Holiday" } } }
         };
         FacadeActivity Add(string code, int start, int finish, int days) =>
