@@ -1,4 +1,3 @@
-using System.ComponentModel.DataAnnotations;
 using FacadePM.Domain.Enums;
 
 namespace FacadePM.Application.Documents;
@@ -52,12 +51,7 @@ internal static class DocumentControlRules
     /// Runs the attribute and IValidatableObject rules; throws InvalidOperationException whose
     /// message lists every failure, which the pages show as their error message.
     /// </summary>
-    public static void Validate(object entity)
-    {
-        var results = new List<ValidationResult>();
-        if (!Validator.TryValidateObject(entity, new ValidationContext(entity), results, validateAllProperties: true))
-            throw new InvalidOperationException(string.Join(" ", results.Select(result => result.ErrorMessage)));
-    }
+    public static void Validate(object entity) => EntityValidator.Validate(entity);
 
     /// <summary>True when the text is blank or the value contains it, ignoring case.</summary>
     public static bool Matches(string? term, params string?[] values) =>

@@ -1,4 +1,3 @@
-using System.ComponentModel.DataAnnotations;
 using FacadePM.Infrastructure.Data;
 using Microsoft.EntityFrameworkCore;
 
@@ -14,9 +13,7 @@ internal static class QualityRecordRules
     public static async Task ValidateAsync(FacadePmDbContext db, object record, int projectId, int? buildingId, int? elevationId, int? zoneId,
         int? activityId, int? inspectionId = null, int? defectId = null)
     {
-        var results = new List<ValidationResult>();
-        if (!Validator.TryValidateObject(record, new ValidationContext(record), results, validateAllProperties: true))
-            throw new InvalidOperationException(string.Join(" ", results.Select(result => result.ErrorMessage)));
+        EntityValidator.Validate(record);
         if (!await db.Projects.AnyAsync(project => project.Id == projectId))
             throw new InvalidOperationException("The selected project was not found.");
         if (buildingId is not null && !await db.Buildings.AnyAsync(building => building.Id == buildingId && building.ProjectId == projectId))

@@ -1,8 +1,10 @@
 using System.Globalization;
 using System.Text;
 using FacadePM.Application.Dashboard;
+using FacadePM.Application.Documents;
 using FacadePM.Application.Quality;
 using FacadePM.Application.Resources;
+using FacadePM.Application.Risk;
 using FacadePM.Application.Scheduling;
 using FacadePM.Domain.Enums;
 using FacadePM.Infrastructure.Data;
@@ -213,10 +215,10 @@ public sealed class ProjectStatusPackService(
                 && item.Status != RiskActionStatus.Completed && item.Status != RiskActionStatus.Cancelled)
             .OrderBy(item => item.ActionNumber).ToListAsync();
         foreach (var risk in risks.Where(risk => (risk.Category != RiskCategory.Opportunity && risk.ResidualScore >= 12) || Overdue(risk.ReviewDueDate)))
-            Action("Risk", RiskRating(risk.ResidualScore), $"{risk.RiskNumber} {risk.Title}", risk.RiskOwner, risk.ReviewDueDate, risk.Status, risk.RiskNumber,
+            Action("Risk", ProjectRiskService.Rating(risk.ResidualScore), $"{risk.RiskNumber} {risk.Title}", risk.RiskOwner, risk.ReviewDueDate, risk.Status, risk.RiskNumber,
                 $"{risk.Category}; residual score {risk.ResidualScore}" + (Overdue(risk.ReviewDueDate) ? "; review overdue" : ""));
         foreach (var action in riskActions.Where(action => Overdue(action.DueDate)))
-            Action("Risk", RiskRating(action.ProjectRisk!.ResidualScore), $"{action.ActionNumber} {action.Description}", action.ActionOwner, action.DueDate, action.Status,
+            Action("Risk", ProjectRiskService.Rating(action.ProjectRisk!.ResidualScore), $"{action.ActionNumber} {action.Description}", action.ActionOwner, action.DueDate, action.Status,
                 $"{action.ProjectRisk.RiskNumber}/{action.ActionNumber}", "Treatment action " + Due(action.DueDate, date).ToLowerInvariant());
         var threats = risks.Where(risk => risk.Category != RiskCategory.Opportunity).ToList();
         Section("Risk", "Open risks", risks.Count,
@@ -279,9 +281,6 @@ public sealed class ProjectStatusPackService(
         };
     }
 
-    /// <summary>Low under 6, Medium 6-11, High 12-19, Extreme 20 or more.</summary>
-    internal static string RiskRating(int score) => score >= 20 ? "Extreme" : score >= 12 ? "High" : score >= 6 ? "Medium" : "Low";
-
     /// <summary>"Overdue by 2 day(s)", "Due today", "Due in 3 day(s)" or "No due date", against the report date.</summary>
     internal static string Due(DateOnly? due, DateOnly date) => due is not { } day ? "No due date"
         : day < date ? $"Overdue by {date.DayNumber - day.DayNumber} day(s)"
@@ -295,22 +294,18 @@ public sealed class ProjectStatusPackService(
     /// </summary>
     internal static async Task<List<OpenRegisterItem>> OpenDocumentControlAsync(FacadePmDbContext db, int? projectId)
     {
-        ProjectDocumentStatus[] documentDone = [ProjectDocumentStatus.Approved, ProjectDocumentStatus.ApprovedWithComments, ProjectDocumentStatus.Rejected,
-            ProjectDocumentStatus.Closed, ProjectDocumentStatus.Superseded];
-        ProjectRfiStatus[] rfiOpen = [ProjectRfiStatus.Draft, ProjectRfiStatus.Open, ProjectRfiStatus.Submitted, ProjectRfiStatus.UnderReview];
-        ProjectSubmittalStatus[] submittalOpen = [ProjectSubmittalStatus.Draft, ProjectSubmittalStatus.Submitted, ProjectSubmittalStatus.UnderReview, ProjectSubmittalStatus.ReviseAndResubmit];
-        var items = await db.ProjectDocuments.AsNoTracking()
-            .Where(d => !d.IsArchived && !d.Project!.IsArchived && (projectId == null || d.ProjectId == projectId) && d.ClosedDate == null && !documentDone.Contains(d.Status))
-            .Select(d => new OpenRegisterItem("Document", d.Project!.ProjectNumber, d.DocumentNumber, d.Title, d.Status.ToString(), d.ResponsibleParty ?? "", d.DueDate))
-            .ToListAsync();
-        items.AddRange(await db.ProjectRfis.AsNoTracking()
-            .Where(r => !r.IsArchived && !r.Project!.IsArchived && (projectId == null || r.ProjectId == projectId) && r.ClosedDate == null && rfiOpen.Contains(r.Status))
-            .Select(r => new OpenRegisterItem("RFI", r.Project!.ProjectNumber, r.RfiNumber, r.Title, r.Status.ToString(), r.ResponsibleParty, r.DueDate))
-            .ToListAsync());
-        items.AddRange(await db.ProjectSubmittals.AsNoTracking()
-            .Where(s => !s.IsArchived && !s.Project!.IsArchived && (projectId == null || s.ProjectId == projectId) && s.ClosedDate == null && submittalOpen.Contains(s.Status))
-            .Select(s => new OpenRegisterItem("Submittal", s.Project!.ProjectNumber, s.SubmittalNumber, s.Title, s.Status.ToString(), s.ResponsibleParty, s.ReviewDueDate))
-            .ToListAsync());
+        var items = (await db.ProjectDocuments.AsNoTracking()
+            .Where(d => !d.IsArchived && !d.Project!.IsArchived && (projectId == null || d.ProjectId == projectId))
+            .Select(d => new { d.Status, d.ClosedDate, Item = new OpenRegisterItem("Document", d.Project!.ProjectNumber, d.DocumentNumber, d.Title, d.Status.ToString(), d.ResponsibleParty ?? "", d.DueDate) })
+            .ToListAsync()).Where(d => DocumentControlRules.IsOpen(d.Status, d.ClosedDate)).Select(d => d.Item).ToList();
+        items.AddRange((await db.ProjectRfis.AsNoTracking()
+            .Where(r => !r.IsArchived && !r.Project!.IsArchived && (projectId == null || r.ProjectId == projectId))
+            .Select(r => new { r.Status, r.ClosedDate, Item = new OpenRegisterItem("RFI", r.Project!.ProjectNumber, r.RfiNumber, r.Title, r.Status.ToString(), r.ResponsibleParty, r.DueDate) })
+            .ToListAsync()).Where(r => DocumentControlRules.IsOpen(r.Status, r.ClosedDate)).Select(r => r.Item));
+        items.AddRange((await db.ProjectSubmittals.AsNoTracking()
+            .Where(s => !s.IsArchived && !s.Project!.IsArchived && (projectId == null || s.ProjectId == projectId))
+            .Select(s => new { s.Status, s.ClosedDate, Item = new OpenRegisterItem("Submittal", s.Project!.ProjectNumber, s.SubmittalNumber, s.Title, s.Status.ToString(), s.ResponsibleParty, s.ReviewDueDate) })
+            .ToListAsync()).Where(s => DocumentControlRules.IsOpen(s.Status, s.ClosedDate)).Select(s => s.Item));
         return items.OrderBy(item => item.DueDate ?? DateOnly.MaxValue).ThenBy(item => item.Register).ThenBy(item => item.ProjectNumber).ThenBy(item => item.Reference).ToList();
     }
 
