@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Text;
+using FacadePM.Application.Reporting;
 using FacadePM.Domain.Enums;
 using FacadePM.Infrastructure.Data;
 using Microsoft.EntityFrameworkCore;
@@ -104,10 +105,7 @@ public sealed class DocumentControlDashboardService(IDbContextFactory<FacadePmDb
         var csv = new StringBuilder("Register,Project,Reference,Title,Detail,Status,Responsible,Due date,Due status\r\n");
         foreach (var row in rows)
             csv.Append(string.Join(",", new[] { row.Register, row.ProjectNumber, row.Reference, row.Title, row.Detail, row.Status, row.ResponsibleParty,
-                row.DueDate is { } due ? Date(due) : "", row.DueStatus }.Select(Quote))).Append("\r\n");
+                row.DueDate is { } due ? Date(due) : "", row.DueStatus }.Select(ReportPackText.Quote))).Append("\r\n");
         return csv.ToString();
     }
-
-    private static string Quote(string value) =>
-        value.IndexOfAny([',', '"', '\r', '\n']) >= 0 ? $"\"{value.Replace("\"", "\"\"")}\"" : value;
 }

@@ -157,14 +157,11 @@ public sealed class ProgressClaimReportService(IDbContextFactory<FacadePmDbConte
     private static string Csv(string[] header, IEnumerable<object?[]> rows)
     {
         var csv = new StringBuilder();
-        csv.Append(string.Join(",", header.Select(Quote))).Append("\r\n");
+        csv.Append(string.Join(",", header.Select(ReportPackText.Quote))).Append("\r\n");
         foreach (var row in rows)
-            csv.Append(string.Join(",", row.Select(v => Quote(v is decimal d ? Number(d) : Convert.ToString(v, CultureInfo.InvariantCulture) ?? string.Empty)))).Append("\r\n");
+            csv.Append(string.Join(",", row.Select(v => ReportPackText.Quote(v is decimal d ? Number(d) : Convert.ToString(v, CultureInfo.InvariantCulture) ?? string.Empty)))).Append("\r\n");
         return csv.ToString();
     }
-
-    private static string Quote(string value) =>
-        value.IndexOfAny([',', '"', '\r', '\n']) >= 0 ? $"\"{value.Replace("\"", "\"\"")}\"" : value;
 
     private static string Cell(string? value) => string.IsNullOrWhiteSpace(value) ? "-" : value.Replace("|", "\\|").Replace("\n", " ");
 

@@ -14,11 +14,14 @@ internal static class ReportPackText
 {
     public static string Csv(IEnumerable<string> headers, IEnumerable<IEnumerable<string>> rows)
     {
-        static string Cell(string value) => value.IndexOfAny([',', '"', '\n', '\r']) >= 0 ? $"\"{value.Replace("\"", "\"\"")}\"" : value;
-        var text = new StringBuilder().AppendLine(string.Join(",", headers.Select(Cell)));
-        foreach (var row in rows) text.AppendLine(string.Join(",", row.Select(Cell)));
+        var text = new StringBuilder().AppendLine(string.Join(",", headers.Select(Quote)));
+        foreach (var row in rows) text.AppendLine(string.Join(",", row.Select(Quote)));
         return text.ToString();
     }
+
+    /// <summary>RFC 4180: a cell with a comma, quote or line break is quoted, its quotes doubled.</summary>
+    public static string Quote(string value) =>
+        value.IndexOfAny([',', '"', '\n', '\r']) >= 0 ? $"\"{value.Replace("\"", "\"\"")}\"" : value;
 
     /// <summary>A header line, a separator and one line per row; pipes and line breaks in cells are flattened.</summary>
     public static void AppendTable(StringBuilder text, IReadOnlyList<string> headers, IEnumerable<IEnumerable<string>> rows)

@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Text;
+using FacadePM.Application.Reporting;
 using FacadePM.Application.Scheduling;
 using FacadePM.Domain.Entities;
 using FacadePM.Domain.Enums;
@@ -235,8 +236,8 @@ public sealed class ResourceAwarePlanningReviewService(
             Warnings = warnings,
             Periods = periods,
             Activities = rows,
-            PeriodCsvText = Csv(PeriodHeaders, periods.Select(PeriodCells)),
-            ActivityCsvText = Csv(["Activity", "Name", "Planned start", "Planned finish", "Status", "Percent complete", "Float status", "Total float (working days)",
+            PeriodCsvText = ReportPackText.Csv(PeriodHeaders, periods.Select(PeriodCells)),
+            ActivityCsvText = ReportPackText.Csv(["Activity", "Name", "Planned start", "Planned finish", "Status", "Percent complete", "Float status", "Total float (working days)",
                     "Responsible party", "Location", "Allocations", "Missing allocation", "Blocked", "Notes"],
                 rows.Select(row => new[] { row.ActivityCode, row.ActivityName, Date(row.PlannedStart), Date(row.PlannedFinish), row.Status.ToString(),
                     Number(row.PercentComplete), row.FloatStatusLabel, row.TotalFloatWorkingDays?.ToString(CultureInfo.InvariantCulture) ?? "", row.ResponsibleParty,
@@ -303,14 +304,6 @@ public sealed class ResourceAwarePlanningReviewService(
             .AppendLine($"| {string.Join(" | ", PeriodHeaders)} |")
             .AppendLine($"|{string.Concat(PeriodHeaders.Select(_ => "---|"))}");
         foreach (var period in report.Periods) text.AppendLine($"| {string.Join(" | ", PeriodCells(period).Select(cell => cell.Replace("|", "/")))} |");
-        return text.ToString();
-    }
-
-    private static string Csv(IEnumerable<string> headers, IEnumerable<string[]> rows)
-    {
-        static string Cell(string value) => value.IndexOfAny([',', '"', '\n', '\r']) >= 0 ? $"\"{value.Replace("\"", "\"\"")}\"" : value;
-        var text = new StringBuilder().AppendLine(string.Join(",", headers.Select(Cell)));
-        foreach (var row in rows) text.AppendLine(string.Join(",", row.Select(Cell)));
         return text.ToString();
     }
 

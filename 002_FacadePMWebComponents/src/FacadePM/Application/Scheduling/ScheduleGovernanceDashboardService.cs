@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Text;
+using FacadePM.Application.Reporting;
 using FacadePM.Domain.Enums;
 using FacadePM.Infrastructure.Data;
 using Microsoft.EntityFrameworkCore;
@@ -151,7 +152,7 @@ public sealed class ScheduleGovernanceDashboardService(IDbContextFactory<FacadeP
             csv.AppendLine(string.Join(",", new[] { row.EventType, row.EventDateUtc.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture), row.Status,
                 row.CurrentFinishDate?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) ?? "", row.ProposedFinishDate?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) ?? "",
                 row.WorkingDayImprovement?.ToString(CultureInfo.InvariantCulture) ?? "", row.AffectedActivityCount.ToString(CultureInfo.InvariantCulture), row.WarningCount.ToString(CultureInfo.InvariantCulture),
-                row.ApprovalRecordId?.ToString() ?? "", row.ApplyAuditId?.ToString() ?? "", row.ReversalAuditId?.ToString() ?? "", row.Notes ?? "" }.Select(ScheduleReportingPackService.Csv)));
+                row.ApprovalRecordId?.ToString() ?? "", row.ApplyAuditId?.ToString() ?? "", row.ReversalAuditId?.ToString() ?? "", row.Notes ?? "" }.Select(ReportPackText.Quote)));
 
         return new ScheduleGovernanceDashboardReport
         {

@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Text;
+using FacadePM.Application.Reporting;
 using FacadePM.Infrastructure.Data;
 using Microsoft.EntityFrameworkCore;
 
@@ -99,7 +100,7 @@ public sealed class ScheduleReportingPackService(
         lines.ForEach(line => summary.AppendLine(line));
         summary.AppendLine($"Rows: {rows.Count}; warnings: {warnings.Count}").AppendLine("Read-only: no activity dates were changed.");
         var csv = new StringBuilder().AppendLine(string.Join(",", header));
-        rows.ForEach(row => csv.AppendLine(string.Join(",", row.Cells.Select(Csv))));
+        rows.ForEach(row => csv.AppendLine(string.Join(",", row.Cells.Select(ReportPackText.Quote))));
         return new ScheduleReportingPackReport
         {
             ProjectId = request.ProjectId,
@@ -119,7 +120,4 @@ public sealed class ScheduleReportingPackService(
     private static string Date(DateOnly? date) => date?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) ?? "";
 
     private static string Number(int? value) => value?.ToString(CultureInfo.InvariantCulture) ?? "";
-
-    internal static string Csv(string value) =>
-        value.IndexOfAny([',', '"', '\n', '\r']) >= 0 ? "\"" + value.Replace("\"", "\"\"") + "\"" : value;
 }
