@@ -153,6 +153,7 @@ public class ActivitiesTests
         Assert.Empty(await service.ListAsync(new ActivityDependencyFilter()));
         var archived = Assert.Single(await service.ListAsync(new ActivityDependencyFilter { IncludeArchived = true, DependencyType = ActivityDependencyType.StartToStart }));
         Assert.Equal((second.Id, true), (archived.PredecessorActivityId, archived.IsArchived));
+        Assert.Empty(await scope.ServiceProvider.GetRequiredService<FacadeActivityRelationshipService>().ListAsync(a.Id));
         await Assert.ThrowsAsync<InvalidOperationException>(() => service.ArchiveAsync(999));
     }
 }

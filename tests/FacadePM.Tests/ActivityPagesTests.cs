@@ -1,5 +1,6 @@
 using Bunit;
 using FacadePM.Application.Activities;
+using FacadePM.Application.Scheduling;
 using FacadePM.Infrastructure.Data;
 using FacadePM.Web.Components.Pages;
 using Microsoft.AspNetCore.Components;
@@ -95,6 +96,41 @@ public class ActivityPagesTests
     }
 
     [Fact]
+    public async Task EditPageAndRegisterKeepOneSetOfLinksForTheLookaheadAndTheSchedule()
+    {
+        var (provider, context, services) = await StartAsync();
+        await using var _ = provider;
+        using var __ = context;
+        var (a, _, _, _, _) = await SeedAsync(services);
+        var activities = services.GetRequiredService<FacadeActivityService>();
+        var first = await activities.CreateAsync(Request(a.Id, "Brackets"));
+        var second = await activities.CreateAsync(Request(a.Id, "Panels"));
+        var third = await activities.CreateAsync(Request(a.Id, "Sealant"));
+        var edit = context.Render<EditActivity>(parameters => parameters.Add(page => page.Id, second.Id));
+        edit.Find(".relationship-form select").Change(first.Id.ToString());
+        edit.Find("button:contains('Add predecessor')").Click();
+        edit.WaitForAssertion(() => Assert.Contains("F0010 - Brackets (FS)", edit.Markup));
+
+        context.Services.GetRequiredService<NavigationManager>().NavigateTo($"activity-dependencies?projectId={a.Id}");
+        var register = context.Render<ActivityDependencies>();
+        Assert.Contains("F0020 - Panels", Assert.Single(register.FindAll("table.data-table tbody tr")).TextContent);
+        var lookahead = await services.GetRequiredService<LookaheadPlanningService>().GetLookaheadAsync(new LookaheadPlanningFilter { ProjectId = a.Id, StartDate = new(2026, 2, 1), FinishDate = new(2026, 2, 28) });
+        Assert.Equal("F0010", lookahead.Single(row => row.Activity.Id == second.Id).BlockingDependencies.Single().PredecessorActivity!.ActivityCode);
+
+        register.FindAll("select")[3].Change(second.Id.ToString());
+        register.FindAll("select")[4].Change(third.Id.ToString());
+        register.Find("form").Submit();
+        register.WaitForAssertion(() => Assert.Contains("Activity dependency created.", register.Markup));
+        async Task<DateOnly?> ThirdStartAsync() => (await services.GetRequiredService<ProjectScheduleCalculationService>().CalculateAsync(a.Id, dataDate: new(2026, 2, 2)))
+            .Calculation.Activities.Single(row => row.ActivityId == third.Id).EarlyStart;
+        Assert.Equal(new DateOnly(2026, 2, 16), await ThirdStartAsync());
+
+        register.FindAll("button:contains('Archive')")[1].Click();
+        register.WaitForAssertion(() => Assert.Contains("Activity dependency archived.", register.Markup));
+        Assert.Equal(new DateOnly(2026, 2, 2), await ThirdStartAsync());
+    }
+
+    [Fact]
     public async Task QuickAddSavesTheGridWithThePreviewedCodes()
     {
         var (provider, context, services) = await StartAsync();
@@ -143,6 +179,6 @@ public class ActivityPagesTests
 
         page.Find("button:contains('Archive')").Click();
         page.WaitForAssertion(() => Assert.Contains("Activity dependency archived.", page.Markup));
-        Assert.True((await Db(services).ActivityDependencies.SingleAsync()).IsArchived);
+        Assert.True((await Db(services).FacadeActivityRelationships.SingleAsync()).IsArchived);
     }
 }

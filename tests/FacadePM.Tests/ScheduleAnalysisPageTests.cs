@@ -85,7 +85,7 @@ public class ScheduleAnalysisPageTests(FacadePmFactory factory) : IClassFixture<
         page.WaitForAssertion(() => Assert.Equal(5, page.FindAll("tbody tr").Count));
         Assert.All(page.FindAll("tbody tr"), row => Assert.Equal("P-DASHTower", row.Children[1].TextContent));
         Assert.Contains("Total activities</span><strong>5</strong>", page.Markup);
-        Assert.Contains("Blocked</span><strong>2</strong>", page.Markup);
+        Assert.Contains("Blocked</span><strong>4</strong>", page.Markup);
         Assert.Equal("A10 - A10 work", page.FindAll("tbody tr")[1].Children[8].TextContent);
     }
 
@@ -100,7 +100,7 @@ public class ScheduleAnalysisPageTests(FacadePmFactory factory) : IClassFixture<
         page.WaitForAssertion(() => Assert.Equal(["A20", "A35", "A40"], page.FindAll("tbody tr td:first-child strong").Select(cell => cell.TextContent)));
         var rows = page.FindAll("tbody tr");
         Assert.Equal(("Blocked(1 blocker(s))", "A10 (FinishToStart, lag 0)"), (Squash(rows[0].Children[6].TextContent), rows[0].Children[7].TextContent));
-        Assert.Equal(("No dependencies", "None"), (Squash(rows[2].Children[6].TextContent), rows[2].Children[7].TextContent));
+        Assert.Equal(("Blocked(2 blocker(s))", "A20 (FinishToStart, lag 0); A35 (FinishToStart, lag 0); A99 (FinishToStart, lag 0)"), (Squash(rows[2].Children[6].TextContent), rows[2].Children[7].TextContent));
     }
 
     [Fact]

@@ -41,8 +41,6 @@ public class ScheduleAnalysisTests(FacadePmFactory factory) : IClassFixture<Faca
         (a40.ConstraintType, a40.ConstraintDate, a99.IsArchived) = (ScheduleConstraintType.FinishNoLaterThan, D(16), true);
         foreach (var (pred, succ, lag) in new[] { (a10, a20, 0), (a10, a30, 0), (a30, a35, 1), (a20, a40, 0), (a35, a40, 0), (a99, a40, 0) })
             db.FacadeActivityRelationships.Add(new FacadeActivityRelationship { Project = project, PredecessorActivity = pred, SuccessorActivity = succ, LagDays = lag, LagBasis = ScheduleLagBasis.WorkingDays, CreatedUtc = DateTime.UtcNow });
-        foreach (var (pred, succ) in new[] { (a10, a20), (a30, a35) })
-            db.ActivityDependencies.Add(new ActivityDependency { Project = project, PredecessorActivity = pred, SuccessorActivity = succ, CreatedUtc = DateTime.UtcNow });
         await db.SaveChangesAsync();
         return project.Id;
     }
@@ -127,7 +125,7 @@ public class ScheduleAnalysisTests(FacadePmFactory factory) : IClassFixture<Faca
         var dashboard = scope.ServiceProvider.GetRequiredService<ScheduleDashboardService>();
         var summary = await dashboard.GetSummaryAsync(new ScheduleDashboardFilter { ProjectId = projectId, StartDate = D(-14), FinishDate = D(42) });
         var rows = summary.Rows.ToDictionary(row => row.ActivityCode);
-        Assert.Equal((5, 1, 4, 2, 5), (summary.TotalActiveActivities, summary.InProgressCount, summary.NotStartedCount, summary.BlockedCount, summary.OverdueCount));
+        Assert.Equal((5, 1, 4, 4, 5), (summary.TotalActiveActivities, summary.InProgressCount, summary.NotStartedCount, summary.BlockedCount, summary.OverdueCount));
         Assert.Equal((1, 1), (rows["A10"].StartVarianceDays!.Value, rows["A10"].StartWorkingDayVariance!.Value));
         Assert.Equal(("Blocked", "A10"), (rows["A20"].HealthLabel, rows["A20"].BlockingDependencies.Single().PredecessorActivity!.ActivityCode));
         Assert.StartsWith("Behind schedule", summary.OverallSchedulePosition);

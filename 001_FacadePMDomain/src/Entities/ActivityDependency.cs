@@ -4,7 +4,8 @@ using FacadePM.Domain.Enums;
 namespace FacadePM.Domain.Entities;
 
 /// <summary>
-/// A planning dependency between two activities of one project, kept in the dependency register.
+/// A planning dependency between two activities of one project as the dependency register shows it:
+/// a view of a <see cref="FacadeActivityRelationship"/>, with the same id and type values; not a table.
 /// </summary>
 public class ActivityDependency
 {

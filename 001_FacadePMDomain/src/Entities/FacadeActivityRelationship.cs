@@ -31,6 +31,11 @@ public class FacadeActivityRelationship
     [StringLength(2000)]
     public string? Notes { get; set; }
 
+    /// <summary>Archived links stay in the dependency register and are skipped by every schedule reader.</summary>
+    public bool IsArchived { get; set; }
+
+    public DateTime? ArchivedAt { get; set; }
+
     /// <summary>
     /// CreatedUtc has no default here, unlike other records, so the creator must set it.
     /// </summary>

@@ -8,7 +8,8 @@ namespace FacadePM.Application.Activities;
 
 /// <summary>
 /// Predecessor/successor links between activities of one project (FS, SS, FF, SF with a lag),
-/// one context per call. Rule violations throw <see cref="InvalidOperationException"/>.
+/// one context per call. Rule violations throw <see cref="InvalidOperationException"/>. The lists
+/// leave out links archived on the dependency register.
 /// </summary>
 public sealed class FacadeActivityRelationshipService(IDbContextFactory<FacadePmDbContext> dbFactory)
 {
@@ -116,6 +117,7 @@ public sealed class FacadeActivityRelationshipService(IDbContextFactory<FacadePm
             .Include(relationship => relationship.PredecessorActivity)
             .Include(relationship => relationship.SuccessorActivity)
             .Where(predicate)
+            .Where(relationship => !relationship.IsArchived)
             .OrderBy(relationship => relationship.Id)
             .ToListAsync();
     }

@@ -52,7 +52,7 @@ public sealed class ProgrammeDataExchangeService(IDbContextFactory<FacadePmDbCon
         var activities = await db.FacadeActivities.AsNoTracking().Where(activity => activity.ProjectId == projectId && !activity.IsArchived)
             .OrderBy(activity => activity.ActivityCode).ToListAsync();
         var activityCodes = activities.ToDictionary(activity => activity.Id, activity => activity.ActivityCode);
-        var relationships = (await db.FacadeActivityRelationships.AsNoTracking().Where(link => link.ProjectId == projectId).ToListAsync())
+        var relationships = (await db.FacadeActivityRelationships.AsNoTracking().Where(link => link.ProjectId == projectId && !link.IsArchived).ToListAsync())
             .Where(link => activityCodes.ContainsKey(link.PredecessorActivityId) && activityCodes.ContainsKey(link.SuccessorActivityId))
             .OrderBy(link => activityCodes[link.PredecessorActivityId]).ThenBy(link => activityCodes[link.SuccessorActivityId]);
 
@@ -224,7 +224,7 @@ public sealed class ProgrammeDataExchangeService(IDbContextFactory<FacadePmDbCon
             projectWbs.UnionWith(await db.ProjectWbsNodes.Where(node => node.ProjectId == id && !node.IsArchived).Select(node => node.Code).ToListAsync());
             foreach (var activity in await db.FacadeActivities.AsNoTracking().Where(activity => activity.ProjectId == id).ToListAsync())
                 projectActivities[activity.ActivityCode] = activity;
-            projectLinks.UnionWith((await db.FacadeActivityRelationships.Where(link => link.ProjectId == id)
+            projectLinks.UnionWith((await db.FacadeActivityRelationships.Where(link => link.ProjectId == id && !link.IsArchived)
                 .Select(link => new { P = link.PredecessorActivity!.ActivityCode, S = link.SuccessorActivity!.ActivityCode }).ToListAsync()).Select(link => (link.P, link.S)));
         }
         else

@@ -134,7 +134,7 @@ public sealed class ResourceAwarePlanningReviewService(
         var activityIds = activities.Select(item => item.Id).ToList();
         var projectIds = activities.Select(item => item.ProjectId).Distinct().ToList();
         var network = await db.FacadeActivities.AsNoTracking().Where(item => projectIds.Contains(item.ProjectId) && !item.IsArchived).ToListAsync();
-        var relationships = await db.FacadeActivityRelationships.AsNoTracking().Where(item => projectIds.Contains(item.ProjectId)).ToListAsync();
+        var relationships = await db.FacadeActivityRelationships.AsNoTracking().Where(item => projectIds.Contains(item.ProjectId) && !item.IsArchived).ToListAsync();
         var allocations = await db.ResourceAllocations.AsNoTracking().Include(item => item.Resource)
             .Where(item => activityIds.Contains(item.FacadeActivityId) && item.AssignmentStatus != ResourceAssignmentStatus.Cancelled).ToListAsync();
         var floats = new Dictionary<int, int?>();

@@ -1,4 +1,5 @@
-using System.ComponentModel.DataAnnotations;
+using System.Linq.Expressions;
+using FacadePM.Application.Activities;
 using FacadePM.Domain.Entities;
 using FacadePM.Domain.Enums;
 using FacadePM.Infrastructure.Data;
@@ -7,11 +8,31 @@ using Microsoft.EntityFrameworkCore;
 namespace FacadePM.Application.Scheduling;
 
 /// <summary>
-/// The activity dependency register, one context per call. Rule violations throw
+/// The activity dependency register over the schedule's own links (<see cref="FacadeActivityRelationship"/>
+/// rows, shown as <see cref="ActivityDependency"/>), one context per call. Rule violations throw
 /// <see cref="InvalidOperationException"/> with the message the page shows.
 /// </summary>
-public sealed class ActivityDependencyService(IDbContextFactory<FacadePmDbContext> dbFactory)
+public sealed class ActivityDependencyService(IDbContextFactory<FacadePmDbContext> dbFactory, FacadeActivityRelationshipService relationships)
 {
+    /// <summary>A link as the register shows it; the dependency type takes the relationship type's value.</summary>
+    internal static readonly Expression<Func<FacadeActivityRelationship, ActivityDependency>> AsDependency = link => new ActivityDependency
+    {
+        Id = link.Id,
+        ProjectId = link.ProjectId,
+        PredecessorActivityId = link.PredecessorActivityId,
+        SuccessorActivityId = link.SuccessorActivityId,
+        DependencyType = (ActivityDependencyType)(int)link.RelationshipType,
+        LagDays = link.LagDays,
+        Notes = link.Notes,
+        IsArchived = link.IsArchived,
+        ArchivedAt = link.ArchivedAt,
+        CreatedUtc = link.CreatedUtc,
+        UpdatedUtc = link.UpdatedUtc,
+        Project = link.Project,
+        PredecessorActivity = link.PredecessorActivity,
+        SuccessorActivity = link.SuccessorActivity
+    };
+
     /// <summary>
     /// Dependencies matching the filter (project, type, archived, text in codes, names or notes),
     /// with project and both activities loaded, by project number and activity codes.
@@ -19,15 +40,11 @@ public sealed class ActivityDependencyService(IDbContextFactory<FacadePmDbContex
     public async Task<IEnumerable<ActivityDependency>> ListAsync(ActivityDependencyFilter filter)
     {
         await using var db = await dbFactory.CreateDbContextAsync();
-        var query = db.ActivityDependencies.AsNoTracking()
-            .Include(dependency => dependency.Project)
-            .Include(dependency => dependency.PredecessorActivity)
-            .Include(dependency => dependency.SuccessorActivity)
-            .AsQueryable();
+        var query = db.FacadeActivityRelationships.AsNoTracking();
         if (filter.ProjectId is > 0)
             query = query.Where(dependency => dependency.ProjectId == filter.ProjectId);
-        if (filter.DependencyType is not null)
-            query = query.Where(dependency => dependency.DependencyType == filter.DependencyType);
+        if (filter.DependencyType is { } type)
+            query = query.Where(dependency => dependency.RelationshipType == (ActivityRelationshipType)type);
         if (!filter.IncludeArchived)
             query = query.Where(dependency => !dependency.IsArchived);
         if (!string.IsNullOrWhiteSpace(filter.SearchText))
@@ -43,6 +60,7 @@ public sealed class ActivityDependencyService(IDbContextFactory<FacadePmDbContex
             .OrderBy(dependency => dependency.Project!.ProjectNumber)
             .ThenBy(dependency => dependency.PredecessorActivity!.ActivityCode)
             .ThenBy(dependency => dependency.SuccessorActivity!.ActivityCode)
+            .Select(AsDependency)
             .ToListAsync();
     }
 
@@ -62,62 +80,46 @@ public sealed class ActivityDependencyService(IDbContextFactory<FacadePmDbContex
     public async Task<ActivityDependency?> GetByIdAsync(int id)
     {
         await using var db = await dbFactory.CreateDbContextAsync();
-        return await db.ActivityDependencies.AsNoTracking().FirstOrDefaultAsync(dependency => dependency.Id == id);
+        return await db.FacadeActivityRelationships.AsNoTracking().Where(dependency => dependency.Id == id).Select(AsDependency).FirstOrDefaultAsync();
     }
 
-    /// <summary>Stores a copy of the given dependency after the checks; sets CreatedUtc.</summary>
-    public async Task CreateAsync(ActivityDependency dependency)
-    {
-        await using var db = await dbFactory.CreateDbContextAsync();
-        var stored = new ActivityDependency { CreatedUtc = DateTime.UtcNow };
-        await ApplyAsync(db, stored, dependency);
-        db.ActivityDependencies.Add(stored);
-        await db.SaveChangesAsync();
-    }
+    /// <summary>Stores the dependency as a link after the link rules of <see cref="FacadeActivityRelationshipService"/>.</summary>
+    public Task CreateAsync(ActivityDependency dependency) => relationships.CreateAsync(Request(dependency, ScheduleLagBasis.CalendarDays));
 
     /// <summary>
-    /// Copies project, activities, type, lag and notes of a detached copy onto the stored row;
-    /// archive state and CreatedUtc stay. Sets UpdatedUtc.
+    /// Copies project, activities, type, lag and notes of a detached copy onto the stored link
+    /// through the link rules; lag basis, archive state and CreatedUtc stay.
     /// </summary>
     public async Task UpdateAsync(ActivityDependency dependency)
     {
         await using var db = await dbFactory.CreateDbContextAsync();
-        var stored = await db.ActivityDependencies.FirstOrDefaultAsync(item => item.Id == dependency.Id)
+        var stored = await db.FacadeActivityRelationships.AsNoTracking().FirstOrDefaultAsync(item => item.Id == dependency.Id)
             ?? throw new InvalidOperationException("Activity dependency was not found.");
-        await ApplyAsync(db, stored, dependency);
-        stored.UpdatedUtc = DateTime.UtcNow;
-        await db.SaveChangesAsync();
+        await relationships.UpdateAsync(Request(dependency, stored.LagBasis));
     }
 
     /// <summary>Sets IsArchived and ArchivedAt (UTC).</summary>
     public async Task ArchiveAsync(int id)
     {
         await using var db = await dbFactory.CreateDbContextAsync();
-        var stored = await db.ActivityDependencies.FirstOrDefaultAsync(item => item.Id == id)
+        var stored = await db.FacadeActivityRelationships.FirstOrDefaultAsync(item => item.Id == id)
             ?? throw new InvalidOperationException("Activity dependency was not found.");
         stored.IsArchived = true;
         stored.ArchivedAt = DateTime.UtcNow;
         await db.SaveChangesAsync();
     }
 
-    private static async Task ApplyAsync(FacadePmDbContext db, ActivityDependency stored, ActivityDependency source)
+    private static ActivityRelationshipRequest Request(ActivityDependency dependency, ScheduleLagBasis lagBasis) => new()
     {
-        stored.ProjectId = source.ProjectId;
-        stored.PredecessorActivityId = source.PredecessorActivityId;
-        stored.SuccessorActivityId = source.SuccessorActivityId;
-        stored.DependencyType = source.DependencyType;
-        stored.LagDays = source.LagDays;
-        stored.Notes = string.IsNullOrWhiteSpace(source.Notes) ? null : source.Notes.Trim();
-        var results = new List<ValidationResult>();
-        if (!Validator.TryValidateObject(stored, new ValidationContext(stored), results, validateAllProperties: true))
-            throw new InvalidOperationException(string.Join(" ", results.Select(result => result.ErrorMessage)));
-        if (stored.PredecessorActivityId == stored.SuccessorActivityId)
-            throw new InvalidOperationException("The predecessor and the successor must be different activities.");
-        var inProject = await db.FacadeActivities.CountAsync(activity => activity.ProjectId == stored.ProjectId
-            && (activity.Id == stored.PredecessorActivityId || activity.Id == stored.SuccessorActivityId));
-        if (inProject != 2)
-            throw new InvalidOperationException("Both activities must belong to the selected project.");
-    }
+        Id = dependency.Id,
+        ProjectId = dependency.ProjectId,
+        PredecessorActivityId = dependency.PredecessorActivityId,
+        SuccessorActivityId = dependency.SuccessorActivityId,
+        RelationshipType = (ActivityRelationshipType)dependency.DependencyType,
+        LagDays = dependency.LagDays,
+        LagBasis = lagBasis,
+        Notes = dependency.Notes
+    };
 }
 
 /// <summary>Filter of the dependency register; a null or 0 project means all projects.</summary>

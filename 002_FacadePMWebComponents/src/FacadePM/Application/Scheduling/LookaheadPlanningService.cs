@@ -15,7 +15,7 @@ public sealed class LookaheadActivityRow
 }
 
 /// <summary>
-/// Work planned in the coming window, with dependency blockers (ActivityDependency rows). Done
+/// Work planned in the coming window, with dependency blockers (the activities' links). Done
 /// and cancelled activities are left out unless the status filter asks for them.
 /// </summary>
 public sealed class LookaheadPlanningService(IDbContextFactory<FacadePmDbContext> dbFactory)

@@ -46,7 +46,7 @@ public sealed class ProjectScheduleCalculationService(IDbContextFactory<FacadePm
 
         var activities = await db.FacadeActivities.AsNoTracking().Where(activity => activity.ProjectId == projectId && !activity.IsArchived)
             .OrderBy(activity => activity.ActivityCode).ThenBy(activity => activity.Id).ToListAsync(ct);
-        var relationships = await db.FacadeActivityRelationships.AsNoTracking().Where(relationship => relationship.ProjectId == projectId).ToListAsync(ct);
+        var relationships = await db.FacadeActivityRelationships.AsNoTracking().Where(relationship => relationship.ProjectId == projectId && !relationship.IsArchived).ToListAsync(ct);
         var input = new ScheduleCalculationInput
         {
             Activities = activities,

@@ -25,7 +25,7 @@ public sealed class ScheduleDashboardFilter : ScheduleActivityFilter;
 
 public sealed class LookaheadPlanningFilter : ScheduleActivityFilter;
 
-/// <summary>The query both pages share, and the ActivityDependency blockers of its rows.</summary>
+/// <summary>The query both pages share, and the activity-link blockers of its rows.</summary>
 internal static class ScheduleActivityQuery
 {
     /// <summary>Active activities of active projects matching the filter, with project and location.</summary>
@@ -51,11 +51,11 @@ internal static class ScheduleActivityQuery
         return await query.OrderBy(activity => activity.PlannedStartDate).ThenBy(activity => activity.ActivityCode).ToListAsync(ct);
     }
 
-    /// <summary>Non-archived dependency rows by successor id, with the predecessor activity.</summary>
+    /// <summary>Non-archived activity links as dependency rows by successor id, with the predecessor activity.</summary>
     public static async Task<ILookup<int, ActivityDependency>> LoadDependenciesAsync(FacadePmDbContext db, IReadOnlyCollection<int> activityIds, CancellationToken ct)
     {
-        var rows = await db.ActivityDependencies.AsNoTracking().Include(dependency => dependency.PredecessorActivity)
-            .Where(dependency => !dependency.IsArchived && activityIds.Contains(dependency.SuccessorActivityId)).ToListAsync(ct);
+        var rows = await db.FacadeActivityRelationships.AsNoTracking()
+            .Where(dependency => !dependency.IsArchived && activityIds.Contains(dependency.SuccessorActivityId)).Select(ActivityDependencyService.AsDependency).ToListAsync(ct);
         return rows.ToLookup(dependency => dependency.SuccessorActivityId);
     }
 

@@ -53,7 +53,7 @@ public sealed class ScheduleDashboardSummary
 /// Planned against actual position of the activities in the window. Variances are actual minus
 /// planned (positive = late), in calendar and in project working days; an activity not yet
 /// started (finished) past its planned start (finish) compares with today. Overdue: not done and
-/// planned finish before today. Soon: within the next 7 days. Blockers: ActivityDependency rows
+/// planned finish before today. Soon: within the next 7 days. Blockers: activity links
 /// whose predecessor is not done.
 /// </summary>
 public sealed class ScheduleDashboardService(IDbContextFactory<FacadePmDbContext> dbFactory, ProjectCalendarService calendars, WorkingDayService workingDays)

@@ -9,7 +9,6 @@ namespace FacadePM.Infrastructure.Data;
 /// </summary>
 public class FacadePmDbContext(DbContextOptions<FacadePmDbContext> options) : DbContext(options)
 {
-    public DbSet<ActivityDependency> ActivityDependencies => Set<ActivityDependency>();
     public DbSet<ActivityLogEntry> ActivityLogEntries => Set<ActivityLogEntry>();
     public DbSet<ActivityResourceRequirement> ActivityResourceRequirements => Set<ActivityResourceRequirement>();
     public DbSet<ApplicationLicence> ApplicationLicences => Set<ApplicationLicence>();
@@ -102,8 +101,6 @@ public class FacadePmDbContext(DbContextOptions<FacadePmDbContext> options) : Db
             .HasOne(relationship => relationship.PredecessorActivity)
             .WithMany(activity => activity.SuccessorRelationships)
             .HasForeignKey(relationship => relationship.PredecessorActivityId);
-        modelBuilder.Entity<ActivityDependency>().HasOne(dependency => dependency.PredecessorActivity).WithMany().HasForeignKey(dependency => dependency.PredecessorActivityId);
-        modelBuilder.Entity<ActivityDependency>().HasOne(dependency => dependency.SuccessorActivity).WithMany().HasForeignKey(dependency => dependency.SuccessorActivityId);
 
         modelBuilder.Entity<ResourceCrewMember>()
             .HasOne(member => member.CrewResource)

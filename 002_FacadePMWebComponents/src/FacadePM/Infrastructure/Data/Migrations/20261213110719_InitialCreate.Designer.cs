@@ -20,54 +20,6 @@ namespace FacadePM.Infrastructure.Data.Migrations
 #pragma warning disable 612, 618
             modelBuilder.HasAnnotation("ProductVersion", "10.0.15");
 
-            modelBuilder.Entity("FacadePM.Domain.Entities.ActivityDependency", b =>
-                {
-                    b.Property<int>("Id")
-                        .ValueGeneratedOnAdd()
-                        .HasColumnType("INTEGER");
-
-                    b.Property<DateTime?>("ArchivedAt")
-                        .HasColumnType("TEXT");
-
-                    b.Property<DateTime>("CreatedUtc")
-                        .HasColumnType("TEXT");
-
-                    b.Property<int>("DependencyType")
-                        .HasColumnType("INTEGER");
-
-                    b.Property<bool>("IsArchived")
-                        .HasColumnType("INTEGER");
-
-                    b.Property<int>("LagDays")
-                        .HasColumnType("INTEGER");
-
-                    b.Property<string>("Notes")
-                        .HasMaxLength(1000)
-                        .HasColumnType("TEXT");
-
-                    b.Property<int>("PredecessorActivityId")
-                        .HasColumnType("INTEGER");
-
-                    b.Property<int>("ProjectId")
-                        .HasColumnType("INTEGER");
-
-                    b.Property<int>("SuccessorActivityId")
-                        .HasColumnType("INTEGER");
-
-                    b.Property<DateTime?>("UpdatedUtc")
-                        .HasColumnType("TEXT");
-
-                    b.HasKey("Id");
-
-                    b.HasIndex("PredecessorActivityId");
-
-                    b.HasIndex("ProjectId");
-
-                    b.HasIndex("SuccessorActivityId");
-
-                    b.ToTable("ActivityDependencies");
-                });
-
             modelBuilder.Entity("FacadePM.Domain.Entities.ActivityLogEntry", b =>
                 {
                     b.Property<int>("Id")
@@ -916,8 +868,14 @@ namespace FacadePM.Infrastructure.Data.Migrations
                         .ValueGeneratedOnAdd()
                         .HasColumnType("INTEGER");
 
+                    b.Property<DateTime?>("ArchivedAt")
+                        .HasColumnType("TEXT");
+
                     b.Property<DateTime>("CreatedUtc")
                         .HasColumnType("TEXT");
+
+                    b.Property<bool>("IsArchived")
+                        .HasColumnType("INTEGER");
 
                     b.Property<int>("LagBasis")
                         .HasColumnType("INTEGER");
@@ -4292,33 +4250,6 @@ namespace FacadePM.Infrastructure.Data.Migrations
                     b.HasIndex("ElevationId");
 
                     b.ToTable("Zones");
-                });
-
-            modelBuilder.Entity("FacadePM.Domain.Entities.ActivityDependency", b =>
-                {
-                    b.HasOne("FacadePM.Domain.Entities.FacadeActivity", "PredecessorActivity")
-                        .WithMany()
-                        .HasForeignKey("PredecessorActivityId")
-                        .OnDelete(DeleteBehavior.Cascade)
-                        .IsRequired();
-
-                    b.HasOne("FacadePM.Domain.Entities.Project", "Project")
-                        .WithMany()
-                        .HasForeignKey("ProjectId")
-                        .OnDelete(DeleteBehavior.Cascade)
-                        .IsRequired();
-
-                    b.HasOne("FacadePM.Domain.Entities.FacadeActivity", "SuccessorActivity")
-                        .WithMany()
-                        .HasForeignKey("SuccessorActivityId")
-                        .OnDelete(DeleteBehavior.Cascade)
-                        .IsRequired();
-
-                    b.Navigation("PredecessorActivity");
-
-                    b.Navigation("Project");
-
-                    b.Navigation("SuccessorActivity");
                 });
 
             modelBuilder.Entity("FacadePM.Domain.Entities.ActivityLogEntry", b =>

@@ -1397,46 +1397,6 @@ namespace FacadePM.Infrastructure.Data.Migrations
                 });
 
             migrationBuilder.CreateTable(
-                name: "ActivityDependencies",
-                columns: table => new
-                {
-                    Id = table.Column<int>(type: "INTEGER", nullable: false)
-                        .Annotation("Sqlite:Autoincrement", true),
-                    ProjectId = table.Column<int>(type: "INTEGER", nullable: false),
-                    PredecessorActivityId = table.Column<int>(type: "INTEGER", nullable: false),
-                    SuccessorActivityId = table.Column<int>(type: "INTEGER", nullable: false),
-                    DependencyType = table.Column<int>(type: "INTEGER", nullable: false),
-                    LagDays = table.Column<int>(type: "INTEGER", nullable: false),
-                    Notes = table.Column<string>(type: "TEXT", maxLength: 1000, nullable: true),
-                    IsArchived = table.Column<bool>(type: "INTEGER", nullable: false),
-                    ArchivedAt = table.Column<DateTime>(type: "TEXT", nullable: true),
-                    CreatedUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
-                    UpdatedUtc = table.Column<DateTime>(type: "TEXT", nullable: true)
-                },
-                constraints: table =>
-                {
-                    table.PrimaryKey("PK_ActivityDependencies", x => x.Id);
-                    table.ForeignKey(
-                        name: "FK_ActivityDependencies_FacadeActivities_PredecessorActivityId",
-                        column: x => x.PredecessorActivityId,
-                        principalTable: "FacadeActivities",
-                        principalColumn: "Id",
-                        onDelete: ReferentialAction.Cascade);
-                    table.ForeignKey(
-                        name: "FK_ActivityDependencies_FacadeActivities_SuccessorActivityId",
-                        column: x => x.SuccessorActivityId,
-                        principalTable: "FacadeActivities",
-                        principalColumn: "Id",
-                        onDelete: ReferentialAction.Cascade);
-                    table.ForeignKey(
-                        name: "FK_ActivityDependencies_Projects_ProjectId",
-                        column: x => x.ProjectId,
-                        principalTable: "Projects",
-                        principalColumn: "Id",
-                        onDelete: ReferentialAction.Cascade);
-                });
-
-            migrationBuilder.CreateTable(
                 name: "ActivityLogEntries",
                 columns: table => new
                 {
@@ -1600,6 +1560,8 @@ namespace FacadePM.Infrastructure.Data.Migrations
                     LagDays = table.Column<int>(type: "INTEGER", nullable: false),
                     LagBasis = table.Column<int>(type: "INTEGER", nullable: false),
                     Notes = table.Column<string>(type: "TEXT", maxLength: 2000, nullable: true),
+                    IsArchived = table.Column<bool>(type: "INTEGER", nullable: false),
+                    ArchivedAt = table.Column<DateTime>(type: "TEXT", nullable: true),
                     CreatedUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
                     UpdatedUtc = table.Column<DateTime>(type: "TEXT", nullable: true)
                 },
@@ -2551,21 +2513,6 @@ namespace FacadePM.Infrastructure.Data.Migrations
                 });
 
             migrationBuilder.CreateIndex(
-                name: "IX_ActivityDependencies_PredecessorActivityId",
-                table: "ActivityDependencies",
-                column: "PredecessorActivityId");
-
-            migrationBuilder.CreateIndex(
-                name: "IX_ActivityDependencies_ProjectId",
-                table: "ActivityDependencies",
-                column: "ProjectId");
-
-            migrationBuilder.CreateIndex(
-                name: "IX_ActivityDependencies_SuccessorActivityId",
-                table: "ActivityDependencies",
-                column: "SuccessorActivityId");
-
-            migrationBuilder.CreateIndex(
                 name: "IX_ActivityLogEntries_FacadeActivityId",
                 table: "ActivityLogEntries",
                 column: "FacadeActivityId");
@@ -3368,9 +3315,6 @@ namespace FacadePM.Infrastructure.Data.Migrations
             migrationBuilder.DropForeignKey(
                 name: "FK_ResourceLevellingReversalAudits_ResourceLevellingScenarios_ResourceLevellingScenarioId",
                 table: "ResourceLevellingReversalAudits");
-
-            migrationBuilder.DropTable(
-                name: "ActivityDependencies");
 
             migrationBuilder.DropTable(
                 name: "ActivityLogEntries");
