@@ -1,12 +1,15 @@
 using Bunit;
 using FacadePM.Application.Activities;
+using FacadePM.Application.Commercial;
 using FacadePM.Application.Scheduling;
+using FacadePM.Domain.Enums;
 using FacadePM.Infrastructure.Data;
 using FacadePM.Web.Components.Pages;
 using Microsoft.AspNetCore.Components;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using static FacadePM.Tests.ActivitiesTests;
+using static FacadePM.Tests.CommercialTests;
 
 namespace FacadePM.Tests;
 
@@ -93,6 +96,31 @@ public class ActivityPagesTests
         page.WaitForAssertion(() => Assert.EndsWith("/activities", context.Services.GetRequiredService<NavigationManager>().Uri));
         var saved = (await Db(services).FacadeActivities.FindAsync(second.Id))!;
         Assert.Equal((50m, zoneA.Id, (int?)null), (saved.PercentComplete, saved.ZoneId, saved.WbsNodeId));
+    }
+
+    [Fact]
+    public async Task EditLinksTheBudgetItemThatCashFlowAndClaimSuggestionsPrice()
+    {
+        var (provider, context, services) = await StartAsync();
+        await using var _ = provider;
+        using var __ = context;
+        var (a, b, _, _, _) = await SeedAsync(services);
+        var (budget, claim) = (NewBudget(a, "B1", 100, 50), NewClaim(a, "C1", ClaimStatus.Draft));
+        services.GetRequiredService<FacadePmDbContext>().AddRange(budget, NewBudget(b, "B2", 1, 1), claim);
+        await services.GetRequiredService<FacadePmDbContext>().SaveChangesAsync();
+        var activity = await services.GetRequiredService<FacadeActivityService>().CreateAsync(Request(a.Id, "Panels"));
+        var page = context.Render<EditActivity>(parameters => parameters.Add(edit => edit.Id, activity.Id));
+
+        Assert.Equal(["No budget item", "B1 - Budget B1"], page.FindAll("form select")[3].Children.Select(option => option.TextContent));
+        page.FindAll("form select")[3].Change(budget.Id.ToString());
+        page.Find("form").Submit();
+        page.WaitForAssertion(() => Assert.EndsWith("/activities", context.Services.GetRequiredService<NavigationManager>().Uri));
+
+        var rows = await services.GetRequiredService<CashFlowForecastGenerationService>().GenerateForecastRowsAsync(
+            new CashFlowForecastGenerationOptions { ProjectId = a.Id, PeriodStart = new(2026, 2, 1), PeriodEnd = new(2026, 2, 28), IncludeRevenue = true });
+        Assert.Equal(5000m, Assert.Single(rows).ForecastAmount);
+        var suggestion = Assert.Single(await services.GetRequiredService<ProgressClaimSuggestionService>().GetSuggestionsAsync(claim.Id));
+        Assert.Equal((budget.Id, 50m, 500m), (suggestion.BudgetItemId, suggestion.Rate, suggestion.CurrentClaimAmount));
     }
 
     [Fact]

@@ -29,6 +29,7 @@ public partial class EditActivity
     private List<Project> projects = [];
     private List<Zone> zones = [];
     private List<ProjectWbsNode> wbsNodes = [];
+    private List<BudgetItem> budgetItems = [];
     private List<FacadeActivity> projectActivities = [];
     private List<FacadeActivityRelationship> predecessors = [];
     private List<FacadeActivityRelationship> successors = [];
@@ -46,6 +47,9 @@ public partial class EditActivity
     private IEnumerable<ProjectWbsNode> ProjectWbsNodes => activity?.ProjectId is > 0
         ? wbsNodes.Where(node => node.ProjectId == activity.ProjectId)
         : wbsNodes;
+    private IEnumerable<BudgetItem> ProjectBudgetItems => activity?.ProjectId is > 0
+        ? budgetItems.Where(item => item.ProjectId == activity.ProjectId)
+        : budgetItems;
     /// <summary>
     /// The activity itself, archived activities and activities of other projects are excluded, so a
     /// link can only join two live activities of the same project and never an activity to itself.
@@ -64,6 +68,7 @@ public partial class EditActivity
         projects = await db.Projects.OrderBy(p => p.ProjectNumber).ToListAsync();
         zones = await db.Zones.Include(z => z.Elevation).ThenInclude(e => e.Building).OrderBy(z => z.Name).ToListAsync();
         wbsNodes = await db.ProjectWbsNodes.Where(node => !node.IsArchived).OrderBy(node => node.Code).ToListAsync();
+        budgetItems = await db.BudgetItems.Where(item => !item.IsArchived).OrderBy(item => item.Code).ToListAsync();
         // An unknown Id gives null, which leaves the page showing "Activity not found" and skips
         // loading relationship data. Untracked, so the zone/WBS/project loaded above are not
         // fixed up as navigations that Update would write back over the edited foreign keys.
