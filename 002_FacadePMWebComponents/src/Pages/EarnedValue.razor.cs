@@ -126,6 +126,9 @@ public partial class EarnedValue : ComponentBase
 
     private async Task SaveSettingsAsync()
     {
+        message = null;
+        error = null;
+
         try
         {
             await EarnedValueService.SaveProjectSettingsAsync(new(selectedProjectId, dataDate, defaultRule, settingsNotes));
@@ -140,6 +143,9 @@ public partial class EarnedValue : ComponentBase
 
     private async Task SaveRowAsync(EditableRow row)
     {
+        message = null;
+        error = null;
+
         try
         {
             await SaveRowCoreAsync(row);
@@ -236,6 +242,9 @@ public partial class EarnedValue : ComponentBase
     }
     private async Task CaptureAsync()
     {
+        message = null;
+        error = null;
+
         try
         {
             var authenticationState = await AuthenticationStateProvider.GetAuthenticationStateAsync();
