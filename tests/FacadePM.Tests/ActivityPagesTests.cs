@@ -139,12 +139,13 @@ public class ActivityPagesTests
         edit.Find("button:contains('Add predecessor')").Click();
         edit.WaitForAssertion(() => Assert.Contains("F0010 - Brackets (FS)", edit.Markup));
 
-        context.Services.GetRequiredService<NavigationManager>().NavigateTo($"activity-dependencies?projectId={a.Id}");
         var register = context.Render<ActivityDependencies>();
         Assert.Contains("F0020 - Panels", Assert.Single(register.FindAll("table.data-table tbody tr")).TextContent);
         var lookahead = await services.GetRequiredService<LookaheadPlanningService>().GetLookaheadAsync(new LookaheadPlanningFilter { ProjectId = a.Id, StartDate = new(2026, 2, 1), FinishDate = new(2026, 2, 28) });
         Assert.Equal("F0010", lookahead.Single(row => row.Activity.Id == second.Id).BlockingDependencies.Single().PredecessorActivity!.ActivityCode);
 
+        register.FindAll("select")[0].Change(a.Id.ToString());
+        register.WaitForAssertion(() => Assert.Contains("F0030 - Sealant", register.FindAll("select")[4].InnerHtml));
         register.FindAll("select")[3].Change(second.Id.ToString());
         register.FindAll("select")[4].Change(third.Id.ToString());
         register.Find("form").Submit();
@@ -183,30 +184,5 @@ public class ActivityPagesTests
         page.WaitForAssertion(() => Assert.Contains("Saved 3 activities.", page.Markup));
         var saved = await Db(services).FacadeActivities.Where(activity => activity.Name.StartsWith("Row")).OrderBy(activity => activity.Name).Select(activity => activity.ActivityCode).ToListAsync();
         Assert.Equal(["F0110", "F0120", "F0130"], saved);
-    }
-
-    [Fact]
-    public async Task DependencyPageReloadsActivitiesOnProjectChangeAndKeepsItsMessages()
-    {
-        var (provider, context, services) = await StartAsync();
-        await using var _ = provider;
-        using var __ = context;
-        var (a, _, _, _, _) = await SeedAsync(services);
-        var activities = services.GetRequiredService<FacadeActivityService>();
-        var first = await activities.CreateAsync(Request(a.Id, "Brackets"));
-        var second = await activities.CreateAsync(Request(a.Id, "Panels"));
-        var page = context.Render<ActivityDependencies>();
-
-        page.FindAll("select")[0].Change(a.Id.ToString());
-        page.WaitForAssertion(() => Assert.Contains("F0010 - Brackets", page.FindAll("select")[3].InnerHtml));
-        page.FindAll("select")[3].Change(first.Id.ToString());
-        page.FindAll("select")[4].Change(second.Id.ToString());
-        page.Find("form").Submit();
-        page.WaitForAssertion(() => Assert.Contains("Activity dependency created.", page.Markup));
-        Assert.Single(page.FindAll("table.data-table tbody tr"));
-
-        page.Find("button:contains('Archive')").Click();
-        page.WaitForAssertion(() => Assert.Contains("Activity dependency archived.", page.Markup));
-        Assert.True((await Db(services).FacadeActivityRelationships.SingleAsync()).IsArchived);
     }
 }
