@@ -254,11 +254,12 @@ public class BudgetItems : ComponentBase
 
     private async Task LoadAsync()
     {
-        // The query-string project only seeds the filter while no project is picked, so a user's
-        // own choice survives later reloads; Reset clears both so the seed stops applying.
+        // The query-string project seeds the filter once and is then cleared, so a user's own
+        // choice, including All projects, survives later reloads; Reset clears both as well.
         if (ProjectId.HasValue && projectId == 0)
         {
             projectId = ProjectId.Value;
+            ProjectId = null;
         }
 
         // A fresh context per load comes from the factory because a Blazor Server circuit can run
