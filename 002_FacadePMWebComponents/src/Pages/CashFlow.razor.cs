@@ -332,20 +332,22 @@ public class CashFlow : ComponentBase
 
     private async Task LoadAsync()
     {
-        // Query parameters seed the filters and defaults only while the matching field is still
-        // unset (projectId 0, typeFilter blank). Without this guard, every Apply or Save would
-        // snap the user's choice back to the URL value. ResetFiltersAsync clears the parameters so
-        // a reset stays reset.
+        // Query parameters seed the filters and defaults once, while the matching field is still
+        // unset (projectId 0, typeFilter blank), and are then cleared. Without this, every Apply
+        // or Save would snap the user's choice back to the URL value. ResetFiltersAsync clears the
+        // parameters so a reset stays reset.
         if (ProjectId.HasValue && projectId == 0)
         {
             projectId = ProjectId.Value;
             generationOptions.ProjectId = ProjectId.Value;
             item.ProjectId = ProjectId.Value;
+            ProjectId = null;
         }
 
         if (!string.IsNullOrWhiteSpace(Type) && string.IsNullOrWhiteSpace(typeFilter))
         {
             typeFilter = Type;
+            Type = null;
         }
 
         // A Source of "dashboard" marks where the link came from, not a filter value. Copying it
@@ -353,6 +355,7 @@ public class CashFlow : ComponentBase
         if (!string.IsNullOrWhiteSpace(Source) && string.IsNullOrWhiteSpace(sourceFilter) && Source != "dashboard")
         {
             sourceFilter = Source;
+            Source = null;
         }
 
         await using var db = await DbFactory.CreateDbContextAsync();
