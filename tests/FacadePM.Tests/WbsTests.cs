@@ -205,6 +205,10 @@ public class WbsTests(FacadePmFactory factory) : IClassFixture<FacadePmFactory>
         bad.WaitForAssertion(() => Assert.Contains("Planned start '2026-02-31' is not a date in yyyy-MM-dd format.", bad.Markup));
         bad.Find(".data-exchange-confirm-row input").Change(true);
         Assert.True(bad.Find("button:contains('Import validated rows')").HasAttribute("disabled"));
+
+        // A file over the 50 MiB upload limit is reported on the page instead of failing the handler.
+        bad.FindComponent<InputFile>().UploadFiles(InputFileContent.CreateFromBinary(new byte[52_428_801], "big.csv"));
+        bad.WaitForAssertion(() => Assert.Contains("exceeds the maximum of 52428800 bytes", bad.Markup));
     }
 
     [Fact]

@@ -649,15 +649,22 @@ public class ProgrammeImportExport : ComponentBase
         var file = args.File;
         selectedFileName = file.Name;
         // OpenReadStream throws once the upload passes MaxImportFileBytes, which is 50 MiB
-        // (52,428,800 bytes). That exception is not caught here, so an oversized file fails the
-        // event handler instead of setting errorMessage.
-        await using var stream = file.OpenReadStream(MaxImportFileBytes);
-        using var reader = new StreamReader(stream);
-        // The whole file is held in memory as a string and is sent again on preview and on apply.
-        // The preview and the save therefore read the same text, and the service is expected to
-        // validate it again on apply.
-        selectedFileContent = await reader.ReadToEndAsync();
-        statusMessage = $"Loaded {selectedFileName}. Choose the import mode, then click Preview import before saving.";
+        // (52,428,800 bytes). That exception is caught below and reported through errorMessage.
+        try
+        {
+            await using var stream = file.OpenReadStream(MaxImportFileBytes);
+            using var reader = new StreamReader(stream);
+            // The whole file is held in memory as a string and is sent again on preview and on apply.
+            // The preview and the save therefore read the same text, and the service is expected to
+            // validate it again on apply.
+            selectedFileContent = await reader.ReadToEndAsync();
+            statusMessage = $"Loaded {selectedFileName}. Choose the import mode, then click Preview import before saving.";
+        }
+        catch (Exception ex)
+        {
+            selectedFileContent = null;
+            errorMessage = ex.Message;
+        }
     }
 
     private async Task PreviewImportAsync()
