@@ -227,20 +227,22 @@ public class ProgressClaims : ComponentBase
 
     private async Task LoadAsync()
     {
-        // Query values seed a filter only while it is still at its "all" value, so a later Apply
-        // keeps what the user picked instead of reverting to the URL. Reset clears ProjectId and
-        // Status too, or this step would bring them back.
+        // Query values seed a filter only while it is still at its "all" value, and are then
+        // cleared, so a later Apply keeps what the user picked, including "all", instead of
+        // reverting to the URL. Reset clears ProjectId and Status too.
         if (ProjectId.HasValue && projectId == 0)
         {
             projectId = ProjectId.Value;
         }
+        ProjectId = null;
 
         // An empty statusFilter means "All statuses"; the query string fills it only then, on
-        // first load or after a reset.
+        // first load.
         if (!string.IsNullOrWhiteSpace(Status) && string.IsNullOrWhiteSpace(statusFilter))
         {
             statusFilter = Status;
         }
+        Status = null;
 
         // Each load opens and disposes its own short-lived context from the factory, so no tracked
         // entities carry over between loads or into ArchiveAsync.
