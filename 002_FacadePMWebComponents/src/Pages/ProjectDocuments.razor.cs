@@ -906,11 +906,17 @@ public class ProjectDocuments : ComponentBase
     {
         if (selectedDocument is null)
             return;
-        // Unlike the create and update handlers, this handler has no try/catch. A failure here is
-        // not turned into errorMessage.
-        await DocumentService.MarkRevisionCurrentAsync(selectedDocument.ProjectId, selectedDocument.Id, revisionId);
-        successMessage = "Document revision marked current.";
-        await RefreshSelectedDocumentAsync();
+        // Like the create and update handlers, a failure here is turned into errorMessage.
+        try
+        {
+            await DocumentService.MarkRevisionCurrentAsync(selectedDocument.ProjectId, selectedDocument.Id, revisionId);
+            successMessage = "Document revision marked current.";
+            await RefreshSelectedDocumentAsync();
+        }
+        catch (Exception exception)
+        {
+            errorMessage = exception.Message;
+        }
     }
 
     /// <summary>
