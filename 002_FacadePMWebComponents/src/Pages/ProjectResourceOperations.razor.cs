@@ -229,7 +229,7 @@ public class ProjectResourceOperations : ComponentBase
 
         // The "Select project" option has value 0, which maps back to the no-project state in
         // LoadAsync.
-        AddSelect(builder, 5, "Project ", projectId, value => projectId = value, () => projectId, options =>
+        AddSelect(builder, 5, "Project ", projectId, value => { if (value != projectId) { buildingId = 0; elevationId = 0; zoneId = 0; } projectId = value; }, () => projectId, options =>
         {
             options.AddMarkupContent(0, "<option value=\"0\">Select project</option>");
             foreach (var project in projects)
