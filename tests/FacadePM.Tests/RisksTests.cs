@@ -234,6 +234,16 @@ public sealed class RisksTests(FacadePmFactory factory) : IClassFixture<FacadePm
         await using var db = Db();
         var stored = await db.SafetyObservations.Include(o => o.Actions).SingleAsync(o => o.ProjectId == project.Id);
         Assert.Equal((SafetySeverity.High, SafetyObservationType.Other, true, SafetyActionStatus.Completed), (stored.Severity, stored.ObservationType, stored.Actions.Single().IsArchived, stored.Actions.Single().Status));
+        // An action edit left open is dropped when the observation's actions are opened again, so the
+        // blank form creates a new action instead of updating one with id 0.
+        page.FindAll("table")[1].QuerySelectorAll("button").First(b => b.TextContent == "Edit").Click();
+        Button(page, "Actions").Click();
+        page.WaitForAssertion(() => Assert.Contains("Create action", actionForm().TextContent));
+        ActionField("Action number").Change("SA-2");
+        ActionField("Description").Change("Brief the crew");
+        ActionField("Responsible party").Change("Scaffold Co");
+        actionForm().Submit();
+        page.WaitForAssertion(() => Assert.Contains("Safety action created.", page.Markup));
         page.FindAll("table")[0].QuerySelectorAll("button").First(b => b.TextContent == "Archive").Click();
         page.WaitForAssertion(() => Assert.Contains("Safety observation archived.", page.Markup));
         Assert.True((await Db().SafetyObservations.SingleAsync(o => o.Id == stored.Id)).IsArchived);

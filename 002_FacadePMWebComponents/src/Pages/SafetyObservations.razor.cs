@@ -318,6 +318,7 @@ namespace FacadePM.Web.Components.Pages
             // A fresh action form is started so that an action half-edited for another observation
             // is dropped.
             actionForm = NewAction();
+            isEditingAction = false;
 
             if (selectedObservation is not null)
             {
