@@ -1685,6 +1685,16 @@ public partial class ScheduleBuilder
             {
                 BuildGanttSummaryRowMarkup(builder, row);
             }
+
+            // Filler rows match the inline draft row and its error row in the table.
+            if (newActivityDraft is not null && string.Equals(newActivityAnchorRowKey, row.Key, StringComparison.Ordinal))
+            {
+                builder.AddMarkupContent(1391, "<div class=\"schedule-gantt-row schedule-gantt-activity-row\"></div>");
+                if (!string.IsNullOrWhiteSpace(newActivityError))
+                {
+                    builder.AddMarkupContent(1392, "<div class=\"schedule-gantt-row schedule-gantt-feedback-row\"></div>");
+                }
+            }
         }
 
         builder.CloseElement();
