@@ -539,9 +539,13 @@ public partial class ScheduleBuilder
             return;
         }
 
-        // If this save fails the row keeps its edit model, but BeginCellEdit below clears all edit
-        // models, so the failed edit is dropped when movement continues.
+        // If this save fails the row keeps its edit model and error, so movement stops here and
+        // the failed edit stays open.
         await SaveActivityEditAsync(current.ActivityId);
+        if (editErrors.ContainsKey(current.ActivityId))
+        {
+            return;
+        }
         var editableColumns = VisibleColumns
             .Where(column => IsEditableCell(column.Key))
             .Select(column => column.Key)
