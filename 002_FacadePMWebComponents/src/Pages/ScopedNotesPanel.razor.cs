@@ -19,6 +19,7 @@ public class ScopedNotesPanel : ComponentBase
     private bool posting;
     private string? loadedScope;
     private int loadedScopeId;
+    private int loadVersion;
 
     [Inject]
     private AuthenticationStateProvider AuthenticationStateProvider { get; set; } = default!;
@@ -185,27 +186,40 @@ public class ScopedNotesPanel : ComponentBase
 
     private async Task LoadAsync()
     {
+        var version = ++loadVersion;
         loading = true;
         error = null;
         try
         {
             // Only "project" and "wbs" are loaded; any other scope yields an empty list without
             // calling the service, so the panel shows the empty state rather than an error.
-            entries = Scope switch
+            var result = Scope switch
             {
                 "project" => await ActivityLogService.ListProjectNotesAsync(ScopeId, default),
                 "wbs" => await ActivityLogService.ListWbsNotesAsync(ScopeId, default),
                 _ => Array.Empty<ActivityLogEntryRow>(),
             };
+            if (version == loadVersion)
+            {
+                entries = result;
+            }
         }
         catch (InvalidOperationException ex)
         {
+            if (version != loadVersion)
+            {
+                return;
+            }
+
             entries = Array.Empty<ActivityLogEntryRow>();
             error = ex.Message;
         }
         finally
         {
-            loading = false;
+            if (version == loadVersion)
+            {
+                loading = false;
+            }
         }
     }
 
