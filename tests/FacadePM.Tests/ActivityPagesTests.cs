@@ -45,6 +45,11 @@ public class ActivityPagesTests
         page.Find("td.row-actions button").Click();
         page.WaitForAssertion(() => Assert.DoesNotContain("Brackets", page.Markup));
         Assert.True((await Db(services).FacadeActivities.FindAsync(kept.Id))!.IsArchived);
+
+        // Once the user picks All projects, Apply lists every project instead of the URL's again.
+        page.FindAll("select")[0].Change("0");
+        page.Find("button:contains('Apply')").Click();
+        page.WaitForAssertion(() => Assert.Contains("Elsewhere", page.Markup));
     }
 
     [Fact]

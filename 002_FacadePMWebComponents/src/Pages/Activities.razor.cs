@@ -273,19 +273,23 @@ public class Activities : ComponentBase
     protected override async Task OnInitializedAsync() => await LoadAsync();
     private async Task LoadAsync()
     {
-        // A query-string value fills a filter only while that filter is still at its empty value
-        // (0 or blank). Once the user picks something, their choice takes precedence over the URL.
+        // A query-string value fills a filter once, while that filter is still at its empty value
+        // (0 or blank), and is then cleared, so the user's choice, "All" included, takes precedence
+        // over the URL.
         if (ProjectId.HasValue && projectId == 0)
         {
             projectId = ProjectId.Value;
+            ProjectId = null;
         }
         if (!string.IsNullOrWhiteSpace(Status) && string.IsNullOrWhiteSpace(statusFilter))
         {
             statusFilter = Status;
+            Status = null;
         }
         if (!string.IsNullOrWhiteSpace(Type) && string.IsNullOrWhiteSpace(typeFilter))
         {
             typeFilter = Type;
+            Type = null;
         }
         // A short-lived context is created per operation, so one long-lived circuit never shares a
         // DbContext across concurrent events. It is disposed when the method ends.
