@@ -80,7 +80,7 @@ public class ItpHandover : ComponentBase
         AddField(builder, 8, "Search ",
             Input<InputText, string?>(searchText, value => searchText = value, () => searchText));
         AddField(builder, 9, "Project ",
-            Select(projectId, value => projectId = value, () => projectId,
+            Select(projectId, value => { if (value != projectId) { buildingId = 0; elevationId = 0; zoneId = 0; } projectId = value; }, () => projectId,
                 OptionList(projects, project => project.Id, project => $"{project.ProjectNumber} - {project.Name}", "0", "All projects")));
         AddField(builder, 10, "Building ",
             Select(buildingId, value => buildingId = value, () => buildingId,

@@ -118,7 +118,7 @@ public class QualityDefects : ComponentBase
         builder.AddAttribute(4, "class", "form-panel");
 
         AddInput<InputText, string?>(builder, 5, "Search ", searchText, value => searchText = value, () => searchText);
-        AddSelect(builder, 6, "Project ", projectId, value => projectId = value, () => projectId,
+        AddSelect(builder, 6, "Project ", projectId, value => { if (value != projectId) { buildingId = 0; elevationId = 0; zoneId = 0; } projectId = value; }, () => projectId,
             Options("<option value=\"0\">All projects</option>", projects, project => project.Id, project => $"{project.ProjectNumber} - {project.Name}"));
         AddSelect(builder, 7, "Building ", buildingId, value => buildingId = value, () => buildingId,
             Options("<option value=\"0\">All buildings</option>", buildings, building => building.Id, building => building.Name));

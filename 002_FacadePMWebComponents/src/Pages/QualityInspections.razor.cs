@@ -83,7 +83,7 @@ public class QualityInspections : ComponentBase
         builder.AddAttribute(4, "class", "form-panel");
 
         AddInputField<InputText, string?>(builder, 5, "Search ", searchText, value => searchText = value, () => searchText);
-        AddSelectField(builder, 6, "Project ", projectId, value => projectId = value, () => projectId,
+        AddSelectField(builder, 6, "Project ", projectId, value => { if (value != projectId) { buildingId = 0; elevationId = 0; zoneId = 0; } projectId = value; }, () => projectId,
             Options(projects, project => project.Id, project => $"{project.ProjectNumber} - {project.Name}", "0", "All projects"));
         AddSelectField(builder, 7, "Building ", buildingId, value => buildingId = value, () => buildingId,
             Options(buildings, building => building.Id, building => building.Name, "0", "All buildings"));

@@ -84,7 +84,7 @@ public class ResourceDemand : ComponentBase
         builder.CloseComponent();
         builder.CloseElement();
 
-        AddSelect(builder, 14, "Project ", projectId, value => projectId = value, () => projectId, options =>
+        AddSelect(builder, 14, "Project ", projectId, value => { if (value != projectId) { buildingId = 0; elevationId = 0; zoneId = 0; } projectId = value; }, () => projectId, options =>
         {
             options.AddMarkupContent(0, "<option value=\"0\">All projects</option>");
             foreach (var project in projects)

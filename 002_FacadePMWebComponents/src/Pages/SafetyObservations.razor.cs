@@ -575,7 +575,7 @@ namespace FacadePM.Web.Components.Pages
             builder.OpenElement(6, "div");
             builder.AddAttribute(7, "class", "form-panel");
             AddTextField(builder, 8, "Search", searchText, value => searchText = value, () => searchText, multiline: false, showValidation: false);
-            AddSelectField(builder, 9, "Project", projectId, value => projectId = value, () => projectId,
+            AddSelectField(builder, 9, "Project", projectId, value => { if (value != projectId) { buildingId = 0; elevationId = 0; zoneId = 0; } projectId = value; }, () => projectId,
                 Options("<option value=\"0\">All projects</option>", projects, project => project.Id, project => $"{project.ProjectNumber} - {project.Name}"));
             AddSelectField(builder, 10, "Building", buildingId, value => buildingId = value, () => buildingId,
                 Options("<option value=\"0\">All buildings</option>", buildings, building => building.Id, building => building.Name));
