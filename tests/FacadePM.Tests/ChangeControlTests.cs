@@ -13,7 +13,7 @@ using static FacadePM.Tests.SchedulingEngineTests;
 namespace FacadePM.Tests;
 
 /// <summary>
-/// Step 8: baselines, change proposals, approvals, controlled apply, reversal and governance.
+/// Baselines, change proposals, approvals, controlled apply, reversal and governance.
 /// Each project: A10 (3 days) then A20 (5 days, critical) and A30 (1 day, 4 days of float), data
 /// date Mon 3 March 2025. Recovering one day on the critical A10 and A20 moves A10 to Mon-Tue,
 /// A20 to Wed 5 - Mon 10 (Finish Improvement) and A30 to Wed 5 (No Finish Impact).

@@ -12,7 +12,7 @@ using Microsoft.Extensions.DependencyInjection;
 namespace FacadePM.Tests;
 
 /// <summary>
-/// Step 16: project documents, RFIs, submittals and the document control dashboard. Each test
+/// Project documents, RFIs, submittals and the document control dashboard. Each test
 /// seeds its own project on the shared host database.
 /// </summary>
 public class DocumentControlTests(FacadePmFactory factory) : IClassFixture<FacadePmFactory>

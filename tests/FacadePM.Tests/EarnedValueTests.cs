@@ -16,7 +16,7 @@ using Microsoft.Extensions.DependencyInjection;
 namespace FacadePM.Tests;
 
 /// <summary>
-/// Step 13: the earned-value page (licence check, load, settings, activity controls, capture)
+/// The earned-value page (licence check, load, settings, activity controls, capture)
 /// through the program, and the EVM rules.
 /// </summary>
 public class EarnedValueTests(FacadePmFactory factory) : IClassFixture<FacadePmFactory>

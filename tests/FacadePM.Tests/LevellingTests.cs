@@ -15,7 +15,7 @@ using Status = FacadePM.Domain.Enums.ResourceLevellingScenarioStatus;
 namespace FacadePM.Tests;
 
 /// <summary>
-/// Step 10: the resource levelling page (preview, scenario flow, apply, reversal) and the schedule
+/// The resource levelling page (preview, scenario flow, apply, reversal) and the schedule
 /// resource panel through the program, then the levelling rules.
 /// </summary>
 public class LevellingTests(FacadePmFactory factory) : IClassFixture<FacadePmFactory>

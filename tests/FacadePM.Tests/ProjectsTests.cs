@@ -14,7 +14,7 @@ using Microsoft.Extensions.DependencyInjection;
 namespace FacadePM.Tests;
 
 /// <summary>
-/// Step 4: project register, project pages, buildings, elevations, zones, notes and activity log,
+/// Project register, project pages, buildings, elevations, zones, notes and activity log,
 /// portfolio. Pages are rendered by bunit with the services of a migrated temporary database.
 /// </summary>
 public class ProjectsTests

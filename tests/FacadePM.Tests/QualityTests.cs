@@ -12,7 +12,7 @@ using Microsoft.Extensions.DependencyInjection;
 namespace FacadePM.Tests;
 
 /// <summary>
-/// Step 14: quality inspections, defects / NCRs and ITP / handover items, through the program
+/// Quality inspections, defects / NCRs and ITP / handover items, through the program
 /// (signed-in GETs, bunit clicks and posts) and through their services.
 /// </summary>
 public class QualityTests(FacadePmFactory factory) : IClassFixture<FacadePmFactory>

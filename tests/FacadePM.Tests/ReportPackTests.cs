@@ -12,7 +12,7 @@ using Microsoft.Extensions.DependencyInjection;
 namespace FacadePM.Tests;
 
 /// <summary>
-/// Step 17: the project status pack and the dashboard export pack, through the program (signed-in
+/// The project status pack and the dashboard export pack, through the program (signed-in
 /// GETs, bunit choices of project, date and sections) and the pack contents rules.
 /// </summary>
 public class ReportPackTests(FacadePmFactory factory) : IClassFixture<FacadePmFactory>

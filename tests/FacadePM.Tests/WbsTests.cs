@@ -13,7 +13,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace FacadePM.Tests;
 
-/// <summary>Step 6: the WBS page and its service, programme import and export.</summary>
+/// <summary>The WBS page and its service, programme import and export.</summary>
 public class WbsTests(FacadePmFactory factory) : IClassFixture<FacadePmFactory>
 {
     private FacadePmDbContext Db() => factory.Services.CreateScope().ServiceProvider.GetRequiredService<FacadePmDbContext>();

@@ -67,20 +67,20 @@ public static class InfrastructureServiceCollectionExtensions
         services.AddSingleton<IUpdateInstallationCoordinator, UpdateInstallationCoordinator>();
         services.AddSingleton<UpdateCheckScheduleLoop>();
 
-        // Projects, site structure, notes, portfolio (step 4)
+        // Projects, site structure, notes, portfolio
         services.AddScoped<ActivityLogService>();
         services.AddScoped<PortfolioDashboardService>();
 
-        // Activities and dependencies (step 5)
+        // Activities and dependencies
         services.AddScoped<FacadeActivityService>();
         services.AddScoped<FacadeActivityRelationshipService>();
         services.AddScoped<ActivityDependencyService>();
 
-        // WBS, calendars, programme exchange (step 6)
+        // WBS, calendars, programme exchange
         services.AddScoped<ProjectWbsService>();
         services.AddScoped<ProgrammeDataExchangeService>();
 
-        // Scheduling engine and schedule analysis (step 7)
+        // Scheduling engine and schedule analysis
         services.AddScoped<ProjectCalendarService>();
         services.AddScoped<WorkingDayService>();
         services.AddScoped<ProjectScheduleCalculationService>();
@@ -92,7 +92,7 @@ public static class InfrastructureServiceCollectionExtensions
         services.AddScoped<ScheduleRecoveryScenarioService>();
         services.AddScoped<ScheduleReportingPackService>();
 
-        // Baselines and change control (step 8)
+        // Baselines and change control
         services.AddScoped<ScheduleBaselineService>();
         services.AddScoped<ScheduleBaselineAssignmentService>();
         services.AddScoped<ScheduleChangeProposalService>();
@@ -110,7 +110,7 @@ public static class InfrastructureServiceCollectionExtensions
         services.AddScoped<ResourceAwarePlanningReviewService>();
         services.AddScoped<ResourceLevellingService>();
 
-        // Schedule builder (step 11)
+        // Schedule builder
         services.AddScoped<ScheduleOutlineService>();
 
         // Commercial and earned value (steps 12 and 13)
@@ -120,22 +120,22 @@ public static class InfrastructureServiceCollectionExtensions
         services.AddScoped<CashFlowForecastGenerationService>();
         services.AddScoped<EarnedValueService>();
 
-        // Quality (step 14)
+        // Quality
         services.AddScoped<QualityInspectionService>();
         services.AddScoped<QualityDefectService>();
         services.AddScoped<ItpHandoverService>();
 
-        // Risks and safety (step 15)
+        // Risks and safety
         services.AddScoped<ProjectRiskService>();
         services.AddScoped<SafetyObservationService>();
 
-        // Document control (step 16)
+        // Document control
         services.AddScoped<ProjectDocumentService>();
         services.AddScoped<ProjectRfiService>();
         services.AddScoped<ProjectSubmittalService>();
         services.AddScoped<DocumentControlDashboardService>();
 
-        // Report packs (step 17)
+        // Report packs
         services.AddScoped<ProjectStatusPackService>();
         services.AddScoped<DashboardExportPackService>();
 
