@@ -43,7 +43,7 @@ public static class InfrastructureServiceCollectionExtensions
             ServiceLifetime.Scoped);
         services.AddScoped(provider => provider.GetRequiredService<IDbContextFactory<FacadePmDbContext>>().CreateDbContext());
 
-        // Start, sign-in, admin, licence (steps 2 and 3)
+        // Start, sign-in, admin, licence
         services.AddScoped<ApplicationAuditService>();
         services.AddScoped<ApplicationSettingsService>();
         services.AddScoped<LocalUserService>();
@@ -56,7 +56,7 @@ public static class InfrastructureServiceCollectionExtensions
         services.AddScoped<DatabaseBackupService>();
         services.AddScoped<SupportDiagnosticsService>();
 
-        // Updates (steps 2 and 3)
+        // Updates
         services.AddHttpClient();
         services.AddSingleton(configuration.GetSection(FacadeOpsDesktopClientOptions.SectionName).Get<FacadeOpsDesktopClientOptions>() ?? new FacadeOpsDesktopClientOptions());
         services.AddSingleton<IFacadeOpsDesktopSession, StandInFacadeOpsDesktopSession>();
@@ -101,7 +101,7 @@ public static class InfrastructureServiceCollectionExtensions
         services.AddScoped<ScheduleGovernanceGuardrailService>();
         services.AddScoped<ScheduleGovernanceDashboardService>();
 
-        // Resources (steps 9 and 10)
+        // Resources
         services.AddScoped<ResourceManagementService>();
         services.AddScoped<ActivityResourceAssignmentService>();
         services.AddScoped<ResourceDemandService>();
@@ -113,7 +113,7 @@ public static class InfrastructureServiceCollectionExtensions
         // Schedule builder
         services.AddScoped<ScheduleOutlineService>();
 
-        // Commercial and earned value (steps 12 and 13)
+        // Commercial and earned value
         services.AddScoped<DashboardMetricsService>();
         services.AddScoped<ProgressClaimSuggestionService>();
         services.AddScoped<ProgressClaimReportService>();
