@@ -129,12 +129,12 @@ app.UseHttpsRedirection();
 
 // When a matching NuGet assets folder exists, its framework scripts are served under /_framework
 // ahead of the normal static files.
-var packagedAssemblyPath = GetPackagedAssemblyPath();
-if (packagedAssemblyPath is not null)
+var frameworkScriptsPath = GetPackagedFrameworkScriptsPath();
+if (frameworkScriptsPath is not null)
 {
     app.UseStaticFiles(new StaticFileOptions
     {
-        FileProvider = new PhysicalFileProvider(packagedAssemblyPath),
+        FileProvider = new PhysicalFileProvider(frameworkScriptsPath),
         RequestPath = "/_framework"
     });
 }
@@ -432,18 +432,18 @@ static string GetSafeReturnUrl(string? returnUrl) =>
 // Returns null when the package folder is absent or no subfolder holds blazor.web.js. Folders are
 // ordered by name descending and the first one wins; this is a string sort, so "10.0.0" sorts
 // before "9.0.0".
-static string? GetPackagedAssemblyPath()
+static string? GetPackagedFrameworkScriptsPath()
 {
-    var nugetPackages = Path.Combine(
+    var assetsPackageRoot = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
         ".nuget",
         "packages",
         "microsoft.aspnetcore.app.internal.assets");
 
-    if (!Directory.Exists(nugetPackages))
+    if (!Directory.Exists(assetsPackageRoot))
         return null;
 
-    return Directory.EnumerateDirectories(nugetPackages)
+    return Directory.EnumerateDirectories(assetsPackageRoot)
         .Select(version => Path.Combine(version, "_framework"))
         .Where(path => File.Exists(Path.Combine(path, "blazor.web.js")))
         .OrderByDescending(path => path, StringComparer.OrdinalIgnoreCase)
