@@ -30,7 +30,7 @@ public class ProjectCalendar
     /// Bit mask of working days, one bit per weekday; the default sets five adjacent bits and
     /// leaves the lowest and highest of seven clear.
     /// </summary>
-    public int WorkingDaysMask { get; set; } = 0b0111110;
+    public int WorkingDaysMask { get; set; } = WeekdayMask.MondayToFriday;
 
     public ICollection<ProjectCalendarException> Exceptions { get; set; } = new List<ProjectCalendarException>();
     public ICollection<Project> Projects { get; set; } = new List<Project>();
