@@ -1,10 +1,10 @@
 namespace FacadePM.Domain.Enums;
 
 /// <summary>
-/// Identity axis (F0 contract §5.1). Independent of capability
+/// Identity axis. Independent of capability
 /// (plannable / actuals / capacity / cost / competency). A ResourceKind
 /// never implies a capability and does not by itself grant scheduling-
-/// payload visibility (contract §4.2.C, UC-13).
+/// payload visibility.
 /// </summary>
 public enum ResourceKind
 {
