@@ -58,7 +58,7 @@ public sealed class EarnedValueService(IDbContextFactory<FacadePmDbContext> dbFa
             db.EvmProjectSettings.Add(settings = new EvmProjectSettings { ProjectId = request.ProjectId });
         settings.DataDate = request.DataDate;
         settings.DefaultRuleOfCredit = request.DefaultRuleOfCredit;
-        settings.Notes = Blank(request.Notes);
+        settings.Notes = NullIfBlank(request.Notes);
         settings.UpdatedAtUtc = DateTime.UtcNow;
         Validator.ValidateObject(settings, new ValidationContext(settings), true);
         await db.SaveChangesAsync();
@@ -77,7 +77,7 @@ public sealed class EarnedValueService(IDbContextFactory<FacadePmDbContext> dbFa
         control.ActualCost = request.ActualCost;
         control.RuleOfCredit = request.RuleOfCredit;
         control.ManualEarnedPercent = request.RuleOfCredit == EvmRuleOfCredit.Manual ? request.ManualEarnedPercent : null;
-        control.Notes = Blank(request.Notes);
+        control.Notes = NullIfBlank(request.Notes);
         control.UpdatedAtUtc = DateTime.UtcNow;
         Validator.ValidateObject(control, new ValidationContext(control), true);
         await db.SaveChangesAsync();
@@ -100,7 +100,7 @@ public sealed class EarnedValueService(IDbContextFactory<FacadePmDbContext> dbFa
         {
             ProjectId = request.ProjectId, ScheduleBaselineId = result.Baseline.Id, DataDate = request.DataDate,
             CapturedBy = string.IsNullOrWhiteSpace(request.CapturedBy) ? "Unknown user" : request.CapturedBy.Trim(),
-            CapturedAtUtc = DateTime.UtcNow, Notes = Blank(request.Notes),
+            CapturedAtUtc = DateTime.UtcNow, Notes = NullIfBlank(request.Notes),
             BudgetAtCompletion = result.Metrics.BudgetAtCompletion, PlannedValue = result.Metrics.PlannedValue,
             EarnedValue = result.Metrics.EarnedValue, ActualCost = result.Metrics.ActualCost,
             Rows = result.Rows.Select(row => new EvmMeasurementRow
@@ -120,7 +120,7 @@ public sealed class EarnedValueService(IDbContextFactory<FacadePmDbContext> dbFa
         await db.Projects.AsNoTracking().FirstOrDefaultAsync(x => x.Id == projectId && !x.IsArchived)
         ?? throw new InvalidOperationException("The selected project was not found or is archived.");
 
-    private static string? Blank(string? text) => string.IsNullOrWhiteSpace(text) ? null : text.Trim();
+    private static string? NullIfBlank(string? text) => string.IsNullOrWhiteSpace(text) ? null : text.Trim();
 
     /// <summary>
     /// Rows for the project's live activities at the data date. Planned dates come from the latest

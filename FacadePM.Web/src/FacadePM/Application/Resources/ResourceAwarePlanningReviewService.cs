@@ -141,19 +141,19 @@ public sealed class ResourceAwarePlanningReviewService(
         foreach (var id in projectIds)
             foreach (var result in (await scheduleCalculation.CalculateAsync(id, nearCriticalThresholdDays: NearCriticalThresholdWorkingDays)).Calculation.Activities)
                 floats[result.ActivityId] = result.TotalFloatDays;
-        var statusById = network.ToDictionary(item => item.Id);
+        var activityById = network.ToDictionary(item => item.Id);
 
         var rows = activities.Select(activity =>
         {
             var own = allocations.Where(item => item.FacadeActivityId == activity.Id).ToList();
             var totalFloat = floats.GetValueOrDefault(activity.Id);
-            var blockers = relationships.Where(link => link.SuccessorActivityId == activity.Id && statusById.TryGetValue(link.PredecessorActivityId, out var predecessor)
+            var blockers = relationships.Where(link => link.SuccessorActivityId == activity.Id && activityById.TryGetValue(link.PredecessorActivityId, out var predecessor)
                     && predecessor.Status is not (ActivityStatus.Complete or ActivityStatus.Cancelled))
-                .Select(link => statusById[link.PredecessorActivityId].ActivityCode).Distinct().ToList();
+                .Select(link => activityById[link.PredecessorActivityId].ActivityCode).Distinct().ToList();
             var blocked = activity.ActualStartDate is null && blockers.Count > 0;
-            var critical = totalFloat <= NearCriticalThresholdWorkingDays;
+            var criticalOrNearCritical = totalFloat <= NearCriticalThresholdWorkingDays;
             var notes = new List<string>();
-            if (own.Count == 0) notes.Add(critical ? "Critical or near-critical work has no resource allocation." : "No resource allocation.");
+            if (own.Count == 0) notes.Add(criticalOrNearCritical ? "Critical or near-critical work has no resource allocation." : "No resource allocation.");
             if (blocked) notes.Add($"Waiting on incomplete predecessor(s) {string.Join(", ", blockers)}.");
             if (totalFloat is null) notes.Add("Float not calculated (circular logic or missing dates).");
             var location = new[] { activity.Zone?.Elevation?.Building?.Name, activity.Zone?.Elevation?.Name, activity.Zone?.Name }.Where(name => !string.IsNullOrWhiteSpace(name));
@@ -167,7 +167,7 @@ public sealed class ResourceAwarePlanningReviewService(
                 Status = activity.Status,
                 PercentComplete = activity.PercentComplete,
                 TotalFloatWorkingDays = totalFloat,
-                FloatStatusLabel = totalFloat is null ? "Not calculated" : totalFloat <= 0 ? "Critical" : critical ? "Near critical" : "Non-critical",
+                FloatStatusLabel = totalFloat is null ? "Not calculated" : totalFloat <= 0 ? "Critical" : criticalOrNearCritical ? "Near critical" : "Non-critical",
                 ResponsibleParty = activity.ResponsibleParty,
                 LocationContext = location.Any() ? string.Join(" / ", location) : "No location",
                 AllocatedResourceSummary = own.Count == 0 ? "None"
@@ -178,7 +178,7 @@ public sealed class ResourceAwarePlanningReviewService(
             };
         }).ToList();
 
-        bool IsCritical(ResourceAwarePlanningActivityRow row) => row.TotalFloatWorkingDays <= NearCriticalThresholdWorkingDays;
+        bool IsCriticalOrNearCritical(ResourceAwarePlanningActivityRow row) => row.TotalFloatWorkingDays <= NearCriticalThresholdWorkingDays;
         var periods = demand.Periods.Select(period =>
         {
             var capacityRows = planning.Periods.Where(row => row.PeriodStart == period.PeriodStart).ToList();
@@ -202,7 +202,7 @@ public sealed class ResourceAwarePlanningReviewService(
                 UnavailableConflictCount = capacityRows.Sum(row => row.UnavailableConflictCount),
                 IsOverloaded = capacityRows.Any(row => row.IsOverloaded),
                 ActiveActivityCount = active.Count,
-                CriticalOrNearCriticalActivityCount = active.Count(IsCritical),
+                CriticalOrNearCriticalActivityCount = active.Count(IsCriticalOrNearCritical),
                 UnallocatedActiveActivityCount = active.Count(row => row.IsMissingAllocation)
             };
             var flags = new List<string>();
@@ -210,7 +210,7 @@ public sealed class ResourceAwarePlanningReviewService(
             else if (result.UtilisationPercent >= HighUtilisationPercent) flags.Add("High demand");
             if (result.UnfilledDemand > 0) flags.Add("Unfilled demand");
             if (result.UnavailableConflictCount > 0) flags.Add("Unavailable resources");
-            if (active.Any(row => row.IsMissingAllocation && IsCritical(row))) flags.Add("Critical work unallocated");
+            if (active.Any(row => row.IsMissingAllocation && IsCriticalOrNearCritical(row))) flags.Add("Critical work unallocated");
             return result with { ReviewLabel = flags.Count == 0 ? "OK" : string.Join(", ", flags) };
         }).ToList();
 
@@ -220,7 +220,7 @@ public sealed class ResourceAwarePlanningReviewService(
             ActivePlannedActivitiesReviewed = rows.Count,
             ActivitiesWithAllocations = rows.Count(row => !row.IsMissingAllocation),
             ActivitiesWithoutAllocations = rows.Count(row => row.IsMissingAllocation),
-            CriticalOrNearCriticalActivitiesWithoutAllocations = rows.Count(row => row.IsMissingAllocation && IsCritical(row)),
+            CriticalOrNearCriticalActivitiesWithoutAllocations = rows.Count(row => row.IsMissingAllocation && IsCriticalOrNearCritical(row)),
             HighDemandPeriods = periods.Count(row => row.IsOverloaded || row.UtilisationPercent >= HighUtilisationPercent),
             ActivitiesBlockedByIncompletePredecessors = rows.Count(row => row.IsBlockedByIncompletePredecessor)
         };

@@ -253,7 +253,7 @@ public sealed class ResourceLevellingService(IDbContextFactory<FacadePmDbContext
         var current = (await DetectAsync(db, scenario.ProjectId, scenario.DateFrom, scenario.DateTo)).Select(row => row.SourceFingerprint).ToHashSet(StringComparer.Ordinal);
         var actor = Actor(request.Actor);
         await using var transaction = await db.Database.BeginTransactionAsync();
-        var audit = new ResourceLevellingApplyAudit { ResourceLevellingScenarioId = scenario.Id, ProjectId = scenario.ProjectId, AppliedBy = actor, Notes = Blank(request.Comments) };
+        var audit = new ResourceLevellingApplyAudit { ResourceLevellingScenarioId = scenario.Id, ProjectId = scenario.ProjectId, AppliedBy = actor, Notes = NullIfBlank(request.Comments) };
         db.ResourceLevellingApplyAudits.Add(audit);
         await db.SaveChangesAsync();
         var pairs = new List<(ResourceLevellingScenarioRow Row, ResourceLevellingApplyAuditRow Audit)>();
@@ -302,7 +302,7 @@ public sealed class ResourceLevellingService(IDbContextFactory<FacadePmDbContext
         var audit = new ResourceLevellingReversalAudit
         {
             ResourceLevellingScenarioId = scenario.Id, ResourceLevellingApplyAuditId = applyAuditId, ProjectId = scenario.ProjectId,
-            ReversedAtUtc = DateTime.UtcNow, ReversedBy = actor, Notes = Blank(request.Comments)
+            ReversedAtUtc = DateTime.UtcNow, ReversedBy = actor, Notes = NullIfBlank(request.Comments)
         };
         db.ResourceLevellingReversalAudits.Add(audit);
         await db.SaveChangesAsync();
@@ -365,7 +365,7 @@ public sealed class ResourceLevellingService(IDbContextFactory<FacadePmDbContext
     {
         scenario.ReviewedAtUtc = DateTime.UtcNow;
         scenario.ReviewedBy = actor;
-        scenario.ReviewComments = Blank(request.Comments);
+        scenario.ReviewComments = NullIfBlank(request.Comments);
     };
 
     /// <summary>A selected Blocking row whose action is LeaveUnresolved stops approval and apply.</summary>
@@ -381,7 +381,7 @@ public sealed class ResourceLevellingService(IDbContextFactory<FacadePmDbContext
         db.ResourceLevellingScenarios.Include(item => item.Rows).FirstOrDefaultAsync(item => item.Id == scenarioId && item.ProjectId == projectId);
 
     private static string Actor(string? actor) => string.IsNullOrWhiteSpace(actor) ? DefaultActor : Clip(actor.Trim(), 150);
-    private static string? Blank(string? text) => string.IsNullOrWhiteSpace(text) ? null : Clip(text.Trim(), 2000);
+    private static string? NullIfBlank(string? text) => string.IsNullOrWhiteSpace(text) ? null : Clip(text.Trim(), 2000);
     private static string Append(string? notes, string text) => Clip(string.IsNullOrWhiteSpace(notes) ? text : $"{notes} {text}", 2000);
     internal static string Clip(string text, int length) => text.Length <= length ? text : text[..length];
 }

@@ -135,14 +135,14 @@ public sealed class ScheduleGovernanceDashboardService(IDbContextFactory<FacadeP
         }));
         rows = rows.OrderByDescending(row => row.EventDateUtc).ToList();
 
-        var report = new
+        var approvalCounts = new
         {
             Pending = Count(ScheduleChangeApprovalStatus.PendingReview), Approved = Count(ScheduleChangeApprovalStatus.Approved), Applied = Count(ScheduleChangeApprovalStatus.Applied),
             Rejected = Count(ScheduleChangeApprovalStatus.Rejected), Superseded = Count(ScheduleChangeApprovalStatus.Superseded)
         };
         var summary = new StringBuilder().AppendLine($"Schedule governance - {project}{(approvalRecordId is { } one ? $" (approval #{one})" : "")}")
             .AppendLine($"Generated (UTC): {generated:yyyy-MM-dd HH:mm}")
-            .AppendLine($"Approvals: {report.Pending} pending review ({stale.Count} stale), {report.Approved} approved not applied, {report.Applied} applied, {report.Rejected} rejected, {report.Superseded} superseded.")
+            .AppendLine($"Approvals: {approvalCounts.Pending} pending review ({stale.Count} stale), {approvalCounts.Approved} approved not applied, {approvalCounts.Applied} applied, {approvalCounts.Rejected} rejected, {approvalCounts.Superseded} superseded.")
             .AppendLine($"Controlled applies: {audits.Count} ({audits.Sum(audit => audit.ActivitiesApplied)} activities changed); reversals: {reversals.Count} ({reversedAudits} applies reversed).")
             .AppendLine($"Guardrails: {guardrails.BlockingCount} blocking, {guardrails.WarningCount} warning, {guardrails.InfoCount} info.");
         warnings.ForEach(warning => summary.AppendLine($"Warning {warning.Code}: {warning.Message}"));
@@ -158,11 +158,11 @@ public sealed class ScheduleGovernanceDashboardService(IDbContextFactory<FacadeP
         {
             ProjectId = projectId,
             ReadOnlyNote = "Read-only review of approvals, controlled applies and reversals. Use Change approvals and Change history to act on them.",
-            PendingReviewCount = report.Pending,
-            ApprovedNotAppliedCount = report.Approved,
-            AppliedApprovalCount = report.Applied,
-            RejectedCount = report.Rejected,
-            SupersededCount = report.Superseded,
+            PendingReviewCount = approvalCounts.Pending,
+            ApprovedNotAppliedCount = approvalCounts.Approved,
+            AppliedApprovalCount = approvalCounts.Applied,
+            RejectedCount = approvalCounts.Rejected,
+            SupersededCount = approvalCounts.Superseded,
             ControlledApplyAuditCount = audits.Count,
             ReversalAuditCount = reversals.Count,
             ReversedApplyOperationCount = reversedAudits,

@@ -103,13 +103,13 @@ public sealed class ScheduleGovernanceGuardrailService(IDbContextFactory<FacadeP
                 rows.Add(Row(ScheduleGovernanceGuardrailSeverity.Warning, "AuditWithoutApproval", apply, $"Apply audit #{audit.Id} of {audit.AppliedAt:yyyy-MM-dd} is not linked to an approval record.", "Check who applied it and record the approval.", null, audit.Id));
             if (audit.ActivitiesApplied != audit.Rows.Count)
                 rows.Add(Row(ScheduleGovernanceGuardrailSeverity.Blocking, "AuditRowCountMismatch", apply, $"Apply audit #{audit.Id} reports {audit.ActivitiesApplied} applied activities but holds {audit.Rows.Count} rows.", "Investigate the audit before reversing it or applying further changes.", approvalId, audit.Id));
-            var done = reversalsByAudit[audit.Id].ToList();
-            if (done.Count > 1)
-                rows.Add(Row(ScheduleGovernanceGuardrailSeverity.Blocking, "DuplicateReversal", reversal, $"Apply audit #{audit.Id} was reversed {done.Count} times.", "Investigate the reversal audits; an apply may be reversed once.", approvalId, audit.Id, done[^1].Id));
-            foreach (var item in done.Where(item => item.ActivitiesReversed + item.ActivitiesSkipped != audit.Rows.Count))
+            var auditReversals = reversalsByAudit[audit.Id].ToList();
+            if (auditReversals.Count > 1)
+                rows.Add(Row(ScheduleGovernanceGuardrailSeverity.Blocking, "DuplicateReversal", reversal, $"Apply audit #{audit.Id} was reversed {auditReversals.Count} times.", "Investigate the reversal audits; an apply may be reversed once.", approvalId, audit.Id, auditReversals[^1].Id));
+            foreach (var item in auditReversals.Where(item => item.ActivitiesReversed + item.ActivitiesSkipped != audit.Rows.Count))
                 rows.Add(Row(ScheduleGovernanceGuardrailSeverity.Warning, "ReversalCountMismatch", reversal, $"Reversal #{item.Id} counts {item.ActivitiesReversed} reversed and {item.ActivitiesSkipped} skipped for {audit.Rows.Count} applied rows.", "Check the reversal audit against the apply rows.", approvalId, audit.Id, item.Id));
-            if (done.Count > 0)
-                rows.Add(Row(ScheduleGovernanceGuardrailSeverity.Info, "ReversedApply", reversal, $"Apply audit #{audit.Id} was reversed {done[0].ReversedAt:yyyy-MM-dd} by {done[0].ReversedBy} ({done[0].ActivitiesReversed} restored, {done[0].ActivitiesSkipped} skipped).", "Create a new proposal if the recovery is still wanted.", approvalId, audit.Id, done[0].Id));
+            if (auditReversals.Count > 0)
+                rows.Add(Row(ScheduleGovernanceGuardrailSeverity.Info, "ReversedApply", reversal, $"Apply audit #{audit.Id} was reversed {auditReversals[0].ReversedAt:yyyy-MM-dd} by {auditReversals[0].ReversedBy} ({auditReversals[0].ActivitiesReversed} restored, {auditReversals[0].ActivitiesSkipped} skipped).", "Create a new proposal if the recovery is still wanted.", approvalId, audit.Id, auditReversals[0].Id));
             else
             {
                 var moved = audit.Rows.Where(item => activities.GetValueOrDefault(item.ActivityId) is not { } live || live.PlannedStartDate != item.NewPlannedStart || live.PlannedFinishDate != item.NewPlannedFinish).Select(item => item.ActivityCode).ToList();
