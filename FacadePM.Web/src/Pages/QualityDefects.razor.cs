@@ -447,8 +447,7 @@ public class QualityDefects : ComponentBase
             filter.Severity = severity;
         }
 
-        var allDefects = await DefectService.ListAsync(filter);
-        defects = allDefects.ToList();
+        defects = (await DefectService.ListAsync(filter)).ToList();
     }
 
     private async Task LoadReferenceDataAsync()

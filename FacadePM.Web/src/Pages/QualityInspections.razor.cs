@@ -397,8 +397,7 @@ public class QualityInspections : ComponentBase
             filter.Result = result;
         }
 
-        var loaded = await InspectionService.ListAsync(filter);
-        inspections = loaded.ToList();
+        inspections = (await InspectionService.ListAsync(filter)).ToList();
     }
 
     private async Task LoadReferenceDataAsync()

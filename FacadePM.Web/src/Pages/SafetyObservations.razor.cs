@@ -141,8 +141,7 @@ namespace FacadePM.Web.Components.Pages
                 filter.Severity = severity;
             }
 
-            var items = await SafetyService.ListAsync(filter);
-            observations = items.ToList();
+            observations = (await SafetyService.ListAsync(filter)).ToList();
 
             // The selected observation stays open across reloads, so its action list is refreshed
             // too. It is not re-fetched here, so its header keeps the values it had when it was
@@ -334,12 +333,10 @@ namespace FacadePM.Web.Components.Pages
         /// </summary>
         private async Task LoadActionsAsync(int observationId)
         {
-            var items = await SafetyService.ListActionsAsync(new SafetyActionFilter
+            actions = (await SafetyService.ListActionsAsync(new SafetyActionFilter
             {
                 SafetyObservationId = observationId
-            });
-
-            actions = items.ToList();
+            })).ToList();
         }
 
         /// <summary>

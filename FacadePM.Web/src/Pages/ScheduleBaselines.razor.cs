@@ -58,13 +58,12 @@ public partial class ScheduleBaselines
     {
         errorMessage = null;
         await LoadProjectsAsync();
-        IReadOnlyList<ScheduleBaseline> results = await BaselineService.ListAsync(new ScheduleBaselineFilter
+        baselines = (await BaselineService.ListAsync(new ScheduleBaselineFilter
         {
             ProjectId = projectId <= 0 ? null : projectId,
             SearchText = searchText,
             IncludeArchived = showArchived
-        });
-        baselines = results.ToList();
+        })).ToList();
         await LoadAssignmentsAsync();
     }
 
@@ -80,19 +79,14 @@ public partial class ScheduleBaselines
             return;
         }
 
-        IReadOnlyList<ScheduleBaselineAssignmentRow> assignments =
-            await AssignmentService.GetAssignmentsAsync(projectId);
-        assignmentRows = assignments.ToList();
-        IReadOnlyList<ScheduleBaselinePickerRow> pickerRows = await AssignmentService.SearchBaselinesAsync(projectId, baselinePickerSearch);
-        baselinePickerRows = pickerRows.ToList();
+        assignmentRows = (await AssignmentService.GetAssignmentsAsync(projectId)).ToList();
+        baselinePickerRows = (await AssignmentService.SearchBaselinesAsync(projectId, baselinePickerSearch)).ToList();
         // An empty or unrecognised slot filter parses to null, which asks for history across all
         // slots. "All slots" posts an empty value, so it always takes this path.
         ScheduleBaselineAssignmentType? slotFilter = Enum.TryParse(
             historySlotFilter,
             out ScheduleBaselineAssignmentType parsedSlot) ? parsedSlot : null;
-        IReadOnlyList<ScheduleBaselineAssignmentHistoryRow> history =
-            await AssignmentService.GetHistoryAsync(projectId, slotFilter);
-        assignmentHistoryRows = history.ToList();
+        assignmentHistoryRows = (await AssignmentService.GetHistoryAsync(projectId, slotFilter)).ToList();
 
         foreach (ScheduleBaselineAssignmentRow assignment in assignmentRows)
         {
