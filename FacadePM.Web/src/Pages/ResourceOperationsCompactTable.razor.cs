@@ -12,7 +12,7 @@ public partial class ResourceOperationsCompactTable
     [Parameter,EditorRequired] public string View { get; set; } = "Capacity";
     [Parameter] public ActivityResourceOperationsPanelModel? Panel { get; set; }
     [Parameter] public ActivityResourcePlanningPanelModel? Planning { get; set; }
-    private static string Q(decimal value) => value.ToString("0.##");
+    private static string Quantity(decimal value) => value.ToString("0.##");
     private static string Date(DateOnly? value) => value?.ToString() ?? "–";
     private static string Warnings(int count) => count == 0 ? "OK" : $"{count} warning{(count==1?string.Empty:"s")}";
     /// <summary>

@@ -667,10 +667,10 @@ public partial class ScheduleBuilder
         {
             // The context activity's own outline row is the anchor. If it is not in the outline,
             // nothing is drafted.
-            var contextSummaryRow = outlineRows.FirstOrDefault(row => row.Activity?.Id == contextActivity.Id);
-            if (contextSummaryRow is not null)
+            var contextActivityRow = outlineRows.FirstOrDefault(row => row.Activity?.Id == contextActivity.Id);
+            if (contextActivityRow is not null)
             {
-                await StartNewActivityDraftAsync(contextSummaryRow, contextActivity);
+                await StartNewActivityDraftAsync(contextActivityRow, contextActivity);
             }
         }
         CloseContextMenu();
@@ -680,10 +680,10 @@ public partial class ScheduleBuilder
     {
         if (contextActivity is not null)
         {
-            var contextSummaryRow = outlineRows.FirstOrDefault(row => row.Activity?.Id == contextActivity.Id);
-            if (contextSummaryRow is not null)
+            var contextActivityRow = outlineRows.FirstOrDefault(row => row.Activity?.Id == contextActivity.Id);
+            if (contextActivityRow is not null)
             {
-                await StartNewActivityDraftAsync(contextSummaryRow, contextActivity, continueEntry: true);
+                await StartNewActivityDraftAsync(contextActivityRow, contextActivity, continueEntry: true);
             }
         }
 

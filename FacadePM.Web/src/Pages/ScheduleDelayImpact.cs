@@ -135,14 +135,14 @@ public class ScheduleDelayImpact : ComponentBase
             builder.AddMarkupContent(56, "<h2>Warnings</h2>\n            ");
             builder.OpenElement(57, "ul");
             builder.AddAttribute(58, "class", "summary-list");
-            foreach (var warningCount in report.WarningSummaries)
+            foreach (var summary in report.WarningSummaries)
             {
                 builder.OpenElement(59, "li");
                 builder.OpenElement(60, "span");
-                builder.AddContent(61, warningCount.Code);
+                builder.AddContent(61, summary.Code);
                 builder.CloseElement();
                 builder.OpenElement(62, "strong");
-                builder.AddContent(63, warningCount.Count);
+                builder.AddContent(63, summary.Count);
                 builder.CloseElement();
                 builder.CloseElement();
             }
