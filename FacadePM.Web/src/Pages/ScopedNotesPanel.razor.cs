@@ -240,7 +240,7 @@ public class ScopedNotesPanel : ComponentBase
             // The user id is read from the standard name-identifier claim and must parse as an
             // int; a missing or non-numeric claim ends the post with a message instead of sending
             // a note.
-            var subject = authState.User.FindFirstValue("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier");
+            var subject = authState.User.FindFirstValue(ClaimTypes.NameIdentifier);
             if (!int.TryParse(subject, out var actorUserId))
             {
                 throw new InvalidOperationException("Your signed-in user identity could not be verified.");
