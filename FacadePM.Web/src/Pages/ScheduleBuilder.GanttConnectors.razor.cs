@@ -275,7 +275,7 @@ public partial class ScheduleBuilder : IAsyncDisposable
                 var barFinishX = GanttActivityBarFinishX(activity);
                 layouts[activity.Id] = new GanttActivityConnectorLayout(
                     activity.Id,
-                    currentTop + 15.5,
+                    currentTop + GanttActivityRowHeight / 2d,
                     currentTop,
                     currentTop + GanttActivityRowHeight,
                     Math.Min(barStartX, barFinishX),
