@@ -62,8 +62,7 @@ public partial class ActivityDependencies : ComponentBase
             filter.DependencyType = parsedType;
         }
 
-        var result = await DependencyService.ListAsync(filter);
-        dependencies = [.. result];
+        dependencies = [.. await DependencyService.ListAsync(filter)];
     }
 
     private async Task LoadReferenceDataAsync()
@@ -77,8 +76,7 @@ public partial class ActivityDependencies : ComponentBase
 
         // The predecessor and successor lists follow the form's project, not the filter's. A
         // ProjectId of 0 is passed through as is when no project is chosen.
-        var activities = await DependencyService.GetActivityOptionsByProjectAsync(form.ProjectId);
-        formActivities = [.. activities];
+        formActivities = [.. await DependencyService.GetActivityOptionsByProjectAsync(form.ProjectId)];
     }
 
     private async Task SaveAsync()
@@ -191,10 +189,9 @@ public partial class ActivityDependencies : ComponentBase
     {
         // While editing, changing the filter project must not move the record being edited to
         // another project or clear its activity picks.
-        var selectedProjectId = projectId;
         if (!isEditing)
         {
-            form.ProjectId = selectedProjectId;
+            form.ProjectId = projectId;
             form.PredecessorActivityId = 0;
             form.SuccessorActivityId = 0;
             await LoadReferenceDataAsync();

@@ -109,13 +109,12 @@ public partial class EarnedValue : ComponentBase
 
         try
         {
-            var loaded = await EarnedValueService.GetWorkspaceAsync(selectedProjectId);
-            workspace = loaded;
-            dataDate = loaded.DataDate;
-            defaultRule = loaded.DefaultRuleOfCredit;
-            bulkRule = loaded.DefaultRuleOfCredit;
-            settingsNotes = loaded.SettingsNotes;
-            editRows = loaded.Rows.Select(x => new EditableRow(x)).ToList();
+            workspace = await EarnedValueService.GetWorkspaceAsync(selectedProjectId);
+            dataDate = workspace.DataDate;
+            defaultRule = workspace.DefaultRuleOfCredit;
+            bulkRule = workspace.DefaultRuleOfCredit;
+            settingsNotes = workspace.SettingsNotes;
+            editRows = workspace.Rows.Select(x => new EditableRow(x)).ToList();
             runs = await EarnedValueService.ListRunsAsync(selectedProjectId);
         }
         catch (Exception ex)

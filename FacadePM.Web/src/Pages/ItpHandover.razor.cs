@@ -474,10 +474,9 @@ public class ItpHandover : ComponentBase
             filter.Status = status;
         }
 
-        var loaded = await HandoverService.ListAsync(filter);
         // The result is copied into a list because the render path needs Count and repeated
         // enumeration.
-        items = loaded.ToList();
+        items = (await HandoverService.ListAsync(filter)).ToList();
     }
 
     private async Task LoadReferenceDataAsync()

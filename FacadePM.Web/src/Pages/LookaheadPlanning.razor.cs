@@ -87,8 +87,7 @@ public partial class LookaheadPlanning
 
         try
         {
-            var result = await LookaheadService.GetLookaheadAsync(filter);
-            rows = result.ToList();
+            rows = (await LookaheadService.GetLookaheadAsync(filter)).ToList();
         }
         catch (InvalidOperationException ex)
         {

@@ -40,7 +40,7 @@ public class ProjectCalendars : ComponentBase
     /// New calendars start from the same default mask that ResetCalendarForm restores. If you
     /// change the default, change both places.
     /// </summary>
-    private HashSet<DayOfWeek> selectedDays = new(ProjectCalendarService.DaysFromMask(62));
+    private HashSet<DayOfWeek> selectedDays = new(ProjectCalendarService.DaysFromMask(WeekdayMask.MondayToFriday));
     private int assignmentProjectId;
     private int assignmentCalendarId;
 
@@ -444,15 +444,13 @@ public class ProjectCalendars : ComponentBase
     {
         errorMessage = null;
         successMessage = null;
-        var data = await CalendarService.ListAsync(new ProjectCalendarFilter { SearchText = searchText, IncludeArchived = showArchived });
-        calendars = data.ToList();
+        calendars = (await CalendarService.ListAsync(new ProjectCalendarFilter { SearchText = searchText, IncludeArchived = showArchived })).ToList();
         await LoadProjectsAsync();
         // The open summary is fetched again so its exception list and project count reflect the
         // latest data. If the calendar no longer exists, the panel disappears.
         if (selectedSummary is not null)
         {
-            var updated = await CalendarService.GetSummaryAsync(selectedSummary.Calendar.Id);
-            selectedSummary = updated;
+            selectedSummary = await CalendarService.GetSummaryAsync(selectedSummary.Calendar.Id);
         }
     }
 
@@ -659,7 +657,7 @@ public class ProjectCalendars : ComponentBase
     private void ResetCalendarForm()
     {
         calendarForm = new ProjectCalendarRequest();
-        selectedDays = ProjectCalendarService.DaysFromMask(62).ToHashSet();
+        selectedDays = ProjectCalendarService.DaysFromMask(WeekdayMask.MondayToFriday).ToHashSet();
     }
 
     private void ResetExceptionForm()

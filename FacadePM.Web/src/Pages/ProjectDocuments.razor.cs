@@ -952,10 +952,8 @@ public class ProjectDocuments : ComponentBase
         }
         // The revision history is awaited before the review history, one after the other. The two
         // calls are not run in parallel.
-        var currentRevisions = await DocumentService.ListRevisionHistoryAsync(selectedDocument.ProjectId, selectedDocument.Id);
-        revisions = currentRevisions.ToList();
-        var currentHistory = await DocumentService.ListReviewHistoryAsync(selectedDocument.ProjectId, selectedDocument.Id);
-        history = currentHistory.ToList();
+        revisions = (await DocumentService.ListRevisionHistoryAsync(selectedDocument.ProjectId, selectedDocument.Id)).ToList();
+        history = (await DocumentService.ListReviewHistoryAsync(selectedDocument.ProjectId, selectedDocument.Id)).ToList();
     }
 
     private async Task CancelEditAsync()
