@@ -183,14 +183,14 @@ public class CriticalPath : ComponentBase
 
         builder.OpenElement(20, "button");
         builder.AddAttribute(21, "type", "button");
-        builder.AddAttribute(22, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, new Func<Task>(LoadReportAsync)));
+        builder.AddAttribute(22, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, LoadReportAsync));
         builder.AddContent(23, "Run report");
         builder.CloseElement();
 
         builder.OpenElement(24, "button");
         builder.AddAttribute(25, "type", "button");
         builder.AddAttribute(26, "class", "secondary-button");
-        builder.AddAttribute(27, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, new Func<Task>(ResetAsync)));
+        builder.AddAttribute(27, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ResetAsync));
         builder.AddContent(28, "Reset");
         builder.CloseElement();
 

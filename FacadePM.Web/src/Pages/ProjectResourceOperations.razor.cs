@@ -284,13 +284,13 @@ public class ProjectResourceOperations : ComponentBase
         builder.AddAttribute(17, "type", "button");
         // Changing a dropdown only updates the field; the board and the cascading lists refresh
         // only when Apply or Reset runs LoadAsync.
-        builder.AddAttribute(18, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, new Func<Task>(LoadAsync)));
+        builder.AddAttribute(18, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, LoadAsync));
         builder.AddContent(19, "Apply");
         builder.CloseElement();
         builder.OpenElement(20, "button");
         builder.AddAttribute(21, "type", "button");
         builder.AddAttribute(22, "class", "secondary-button");
-        builder.AddAttribute(23, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, new Func<Task>(ResetAsync)));
+        builder.AddAttribute(23, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ResetAsync));
         builder.AddContent(24, "Reset");
         builder.CloseElement();
         builder.CloseElement();
