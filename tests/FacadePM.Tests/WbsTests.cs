@@ -1,3 +1,4 @@
+using System.Globalization;
 using AngleSharp.Dom;
 using Bunit;
 using FacadePM.Application.Activities;
@@ -53,6 +54,8 @@ public class WbsTests(FacadePmFactory factory) : IClassFixture<FacadePmFactory>
         }
 
         using var page = factory.CreatePageContext();
+        // The timeline's fractional positions stay valid CSS under a comma decimal separator.
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
         var cut = page.Render<ProjectWbs>();
         cut.Find("select").Change(project.Id.ToString());
         cut.WaitForAssertion(() => Assert.Contains("No WBS items are available", cut.Markup));
@@ -78,6 +81,7 @@ public class WbsTests(FacadePmFactory factory) : IClassFixture<FacadePmFactory>
         Command(cut, "Expand selected branch");
         Command(cut, "Save all WBS changes");
         cut.WaitForAssertion(() => Assert.Contains("WBS hierarchy saved.", cut.Markup));
+        Assert.DoesNotContain(cut.FindAll(".fpm-wbs-timeline-canvas [style]"), element => element.GetAttribute("style")!.Contains(','));
 
         var nodes = await Db().ProjectWbsNodes.AsNoTracking().Where(node => node.ProjectId == project.Id && !node.IsArchived).ToDictionaryAsync(node => node.Name);
         Assert.Equal(new object?[] { "02", null, "02.01", nodes["Facade"].Id, "02.02", nodes["Facade"].Id },

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Linq.Expressions;
 using FacadePM.Application.Activities;
 using FacadePM.Domain.Entities;
@@ -845,7 +846,7 @@ public class ProjectWbs : ComponentBase, IAsyncDisposable
         builder.AddAttribute(2, "class", "fpm-wbs-context-menu");
         // double.ToString() uses the current culture. In a culture whose decimal separator is a
         // comma, the left and top values would not be valid CSS.
-        builder.AddAttribute(3, "style", "left:" + contextMenuX.ToString() + "px;top:" + contextMenuY.ToString() + "px;");
+        builder.AddAttribute(3, "style", "left:" + contextMenuX.ToString(CultureInfo.InvariantCulture) + "px;top:" + contextMenuY.ToString(CultureInfo.InvariantCulture) + "px;");
         builder.AddAttribute(4, "role", "menu");
         builder.AddEventStopPropagationAttribute(5, "onclick", true);
 
@@ -1637,27 +1638,27 @@ public class ProjectWbs : ComponentBase, IAsyncDisposable
         // visible.
         double left = Math.Max(0, (summary.Start.Value.DayNumber - timelineStart.DayNumber) * TimelineDayWidth);
         double width = Math.Max(3, (summary.Finish.Value.DayNumber - summary.Start.Value.DayNumber + 1) * TimelineDayWidth);
-        return $"left:{left:0.##}px;width:{width:0.##}px;";
+        return string.Create(CultureInfo.InvariantCulture, $"left:{left:0.##}px;width:{width:0.##}px;");
     }
 
     private string TimelineMonthStyle(TimelineMonth month)
     {
         double left = (month.Start.DayNumber - timelineStart.DayNumber) * TimelineDayWidth;
         double width = (month.Finish.DayNumber - month.Start.DayNumber + 1) * TimelineDayWidth;
-        return $"left:{left:0.##}px;width:{width:0.##}px;";
+        return string.Create(CultureInfo.InvariantCulture, $"left:{left:0.##}px;width:{width:0.##}px;");
     }
 
     private string TimelineYearStyle(TimelineYear year)
     {
         double left = (year.Start.DayNumber - timelineStart.DayNumber) * TimelineDayWidth;
         double width = (year.Finish.DayNumber - year.Start.DayNumber + 1) * TimelineDayWidth;
-        return $"left:{left:0.##}px;width:{width:0.##}px;";
+        return string.Create(CultureInfo.InvariantCulture, $"left:{left:0.##}px;width:{width:0.##}px;");
     }
 
     private string TimelineGridLineStyle(TimelineMonth month)
     {
         double left = (month.Start.DayNumber - timelineStart.DayNumber) * TimelineDayWidth;
-        return $"left:{left:0.##}px;";
+        return string.Create(CultureInfo.InvariantCulture, $"left:{left:0.##}px;");
     }
 
     private static string TimelineBarTitle(WbsTableRow row, WbsSummary summary)
