@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Security.Claims;
 using AngleSharp.Dom;
 using Bunit;
@@ -8,6 +9,7 @@ using FacadePM.Domain.Enums;
 using FacadePM.Infrastructure.Data;
 using FacadePM.Web.Components.Pages;
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Web;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -172,8 +174,11 @@ public class ProjectsTests
     {
         await using var host = await Host.StartAsync();
         var (p1, _, _, _) = await host.SeedAsync();
+        // A comma decimal separator must not reach the timeline's and context menu's CSS.
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
         var page = Render<Projects>(host);
         page.WaitForAssertion(() => Assert.Equal(2, page.FindAll("td.projects-number-cell").Count));
+        Assert.DoesNotContain(page.FindAll(".projects-timeline-canvas [style]"), element => element.GetAttribute("style")!.Contains(','));
 
         void Fill(string number, string finish)
         {
@@ -208,7 +213,8 @@ public class ProjectsTests
         page.Find(".scoped-notes-composer button").Click();
         page.WaitForAssertion(() => Assert.Contains("Site Admin", page.Find(".scoped-note-entry").TextContent));
 
-        page.FindAll("td.projects-number-cell").First(td => td.TextContent == "P-1").ParentElement!.ContextMenu();
+        page.FindAll("td.projects-number-cell").First(td => td.TextContent == "P-1").ParentElement!.ContextMenu(new MouseEventArgs { ClientX = 10.5, ClientY = 20.25 });
+        Assert.Equal("left:10.5px;top:20.25px", page.Find(".projects-context-menu").GetAttribute("style"));
         page.FindAll(".projects-context-menu button").First(b => b.TextContent == "Archive project").Click();
         page.WaitForAssertion(() => Assert.Equal(2, page.FindAll("td.projects-number-cell").Count));
         await using (var db = host.Db())
