@@ -1,3 +1,4 @@
+using System.Globalization;
 using Bunit;
 using FacadePM.Application.Activities;
 using FacadePM.Application.Commercial;
@@ -172,6 +173,8 @@ public class ActivityPagesTests
         using var __ = context;
         var (a, _, _, _, _) = await SeedAsync(services);
         await services.GetRequiredService<FacadeActivityService>().CreateAsync(Request(a.Id, "Existing", "F0100"));
+        // A fractional bar width stays valid CSS under a comma decimal separator.
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
         var page = context.Render<QuickAddActivities>();
 
         page.Find("select").Change(a.Id.ToString());
@@ -184,6 +187,9 @@ public class ActivityPagesTests
             inputs[1].Change("Row " + row);
             page.FindAll("tbody tr:not(.validation-row)")[row].QuerySelectorAll("input")[9].Change("Site");
         }
+        page.FindAll("select")[3].Change("Split");
+        page.FindAll("tbody tr:not(.validation-row)")[0].QuerySelectorAll("input")[3].Change(DateTime.Today.AddDays(1).ToString("yyyy-MM-dd"));
+        Assert.Equal("left: 0%; width: 13.33%;", page.Find(".timeline-bar").GetAttribute("style"));
         page.Find("button:contains('Save all activities')").Click();
 
         page.WaitForAssertion(() => Assert.Contains("Saved 3 activities.", page.Markup));

@@ -1,3 +1,4 @@
+using System.Globalization;
 using FacadePM.Application.Activities;
 using FacadePM.Domain.Entities;
 using FacadePM.Domain.Enums;
@@ -318,7 +319,7 @@ public partial class QuickAddActivities
         // Bars are at least 2% wide so that one-day activities in a long span stay visible. A
         // minimum-width bar near the right edge can therefore run past 100%.
         var width = Math.Max(durationDays / (decimal)totalDays * 100m, 2m);
-        return $"left: {left:0.##}%; width: {width:0.##}%;";
+        return string.Create(CultureInfo.InvariantCulture, $"left: {left:0.##}%; width: {width:0.##}%;");
     }
 
     private static string FormatDate(DateOnly? date) => date?.ToString("yyyy-MM-dd") ?? string.Empty;
