@@ -136,6 +136,11 @@ public class EarnedValueTests(FacadePmFactory factory) : IClassFixture<FacadePmF
         Assert.Contains("No project baseline is assigned", empty.Cut.Markup);
         Assert.Equal((Money(3000), Money(0)), (live["BAC"], live["PV"]));
         Assert.Equal("N/A", live["SPI"]);
+
+        // The progress bars' widths stay valid CSS under a comma decimal separator.
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        cut.Render();
+        Assert.Equal("width:33.33%", cut.Find(".evm-profile-row i").GetAttribute("style"));
     }
 
     [Fact]

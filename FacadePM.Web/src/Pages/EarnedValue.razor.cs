@@ -282,13 +282,13 @@ public partial class EarnedValue : ComponentBase
     }
 
     private static string ProgressWidth(decimal percent)
-        => $"{Math.Clamp(percent, 0m, 100m):0.##}%";
+        => string.Create(CultureInfo.InvariantCulture, $"{Math.Clamp(percent, 0m, 100m):0.##}%");
 
     private static decimal PortfolioPercentValue(decimal value, decimal bac)
         => bac <= 0 ? 0m : Math.Clamp(value / bac * 100m, 0m, 100m);
 
     private static string PortfolioPercent(decimal value, decimal bac)
-        => $"{PortfolioPercentValue(value, bac):0.##}%";
+        => string.Create(CultureInfo.InvariantCulture, $"{PortfolioPercentValue(value, bac):0.##}%");
 
     private static string PortfolioPercentLabel(decimal value, decimal bac)
         => bac <= 0 ? "N/A" : $"{PortfolioPercentValue(value, bac):0.0}%";
