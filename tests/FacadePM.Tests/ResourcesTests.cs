@@ -1,7 +1,10 @@
+using System.Globalization;
+using Bunit;
 using FacadePM.Application.Resources;
 using FacadePM.Domain.Entities;
 using FacadePM.Domain.Enums;
 using FacadePM.Infrastructure.Data;
+using FacadePM.Web.Components.Pages;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace FacadePM.Tests;
@@ -148,6 +151,15 @@ public class ResourcesTests
         Assert.Equal("CRN name", Assert.Single(monthly.Rows).ResourceName);
 
         await Assert.ThrowsAsync<InvalidOperationException>(() => service.GetSummaryAsync(new() { DateFrom = Monday, DateTo = Monday.AddDays(-1) }));
+
+        // The page's weekly histogram (from today): 2 against a peak of 3 is a 66.67% bar, valid CSS under a comma decimal separator.
+        db.AddRange(Allocate(roof, glazier, 3, Today, Today), Allocate(roof, glazier, 2, Today.AddDays(14), Today.AddDays(14)));
+        await db.SaveChangesAsync();
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        using var context = new BunitContext();
+        context.Services.AddFallbackServiceProvider(scope.ServiceProvider);
+        var page = context.Render<ResourceDemand>();
+        page.WaitForAssertion(() => Assert.Contains("width:66.67%", page.FindAll(".histogram-bar").Select(bar => bar.GetAttribute("style"))));
     }
 
     [Fact]

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Linq.Expressions;
 using FacadePM.Application.Resources;
 using FacadePM.Domain.Entities;
@@ -292,7 +293,7 @@ public class ResourceDemand : ComponentBase
                     builder.AddAttribute(87, "class", "histogram-bar");
                     // The width is a percentage of the track. The CSS min-width keeps a 2px sliver
                     // visible even when the width is 0.
-                    builder.AddAttribute(88, "style", "width:" + BarWidth(period.LabourDemand).ToString() + "%");
+                    builder.AddAttribute(88, "style", "width:" + BarWidth(period.LabourDemand).ToString(CultureInfo.InvariantCulture) + "%");
                     builder.CloseElement();
                     builder.CloseElement();
                     builder.CloseElement();
