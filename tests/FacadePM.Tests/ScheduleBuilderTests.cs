@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 using AngleSharp.Dom;
 using Bunit;
@@ -331,6 +332,11 @@ public class ScheduleBuilderTests(FacadePmFactory factory) : IClassFixture<Facad
         Assert.Equal(4, widths.Distinct().Count());
         Assert.Contains("Jan", page.Find(".schedule-gantt-tick-row").TextContent);
         Assert.Contains("2026", page.Find(".schedule-gantt-month-row").TextContent);
+
+        // The progress line's half-pixel row centres stay valid SVG points under a comma decimal separator.
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        page.Render();
+        Assert.Matches(@"^\d+,[\d.]+( \d+,[\d.]+)+$", page.Find(".schedule-gantt-progress-line-path").GetAttribute("points"));
     }
 
     [Fact]

@@ -8,6 +8,7 @@ using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.Linq;
 using System.Security.Claims;
 using System.Text.Json;
@@ -213,7 +214,7 @@ public partial class ScheduleBuilder
                 continue;
             }
 
-            points.Add($"{GanttDateBoundaryX(progressDate)},{y:0.#}");
+            points.Add(string.Create(CultureInfo.InvariantCulture, $"{GanttDateBoundaryX(progressDate)},{y:0.#}"));
         }
 
         // A polyline needs at least two points, so fewer than two yields no overlay.
